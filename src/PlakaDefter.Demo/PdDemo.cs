@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace PlakaDefter;
 
@@ -357,7 +357,7 @@ public static class PdDemo
             if (o.Paket[i].ReturnOld) reddedilen.Add(i);
         }
         long tid = TeklifAc(c, ie, kalemler, Ekle(o.Kabul, 1.5));
-        Onayla(c, tid, reddedilen.ToArray(), o.Onaylayan ?? app.GorunumAdi("musteri", app.Bul("is_emri", ie).Tam("musteri_id")!.Value), o.Kanal ?? "yuz_yuze", Ekle(o.Kabul, 2));
+        Onayla(c, tid, reddedilen.ToArray(), o.Onaylayan ?? app.GorunumAdi("musteri", app.Bul("is_emri", ie).Tam("musteri_id")), o.Kanal ?? "yuz_yuze", Ekle(o.Kabul, 2));
         if (!string.IsNullOrEmpty(o.Teslim))
         {
             Teslim(c, ie, o.Teslim, o.ExtraKm);
@@ -739,7 +739,7 @@ public static class PdDemo
     // ------------------- gerçekçi bulgu satırı inşa yardımcıları -------------------
     static Finding Sari(string baslik, string olcum = "") => new("sivilar", "sari_yakinda", baslik, olcum.Length > 0 ? olcum : null);
 
-    static Kayit AracSahibi(Uygulama app, long aracId) => app.Bul("musteri", app.Bul("arac", aracId).Tam("musteri_id")!.Value)!;
+    static Kayit AracSahibi(Uygulama app, long aracId) => app.Bul("musteri", app.Bul("arac", aracId).Tam("musteri_id"))!;
 
     static Kayit Kalem(Baglam c, EstimateItem d, IReadOnlyList<long>? bulgu = null)
     {
@@ -770,7 +770,7 @@ public static class PdDemo
         var app = c.App;
         var a = app.Bul("arac", o.Arac)!;
         var m = AracSahibi(app, o.Arac);
-        var km = (long)Math.Round(a.Tam("son_km")!.Value + a.Ondalik("ort_gunluk_km") * Math.Max(0, Tr.GunFarki(a["son_km_tarihi"], o.Kabul)), MidpointRounding.AwayFromZero);
+        var km = (long)Math.Round(a.Tam("son_km") + a.Ondalik("ort_gunluk_km") * Math.Max(0, Tr.GunFarki(a["son_km_tarihi"], o.Kabul)), MidpointRounding.AwayFromZero);
         long ie = ServiceHelpers.Kodla(() => app.Kaydet("is_emri", new Kayit
         {
             ["kabul_tarihi"] = o.Kabul,
@@ -885,7 +885,7 @@ public static class PdDemo
         ServiceHelpers.Kodla(() => app.Kaydet("is_emri", new Kayit
         {
             ["durum"] = "teslim_edildi",
-            ["cikis_km"] = ie.Tam("giris_km")!.Value + ekKm,
+            ["cikis_km"] = ie.Tam("giris_km") + ekKm,
             ["teslim_tarihi"] = zaman,
             ["yapilan_islem_ozeti"] = ozet
         }, id: ieId, secenek: Sessiz));

@@ -113,9 +113,9 @@ namespace PlakaDefter
             d.KaydetOnce("yag_degisim", (y, eski, app, kl) => ServiceHelpers.YagDegisimOnce(y, app));
 
             // === PANO / RAPOR / BELGE / EKRAN ===
-            d.PanoOzel(6, PdArayuz.PanoAtolye);
-            d.PanoOzel(8, PdArayuz.PanoStok);
-            d.PanoOzel(9, PdArayuz.PanoUsta);
+            d.PanoOzel(6, app => PdArayuz.PanoAtolye(app));
+            d.PanoOzel(8, app => PdArayuz.PanoStok(app));
+            d.PanoOzel(9, app => PdArayuz.PanoUsta(app));
             d.Rapor("usta-performans", PdRaporlar.Usta);
             d.Rapor("teklif-donusum", PdRaporlar.Teklif);
             d.Rapor("sigorta-alacak", PdRaporlar.Sigorta);

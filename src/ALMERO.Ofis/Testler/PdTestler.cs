@@ -1,5 +1,5 @@
 using System.Globalization;
-using ALMERO.Veri;
+using CY.Veri;
 using static PlakaDefter.ServiceHelpers;
 
 namespace PlakaDefter;
@@ -13,7 +13,7 @@ public static class PdTestler
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Test için bireysel bir müşteri ve ona bağlı bir araç açar; ek alanlar varsayılanların önüne geçer.</summary>
-    static (long Mus, long Ara) TestArac(Uygulama app, string plaka, Kayit? ek = null)
+    static (long Mus, long Arac) TestArac(Uygulama app, string plaka, Kayit? ek = null)
     {
         long mus = app.Kaydet("musteri", new Kayit { ["ad_unvan"] = "Test Müşteri " + plaka, ["tur"] = "bireysel", ["telefon"] = "05321112233", ["aktif"] = 1 }, null,
             null, KaydetSecenek.SessizSecenek);
@@ -36,7 +36,7 @@ public static class PdTestler
         return false;
     }
 
-    static string GunOnce(int gun) => ALMERO.Veri.Saat.Bugun.AddDays(-gun).ToString("yyyy-MM-dd", Inv);
+    static string GunOnce(int gun) => CY.Veri.Saat.Bugun.AddDays(-gun).ToString("yyyy-MM-dd", Inv);
 
     static bool Yakin(decimal a, decimal b, decimal tolerans = 0.01m) => Math.Abs(a - b) < tolerans;
 

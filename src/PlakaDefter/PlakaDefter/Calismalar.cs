@@ -66,9 +66,9 @@ namespace PlakaDefter
                 var sonSatir = son.Select(i => new object[] { PdArayuz.Kalin(i.Metin("is_emri_no"), 12.8), PdArayuz.PlakaRozeti(i.Metin("plaka"), 12.5),
                     ServiceHelpers.SaatDakika(i["kabul_tarihi"]), PdArayuz.DurumRozeti(i["durum"]) }).ToList();
                 sayfa.Children.Add(Ui.Izgara(new UIElement[] {
-                    Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Saat"), new TabloSutunu("Plaka"), "Müşteri", "Hizmet", new TabloSutunu("Durum"), new TabloSutunu("")}, randevular, bosMesaji: "Bugün bekleyen randevu yok."), "Bugünkü randevular"),
-                    Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), new TabloSutunu("Saat"), "Durum" }, sonSatir, kayitAc: i => Gezgin.Ac("is_emri", son[i].Id),
-                        bosMesaji: "Bugün henüz araç kabul edilmedi."), "Bugün kabul edilenler") }, 2, 16, 420));
+                    Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Saat"), new TabloSutunu("Plaka"), "Müşteri", "Hizmet", new TabloSutunu("Durum"), new TabloSutunu("")}, randevular, emptyText: "Bugün bekleyen randevu yok."), "Bugünkü randevular"),
+                    Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), new TabloSutunu("Saat"), "Durum" }, sonSatir, onOpenRow: i => Gezgin.Ac("is_emri", son[i].Id),
+                        emptyText: "Bugün henüz araç kabul edilmedi."), "Bugün kabul edilenler") }, 2, 16, 420));
                 sayfa.Children.Add(Ui.Ipucu("Plakayı yazıp Enter'a basın: kayıtlı araçta servis geçmişi ve garanti uyarısı gelir, kayıtlı değilse müşteri ve araç aynı ekranda açılır."));
                 return new SayfaIcerigi(sayfa);
             }
@@ -125,7 +125,7 @@ namespace PlakaDefter
                 sayfa.Children.Add(Ui.Izgara(new UIElement[] {
                     Ui.Kart(PdArayuz.AracOzetTanimi(app, arac, 2), ServiceHelpers.AracAdi(arac), Ui.Buton("Araç kartı", "hayalet", "arac", () => Gezgin.Ac("arac", aracId))),
                     Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Tarih"), "Km:sag", new TabloSutunu("İşlem", false, "*", 0, true), new TabloSutunu("Durum") },
-                        satirlar, kayitAc: i => Gezgin.Ac("is_emri", gecmis[i].Id), bosMesaji: "Bu araç ilk kez geliyor."), "Servis geçmişi") }, 2, 16, 420));
+                        satirlar, onOpenRow: i => Gezgin.Ac("is_emri", gecmis[i].Id), emptyText: "Bu araç ilk kez geliyor."), "Servis geçmişi") }, 2, 16, 420));
             }
             else
             {

@@ -261,11 +261,11 @@ public static class TeklifOnaySayfasi
 
         return Ui.Dikey(16,
             Ui.Kart(Ui.Tablo([new TabloSutunu("Teklif"), new TabloSutunu("Plaka"), (TabloSutunu)"Tutar:sag", new TabloSutunu("Durum"), new TabloSutunu("Gönderim", false, "*", 0, false), new TabloSutunu("")]
-            , satirlar: tekRows, bos: "Onay bekleyen teklif yok."), "Müşteri kararı bekleyen teklifler (" + tekRows.Count.ToString(Inv) + ")"),
+            , satirlar: tekRows, emptyText: "Onay bekleyen teklif yok."), "Müşteri kararı bekleyen teklifler (" + tekRows.Count.ToString(Inv) + ")"),
             Ui.Izgara(
-                [Ui.Kart(Ui.Tablo([new TabloSutunu("Bulgu sonrası"), new TabloSutunu("Bulgu", false, "*", 0, true), new TabloSutunu("Tarih"), new TabloSutunu("")], satirlar: ekRows, bos: "Onaylı teklif sonrası eklenen yeni bulgu yok."), "Ek teklif gerektiren yeni bulgular"),
+                [Ui.Kart(Ui.Tablo([new TabloSutunu("Bulgu sonrası"), new TabloSutunu("Bulgu", false, "*", 0, true), new TabloSutunu("Tarih"), new TabloSutunu("")], satirlar: ekRows, emptyText: "Onaylı teklif sonrası eklenen yeni bulgu yok."), "Ek teklif gerektiren yeni bulgular"),
                 Ui.Kart(Ui.Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), (TabloSutunu)"Kabul", new TabloSutunu("")], satirlar: kabulRows1,
-                    alSatir: i => Gezgin.Ac("is_emri", kabulListe[i].Id), bos: "Tüm açık işlerde kabul onayı alınmış."), "Dijital kabul onayı alınmamış araçlar")],
+                    onOpenRow: i => Gezgin.Ac("is_emri", kabulListe[i].Id), emptyText: "Tüm açık işlerde kabul onayı alınmış."), "Dijital kabul onayı alınmamış araçlar")],
                 2, 16, 420),
             Ui.Ipucu("Gönderilen teklif " + app.SektorAyarTam("teklif_gecerlilik_saat", 72).ToString(Inv) + " saat geçerlidir; süresi dolan teklif onaylanamaz, yeni revizyonla tekrar gönderilir. Gönderimden 4 saat sonra yanıt gelmeyen teklifler sarı görünür."));
     }
