@@ -23,33 +23,30 @@ public static class HatirlatmaMerkeziSayfasi
     private static readonly (int gun, string etiket)[] Donemler =
         { (7, "Bu hafta (7 gün)"), (15, "15 gün"), (30, "Sonraki 30 gün"), (60, "60 gün"), (90, "90 gün") };
 
-    public static System.Windows.UIElement Olustur(SayfaBaglami b)
+    public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        var sekme = b.Parametreler.GetValueOrDefault("sekme")?.ToString();
+        var sekme = b.Al("sekme");
         if (string.IsNullOrEmpty(sekme) || Sekmeler.All(s => s.kod != sekme)) sekme = "bakim";
-        var gun = int.TryParse(b.Parametreler.GetValueOrDefault("gun")?.ToString(), out var g) ? g : 30;
+        var gun = (int)b.AlTam("gun", 30);
         if (Donemler.All(d => d.gun != gun)) gun = 30;
 
         // Müşteri kayıtları sayfa boyunca bir kez okunur.
         var musteriler = new Dictionary<long, Kayit>();
-        var app = (Uygulama)b.App;
         Kayit? musteri(long id)
         {
             if (!musteriler.TryGetValue(id, out var m)) { m = app.Bul("musteri", id); musteriler[id] = m; }
             return m;
         }
 
-        var bar = Ui.Segmentler(Sekmeler, sekme, k => { b.Parametreler["sekme"] = k; b.Yenile(); });
-        var donem = new SecimAlani(Donemler.Select(d => new SecimOgesi(d.gun.ToString(Inv), d.etiket))) { SeciliDeger = gun.ToString(Inv) };
-        donem.SelectionChanged += (a, c) => { b.Parametreler["gun"] = donem.SeciliDeger ?? "30"; b.Yenile(); };
-        var list = b.App.Sorgula("ozet", "hatirlatma_gunu", gun, sekme);
-        var sag = new List<object> { Ui.Sayac(list.Count), ": " };
+        var bar = PdArayuz.Segment(Sekmeler, sekme, k => { b.Parametreler["sekme"] = k; b.Yenile(); });
+        var donem = Ui.Secim(null, Donemler.Select(d => new SecimOgesi(d.gun.ToString(Inv), d.etiket)), gun.ToString(Inv));
+        donem.Kutu.SelectionChanged += (a, c) => { b.Parametreler["gun"] = donem.SeciliDeger ?? "30"; b.Yenile(); };
+        var list = ServiceHelpers.Hatirlatmalar(app, sekme, gun);
         var hedefler = new List<(string varlik, long id)>();
-        var randevuYazar = b.App.Kimlik.Izin("randevu", "yaz");
+        var randevuYazar = app.Kimlik.Izin("randevu", "yaz");
         var satirlar = new List<object[]>();
-        foreach (var id in list)
+        foreach (var h in list)
         {
-            var h = b.App.Getir("ozet", "hatirlatma_ozeti", id.ToInt());
             hedefler.Add((h.VarlikAdi, h.VarlikId));
             object issueText;
             if (h.VarlikAdi == "randevu" && randevuYazar)
@@ -83,48 +80,45 @@ public static class HatirlatmaMerkeziSayfasi
                         b.Yenile();
                     });
                 }
-                var cl = new System.Collections.Generic.List<object>
+                var cl = new System.Collections.Generic.List<System.Windows.UIElement>
                 {
-                    durumButonu("teyit_edildi", "Teyit edildi", "hayalet.mikro"),
-                    durumButonu("gelmedi", "Gelmedi", "hayalet.mikro"),
-                    durumButonu("iptal", "İptal", "hayalet.mikro"),
-                    Ui.Buton("Hızlı kabul", "birincil.kucuk", null,
-                        () => Gezgin.Sayfa("hizli-kabul", new { hedef = rid })),
+                    durumButonu("teyit_edildi", "Teyit edildi", "hayalet"),
+                    durumButonu("gelmedi", "Gelmedi", "hayalet"),
+                    durumButonu("iptal", "İptal", "hayalet"),
+                    Ui.Buton("Hızlı kabul", "ana", null,
+                        () => Gezgin.Sayfa("hizli-kabul", new AppointmentIdArg<long>(rid))),
                 };
-                issueText = new Kolon(cl.ToArray()) { Ayirici = 1 };
+                issueText = PdArayuz.Sira(cl.ToArray());
             }
             else
             {
                 var m = musteri(h.MusteriId);
-                issueText = Ui.Metin($"„{m?.String("ad_soyad")}“", dim: true);
+                issueText = Ui.Yazi($"„{m?.Metin("ad_unvan")}“", true);
             }
             long aid = h.AracId, mid = h.MusteriId;
-            var hizmet = h.Baslik;
-            var eylemler = new List<object>();
+            var hizmet = sekme switch { "bakim" => "periyodik_bakim", "muayene" => "muayene_oncesi_kontrol", "kampanya" => "lastik", _ => null };
+            var eylemler = new List<System.Windows.UIElement>();
             if (randevuYazar)
             {
-                eylemler.Add(Ui.Buton("Randevu aç", "hayalet.mikro", null, () =>
+                eylemler.Add(Ui.Buton("Randevu aç", "hayalet", null, () =>
                 {
-                    if (Gezgin.YeniKayit("randevu", new Dictionary<string, object>
-                    {
-                        ["arac_id"] = aid,
-                        ["musteri_id"] = mid,
-                        ["hizmet_turu"] = hizmet,
-                    }).HasValue) b.Yenile();
+                    if (Gezgin.YeniKayit("randevu", new { aracId = aid, musteriId = mid, hizmetTuru = hizmet }).HasValue) b.Yenile();
                 }));
             }
-            eylemler.Add(Ui.Buton("Aracı aç", "hayalet.mikro", null, () => Gezgin.Ac("arac", aid)));
+            eylemler.Add(Ui.Buton("Aracı aç", "hayalet", null, () => Gezgin.Ac("arac", aid)));
             satirlar.Add(new object[]
             {
-                Ui.Baslik(h.Baslik, 2), sag.ToArray(),
-                new System.Windows.Controls.TextBlock { Text = h.Aciklama, TextWrapping = System.Windows.TextWrapping.Wrap },
-                " ", issueText, new Kolon(eylemler.ToArray()) { Ayirici = 1 },
+                PdArayuz.Kalin(h.Baslik),
+                Ui.Yazi(h.Aciklama, false, 12.5, false, true),
+                issueText, PdArayuz.Sira(eylemler.ToArray()),
             });
         }
         // Satıra tıklanınca ilgili kaydın ekranı açılır.
         var liste = list.Count > 0
-            ? (System.Windows.UIElement)new KartAkisi(satirlar, 500, i => Gezgin.Ac(hedefler[i].varlik, hedefler[i].id))
-            : Ui.Durum("Bu kategoride kayıt yok.", icon: Ui.Ikon.Check, baslik: Sekmeler.First(s => s.kod == sekme).etiket, kisaltma: true);
-        return Ui.Sayfa("hatirlatma-merkezi", "Hatırlatma Merkezi", bar, donem, liste);
+            ? Ui.Tablo(new TabloSutunu[] { "Kayıt", new TabloSutunu("Açıklama", false, "*", 0, true), "Müşteri / teyit", new TabloSutunu("") }, satirlar,
+                onOpenRow: i => Gezgin.Ac(hedefler[i].varlik, hedefler[i].id), emptyText: "Bu kategoride kayıt yok.")
+            : Ui.Bos("Bu kategoride kayıt yok.", "tik");
+        return new SayfaIcerigi(Ui.Dikey(16, bar, Ui.Kart(PdArayuz.Sira(donem)), Ui.Kart(liste, Sekmeler.First(s => s.kod == sekme).etiket + " (" + list.Count.ToString(Inv) + ")")))
+            { Baslik = "Hatırlatma Merkezi" };
     }
 }

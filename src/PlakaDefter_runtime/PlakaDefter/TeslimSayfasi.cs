@@ -56,7 +56,7 @@ public static class TeslimSayfasi
                     ? Ui.Rozet("Onay aşımı", "kirmizi", true)
                     : Ui.Rozet("Onay tamam", "yesil", true),
                 Ui.Buton("Teslim et", ie.Metin("durum") == "hazir" ? "basari" : "ikincil", "onay",
-                    () => Gezgin.Sayfa("teslim", new { ieId = id })),
+                    () => Gezgin.Sayfa("teslim", new WorkOrderIdArg<long>(id))),
             };
         }).ToList();
         var bugunListe = app.Listele("is_emri",
@@ -92,6 +92,110 @@ public static class TeslimSayfasi
                     bugun, null, i => Gezgin.Ac("is_emri", bugunListe[i].Id),
                     "Bugün teslim edilen araç yok.", true, null, false),
                 "Bugün teslim edilenler"));
+    }
+
+    /// <summary>Teslim sayfası: iş emri yoksa teslime yakın araçlar; varsa ön koşullar, çıkış km, atık yağ, yapılan işlem
+    /// özeti, tahsilat ve teslim/servis fişi düğmeleri.</summary>
+    public static object Ciz(Uygulama app, SayfaBaglami b)
+    {
+        long ieId = b.AlTam("ie");
+        if (ieId == 0 && b.Al("v") == "is_emri") ieId = b.AlTam("id");
+        if (ieId == 0) return new SayfaIcerigi(Liste(app));
+        var ie = app.Bul("is_emri", ieId);
+        if (ie == null) return new SayfaIcerigi(Ui.Dikey(16, Ui.Uyari("İş emri bulunamadı.", "hata"), Liste(app)));
+
+        var s = new DeliveryPageState
+        {
+            WorkOrderId = ieId, app = app, PageContext = b, WorkOrder = ie,
+            hataAlani = new ContentControl { Focusable = false },
+        };
+        var govde = Ui.Dikey(16);
+        var icerik = new SayfaIcerigi(govde) { Baslik = "Araç teslimi — " + ie.Metin("plaka") };
+        icerik.Aksiyonlar.Add(Ui.Buton("İş emri", "hayalet", "fis", s.ShowWorkOrder));
+        govde.Children.Add(Ui.Kart(PdArayuz.Tanim(3,
+            ("Plaka", PdArayuz.PlakaRozeti(ie.Metin("plaka"))),
+            ("İş emri", ie.Metin("is_emri_no")),
+            ("Durum", PdArayuz.DurumRozeti(ie["durum"])),
+            ("Müşteri", ie.Bos("musteri_id") ? null : app.GorunumAdi("musteri", ie.Tam("musteri_id"))),
+            ("Genel toplam", Tr.ParaBicim(ie["genel_toplam"])),
+            ("Kalan", Tr.ParaBicim(ie["kalan"]))), "İş emri"));
+
+        string durum = ie.Metin("durum");
+        if (!ServiceHelpers.AcikMi(durum))
+        {
+            govde.Children.Add(durum == "teslim_edildi"
+                ? Ui.Uyari("Bu araç " + Tr.TarihSaatBicim(ie["teslim_tarihi"]) + " tarihinde teslim edildi.", "basari")
+                : Ui.Uyari("İptal edilmiş iş emri teslim edilemez.", "hata"));
+            govde.Children.Add(PdArayuz.Sira(
+                durum == "teslim_edildi" ? Ui.Buton("Servis fişi", "ikincil", "yazdir", s.PrintServiceSlip) : null,
+                Ui.Buton("İş emrini aç", "hayalet", "fis", s.OpenWorkOrder)));
+            return icerik;
+        }
+
+        // Ön koşullar: onay aşımı, parçaların takılması, durum.
+        var asim = ServiceHelpers.AsimHesapla(app, ie);
+        PageCallbacks.OpenQuoteApprovalHandler ??= PageCallbacks.Instance.OpenQuoteApproval;
+        var kalemler = app.Kalemler("is_emri", ieId);
+        var parcalar = kalemler.Where(k => k.Metin("tur") == "parca").ToList();
+        var takilmamis = parcalar.Where(k => k.Metin("parca_durumu") != "takildi").ToList();
+        PageCallbacks.RowBuilder ??= k => new object[]
+        {
+            k.Metin("aciklama"), Tr.SayiKisa(k["miktar"]), ServiceHelpers.Etiket(ServiceHelpers.ParcaDurum, k["parca_durumu"]),
+        };
+        var kosullar = Ui.Dikey(12,
+            Kosul(!asim.Kilit,
+                asim.Kilit ? "Onay aşım kilidi" : "Onaylanan tutar aşılmadı",
+                asim.Kilit ? asim.Mesaj : "Onaylanan: " + Tr.ParaBicim(asim.Baz) + " (" + asim.Kaynak + ")",
+                asim.Kilit
+                    ? PdArayuz.Sira(Ui.Buton("Aşım için ek teklif oluştur", "tehlike", "uyari", s.OpenExtraQuote),
+                        Ui.Buton("Müşteri onayı", "hayalet", "onay", PageCallbacks.OpenQuoteApprovalHandler))
+                    : null),
+            Kosul(takilmamis.Count == 0,
+                takilmamis.Count == 0 ? "Parçalar takıldı" : takilmamis.Count.ToString(Inv) + " parça kalemi takılmadı",
+                parcalar.Count == 0 ? "İş emrinde parça kalemi yok." : "Takılan parçalar stoktan düşülür.",
+                takilmamis.Count == 0 ? null : Ui.Dikey(6,
+                    Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Parça", false, "*", 0, true), "Miktar:sag", "Durum" },
+                        takilmamis.Select(PageCallbacks.RowBuilder).ToList(), null, null, null, false, null, false),
+                    Ui.Buton("Hepsini \"takıldı\" yap", "ikincil", "tik", s.InstallAllParts))),
+            Kosul(durum == "hazir",
+                "Durum: " + ServiceHelpers.Etiket(ServiceHelpers.Durumlar, durum),
+                durum == "hazir" ? "Araç teslime hazır." : "Teslimden önce kalite kontrolünün tamamlanıp iş emrinin \"Hazır\" yapılması önerilir.",
+                null));
+        govde.Children.Add(Ui.Kart(kosullar, "Teslim ön koşulları"));
+
+        // Teslim formu.
+        var tanim = app.Varlik("is_emri");
+        s.cikis = Ui.AlanGirdisi(app, tanim.Alan("cikis_km"), ie["cikis_km"]);
+        var alanlar = new List<(UIElement, AlanGenisligi)> { (s.cikis.Girdi, AlanGenisligi.UcteBir) };
+        var yaglar = parcalar.Where(k => k.Tam("parca_id") > 0 && app.Bul("parca", k.Tam("parca_id"))?.Bool("yag_mi") == true).ToList();
+        if (yaglar.Count > 0)
+        {
+            s.atik = Ui.AlanGirdisi(app, tanim.Alan("atik_yag_litre"), ie["atik_yag_litre"]);
+            alanlar.Add((s.atik.Girdi, AlanGenisligi.UcteBir));
+        }
+        PageCallbacks.DescriptionLineSelector ??= PageCallbacks.Instance.DescriptionLine;
+        s.ozet = Ui.AlanGirdisi(app, tanim.Alan("yapilan_islem_ozeti"), !ie.Bos("yapilan_islem_ozeti") ? ie["yapilan_islem_ozeti"]
+            : string.Join("\n", kalemler.Where(k => !k.Bos("aciklama")).Select(PageCallbacks.DescriptionLineSelector)));
+        alanlar.Add((s.ozet.Girdi, AlanGenisligi.Tam));
+        decimal kalan = ie.Ondalik("kalan");
+        if (kalan > 0.009m && app.Kimlik.Izin("kasa_hareket", "yaz"))
+        {
+            s.tahsilat = Ui.Para("Tahsilat tutarı", kalan);
+            PageCallbacks.ChoiceSelector ??= PageCallbacks.Instance.ToChoice;
+            var yontemler = app.Varlik("kasa_hareket").Alan("odeme_yontemi")?.Secenekler ?? new List<Secenek>();
+            s.yontem = Ui.Secim("Ödeme yöntemi", yontemler.Select(x => new KeyValuePair<string, string>(x.Deger, x.Etiket)).Select(PageCallbacks.ChoiceSelector), "nakit");
+            alanlar.Add((s.tahsilat, AlanGenisligi.UcteBir));
+            alanlar.Add((s.yontem, AlanGenisligi.UcteBir));
+        }
+        var ipuclari = Ui.Dikey(4, Ui.Ipucu("Giriş km: " + Tr.SayiBicim(ie["giris_km"]) + ". Çıkış km giriş km'den küçük olamaz."),
+            yaglar.Count > 0 ? Ui.Ipucu("Motor yağı kullanıldı (" + Tr.SayiKisa(yaglar.Sum(k => k.Ondalik("miktar"))) + " lt): atık yağ boş bırakılırsa yeni yağ miktarı MoYDeN kaydına yazılır.") : null,
+            s.tahsilat != null ? Ui.Ipucu("Kalan " + Tr.ParaBicim(kalan) + ". Tahsilat girmeyecekseniz tutarı boş bırakın.") : null);
+        govde.Children.Add(Ui.Kart(Ui.Dikey(12, ipuclari, Ui.Form(alanlar.ToArray())), "Teslim bilgileri"));
+        govde.Children.Add(s.hataAlani);
+        govde.Children.Add(PdArayuz.Sira(
+            Ui.Buton("Teslim et", "basari", "onay", s.SaveDelivery),
+            Ui.Buton("Servis fişi", "hayalet", "yazdir", s.PrintSlip)));
+        return icerik;
     }
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

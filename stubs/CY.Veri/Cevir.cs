@@ -1,0 +1,79 @@
+// CY platformunun yerine geçen küçük çalışan kopya: veritabanı değerlerinin gevşek dönüşümleri.
+using System.Globalization;
+
+namespace CY.Veri;
+
+/// <summary>Null güvenli, gevşek değer dönüşümleri.</summary>
+public static class Cevir
+{
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    /// <summary>Okunan tarih biçimleri (önce ISO, sonra Türkçe yazım).</summary>
+    internal static readonly string[] TarihBicimleri =
+    [
+        "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
+        "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF",
+        "d.M.yyyy", "d.M.yyyy HH:mm", "d.M.yyyy HH:mm:ss", "d/M/yyyy", "d/M/yyyy HH:mm",
+    ];
+
+    /// <summary>null → ""; diğerleri değişmez kültürle metin.</summary>
+    public static string Metin(object? deger) => deger switch
+    {
+        null or DBNull => string.Empty,
+        string s => s,
+        bool b => b ? "1" : "0",
+        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
+        IFormattable f => f.ToString(null, Inv),
+        _ => deger.ToString() ?? string.Empty,
+    };
+
+    /// <summary>Tam sayıya çevirir; boş ya da geçersizse 0.</summary>
+    public static long Tam(object? deger)
+    {
+        if (deger is long l) return l;
+        if (deger is string s && long.TryParse(s.Trim(), NumberStyles.AllowLeadingSign, Inv, out var t)) return t;
+        return Ondalik(deger) is { } d && d >= long.MinValue && d <= long.MaxValue ? (long)decimal.Truncate(d) : 0;
+    }
+
+    /// <summary>null, DBNull ya da yalnız boşluktan oluşan metin mi.</summary>
+    public static bool Bos(object? deger) => deger is null or DBNull || (deger is string s && string.IsNullOrWhiteSpace(s));
+
+    /// <summary>null, DBNull ya da boş metin mi.</summary>
+    public static bool NullVeyaBos(object? deger) => deger is null or DBNull || (deger is string s && s.Length == 0);
+
+    /// <summary>Tarih ya da tarih-saat metnini okur; okunamazsa null.</summary>
+    public static DateTime? Tarih(object? deger) => deger switch
+    {
+        DateTime t => t,
+        DateTimeOffset o => o.DateTime,
+        string s when DateTime.TryParseExact(s.Trim(), TarihBicimleri, Inv, DateTimeStyles.None, out var t) => t,
+        _ => null,
+    };
+
+    /// <summary>Sayıya çevirir (değişmez ya da Türkçe virgüllü yazım); olmazsa null.</summary>
+    internal static decimal? Ondalik(object? deger)
+    {
+        switch (deger)
+        {
+            case null or DBNull: return null;
+            case decimal d: return d;
+            case bool b: return b ? 1 : 0;
+            case string s: return SayiOku(s, out var x) ? x : null;
+            case double or float:
+                var f = Convert.ToDouble(deger, Inv);
+                return double.IsFinite(f) && Math.Abs(f) < 7.9e28 ? (decimal)f : null;
+            case IConvertible c when deger.GetType().IsPrimitive: return c.ToDecimal(Inv);
+            default: return null;
+        }
+    }
+
+    /// <summary>"1234.5", "1234,5", "1.234,5", "1,234.5" yazımlarını okur: sonda kalan ayırıcı ondalıktır.</summary>
+    internal static bool SayiOku(string metin, out decimal sonuc)
+    {
+        var s = metin.Trim().Replace(" ", string.Empty);
+        int virgul = s.LastIndexOf(','), nokta = s.LastIndexOf('.');
+        if (virgul > nokta) s = s.Replace(".", string.Empty).Replace(',', '.');
+        else if (virgul >= 0) s = s.Replace(",", string.Empty);
+        return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out sonuc);
+    }
+}
