@@ -25,7 +25,7 @@ public static partial class ServiceHelpers
     /// <summary>Parça kartından boş kalem alanlarını doldurur (fiyat, açıklama, birim, KDV) ve tutarları hesaplar.</summary>
     static void KalemDoldur(Uygulama app, Kayit kalem)
     {
-        if (kalem.Tam("parca_id") > 0 && app.Bul("parca", kalem.Tam("parca_id")) is { } p)
+        if (Bagli(app, "parca", kalem.Tam("parca_id")) is { } p)
         {
             if (kalem.Bos("birim_fiyat")) kalem["birim_fiyat"] = p.Ondalik("satis_fiyati");
             if (kalem.Bos("aciklama")) kalem["aciklama"] = p.Metin("ad");
@@ -39,10 +39,8 @@ public static partial class ServiceHelpers
     /// <summary>Kalemin KDV dahil tutarı.</summary>
     static decimal BrutTutar(Kayit kalem) => kalem.Ondalik("tutar") + kalem.Ondalik("kdv_tutar");
 
-    /// <summary>İş emri kaleminin onaylanan (KDV dahil) tutarı: manuel onay notu ya da kilitli teklifte onaylanmış teklif kalemi.</summary>
-    internal static decimal OnayTutari(Uygulama app, Kayit kalem) => KalemOnayi(app, kalem).Tutar;
-
-    /// <summary>Kalemin onay kaynağı ("not", "teklif" ya da "") ve onaylanan KDV dahil tutarı.</summary>
+    /// <summary>İş emri kaleminin onay kaynağı ("not", "teklif" ya da "") ve onaylanan KDV dahil tutarı:
+    /// manuel onay notu ya da kilitli teklifte onaylanmış teklif kalemi.</summary>
     static (string Kaynak, decimal Tutar) KalemOnayi(Uygulama app, Kayit kalem)
     {
         if (!kalem.Bos("manuel_onay_notu"))
@@ -89,8 +87,7 @@ public static partial class ServiceHelpers
     }
 
     /// <summary>İş emrinin kayıtlı kalemlerinden canlı onay aşımı.</summary>
-    public static AsimBilgisi AsimHesapla(Uygulama app, Kayit ie) =>
-        AsimKalemlerden(app, ie.Id > 0 ? app.Kalemler("is_emri", ie.Id) : new List<Kayit>());
+    public static AsimBilgisi AsimHesapla(Uygulama app, Kayit ie) => AsimKalemlerden(app, app.Kalemler("is_emri", ie.Id));
 
     /// <summary>Kalemlerden parça/işçilik/ara/KDV/genel toplamları ve onaylanan toplamı iş emrine yazar.</summary>
     static void IsEmriToplamlari(Uygulama app, Kayit ie, IReadOnlyList<Kayit> kalemler)
@@ -116,30 +113,21 @@ public static partial class ServiceHelpers
     {
         decimal genel = ie.Ondalik("genel_toplam");
         if (ie.Metin("odeme_turu") == "garanti") return 0m;
-        if (ie.Tam("hasar_dosyasi_id") > 0 && app.Bul("hasar_dosyasi", ie.Tam("hasar_dosyasi_id")) is { } dosya)
+        if (Bagli(app, "hasar_dosyasi", ie.Tam("hasar_dosyasi_id")) is { } dosya)
             return Yuvarla(Math.Max(0, genel - dosya.Ondalik("sigorta_odeme_beklenen")));
         return genel;
     }
-
-    /// <summary>İş emrine müşteriden yapılan net tahsilat (sigorta tahsilatı hariç, iadeler düşülür).</summary>
-    static decimal IsEmriOdenen(Uygulama app, long isEmriId) => isEmriId <= 0 ? 0m : Yuvarla(app.Db.DegerOndalik(
-        "SELECT COALESCE(SUM(CASE WHEN `yon` = 'tahsilat' AND COALESCE(`cari_turu`, '') <> 'sigorta' THEN `tutar` " +
-        "WHEN `yon` = 'iade' THEN -`tutar` ELSE 0 END), 0) FROM `kasa_hareket` WHERE `is_emri_id` = ?", isEmriId));
-
-    /// <summary>Hasar dosyasına sigortadan yapılan net tahsilat.</summary>
-    static decimal HasarOdenen(Uygulama app, long dosyaId) => dosyaId <= 0 ? 0m : Yuvarla(app.Db.DegerOndalik(
-        "SELECT COALESCE(SUM(CASE WHEN `yon` = 'tahsilat' AND COALESCE(`cari_turu`, '') <> 'musteri' THEN `tutar` " +
-        "WHEN `yon` = 'iade' THEN -`tutar` ELSE 0 END), 0) FROM `kasa_hareket` WHERE `hasar_dosyasi_id` = ?", dosyaId));
 
     /// <summary>Hasar dosyası tutarları: beklenen = eksper onayı − muafiyet; katkı = muafiyet + onarımın eksper onayını aşan kısmı; alacak = beklenen − ödenen.</summary>
     static void HasarTutarlari(Uygulama app, Kayit h, long dosyaId)
     {
         decimal muafiyet = h.Ondalik("muafiyet_tutar");
         decimal eksper = h.Ondalik("eksper_onay_tutar");
-        Kayit? ie = h.Tam("is_emri_id") > 0 ? app.Bul("is_emri", h.Tam("is_emri_id")) : null;
+        Kayit? ie = Bagli(app, "is_emri", h.Tam("is_emri_id"));
         decimal beklenen = h.Bos("eksper_onay_tutar") ? 0m : Math.Max(0, eksper - muafiyet);
         decimal katki = h.Bos("eksper_onay_tutar") || ie is null ? muafiyet : muafiyet + Math.Max(0, ie.Ondalik("genel_toplam") - eksper);
-        decimal odenen = HasarOdenen(app, dosyaId);
+        decimal odenen = Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `yon` = 'tahsilat' AND COALESCE(`cari_turu`, '') <> 'musteri' THEN `tutar` " +
+            "WHEN `yon` = 'iade' THEN -`tutar` ELSE 0 END), 0) FROM `kasa_hareket` WHERE `hasar_dosyasi_id` = ?", dosyaId));
         h["sigorta_odeme_beklenen"] = Yuvarla(beklenen);
         h["musteri_katki"] = Yuvarla(katki);
         h["sigorta_odenen"] = odenen;

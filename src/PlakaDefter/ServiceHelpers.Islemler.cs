@@ -8,9 +8,9 @@ using CY.Veri;
 /// <summary>İş akışı işlemleri: teklif onayı, taslak ve revizyon, ek teklif, parça durumu, usta ve stok sorguları.</summary>
 public static partial class ServiceHelpers
 {
-    /// <summary>Teklif kaleminden yeni bir teklife taşınan alanlar.</summary>
-    static readonly string[] TeklifKalemAlanlari =
-        { "tur", "parca_id", "aciklama", "miktar", "birim", "birim_fiyat", "iskonto_orani", "kdv_orani", "oncelik", "bulgu_id", "personel_id" };
+    /// <summary>Teklif kalemi ile iş emri kalemi arasında taşınan alanlar (karar ve bağlar taşınmaz).</summary>
+    static readonly string[] KalemAlanlari =
+        { "tur", "parca_id", "aciklama", "miktar", "birim", "birim_fiyat", "iskonto_orani", "kdv_orani", "oncelik", "bulgu_id", "personel_id", "parca_durumu" };
 
     /// <summary>Müşterinin kalem kalem kararını kaydeder ve teklifi kanıtıyla kilitler; durum, tutar ve aktarım kancalardadır.</summary>
     public static void TeklifOnayla(Uygulama app, long teklifId, IReadOnlyDictionary<long, string> kararlar, string onaylayanAd,
@@ -19,21 +19,17 @@ public static partial class ServiceHelpers
         app.Db.Islem(() =>
         {
             Kayit t = app.Bul("teklif", teklifId) ?? throw new Hata("Teklif bulunamadı.");
-            if (t.Tam("kilitli") == 1) throw new Hata("Teklif zaten kilitli; müşteri kararı daha önce kaydedildi.");
             if (t.Metin("durum") == "iptal") throw new Hata("İptal edilmiş teklif onaylanamaz.");
             if (TeklifSuresiDoldu(t)) throw new Hata("Teklifin geçerlilik süresi doldu; yeni revizyon açıp tekrar gönderin.");
             string ad = onaylayanAd?.Trim() ?? "";
             if (ad.Length == 0) throw new Hata("Onaylayan kişinin adını soyadını yazın.");
 
+            // Kilitli teklif, kalem yokluğu ve kararı verilmeyen kalem TeklifOnce kancasında denetlenir.
             List<Kayit> satirlar = app.Kalemler("teklif", teklifId);
-            if (satirlar.Count == 0) throw new Hata("Teklifte kalem yok.");
-            int eksik = satirlar.Count(s => !kararlar.TryGetValue(s.Id, out string? k) || (k != "onay" && k != "ret"));
-            if (eksik > 0) throw new Hata(eksik + " kalem için karar verilmedi; her kaleme onay ya da ret seçin.");
-
             string simdi = Simdi();
             foreach (Kayit s in satirlar)
             {
-                s["musteri_karari"] = kararlar[s.Id];
+                s["musteri_karari"] = kararlar.GetValueOrDefault(s.Id);
                 s["karar_zamani"] = simdi;
             }
             var veri = new Kayit
@@ -51,9 +47,8 @@ public static partial class ServiceHelpers
     public static long TeklifTaslak(Uygulama app, long isEmriId) => app.Db.Islem(() =>
     {
         AcikIsEmri(app, isEmriId, "İş emri kapalı ya da bulunamadı.");
-        List<Kayit> bulgular = app.Listele("ariza_bulgu", new Kosul { ["is_emri_id"] = isEmriId }, "id ASC")
-            .Where(b => b.Tam("teklife_eklendi") == 0 && b.Metin("onem") != "yesil_iyi" && (b.Bos("musteriye_goster") || b.Tam("musteriye_goster") != 0))
-            .ToList();
+        List<Kayit> bulgular = app.Listele("ariza_bulgu",
+            new Kosul { ["is_emri_id"] = isEmriId, ["teklife_eklendi"] = 0, ["musteriye_goster"] = 1, ["onem !="] = "yesil_iyi" }, "id ASC");
         if (bulgular.Count == 0) throw new Hata("Teklife eklenmemiş bulgu yok; önce arıza tespitini girin.");
 
         var kalemler = bulgular.Select(b => new Kayit
@@ -64,8 +59,7 @@ public static partial class ServiceHelpers
             ["oncelik"] = b.Metin("onem") == "kirmizi_acil" ? "zorunlu" : "onerilen",
             ["bulgu_id"] = b.Id, ["musteri_karari"] = "bekliyor",
         }).ToList();
-        Kayit baslik = TeklifAileBasligi(app, isEmriId, null);
-        return Kodla(() => app.Kaydet("teklif", baslik, null, kalemler, KaydetSecenek.SessizSecenek));
+        return Kodla(() => app.Kaydet("teklif", new Kayit { ["is_emri_id"] = isEmriId }, null, kalemler, KaydetSecenek.SessizSecenek));
     });
 
     /// <summary>Teklifin yeni revizyonunu taslak açar: kilitliyse yalnız reddedilen kalemlerle (ek teklif), değilse tüm kalemlerle ve eskisini iptal eder.</summary>
@@ -77,10 +71,9 @@ public static partial class ServiceHelpers
         bool kilitli = t.Tam("kilitli") == 1;
         var kalemler = app.Kalemler("teklif", teklifId)
             .Where(k => !kilitli || k.Metin("musteri_karari") == "ret")
-            .Select(TeklifKalemKopyasi).ToList();
+            .Select(KalemKopyasi).ToList();
 
-        Kayit baslik = TeklifAileBasligi(app, ieId, t.MetinVeyaNull("teklif_no"));
-        if (!t.Bos("gecerlilik_saat")) baslik["gecerlilik_saat"] = t["gecerlilik_saat"];
+        var baslik = new Kayit { ["is_emri_id"] = ieId, ["gecerlilik_saat"] = t["gecerlilik_saat"] };
         long yeni = Kodla(() => app.Kaydet("teklif", baslik, null, kalemler, KaydetSecenek.SessizSecenek));
         if (!kilitli && t.Metin("durum") != "iptal")
             Kodla(() => app.Kaydet("teklif", new Kayit { ["durum"] = "iptal" }, teklifId, null, KaydetSecenek.SessizSecenek));
@@ -93,18 +86,17 @@ public static partial class ServiceHelpers
         Kayit ie = AcikIsEmri(app, isEmriId, "İş emri kapalı ya da bulunamadı.");
         if (!AsimHesapla(app, ie).Kilit) throw new Hata("Onaylanan tutar aşılmamış; ek teklife gerek yok.");
         List<Kayit> satirlar = app.Kalemler("is_emri", isEmriId);
-        List<Kayit> onaysiz = satirlar.Where(s => OnayTutari(app, s) == 0m).ToList();
+        List<Kayit> onaysiz = satirlar.Where(s => KalemOnayi(app, s).Kaynak.Length == 0).ToList();
         if (onaysiz.Count == 0)
             throw new Hata("Aşım, onaylı kalemlerdeki değişiklikten kaynaklanıyor; kalemi düzeltin ya da manuel onay notu girin.");
 
         var kalemler = onaysiz.Select(s =>
         {
-            Kayit k = TeklifKalemKopyasi(s);
+            Kayit k = KalemKopyasi(s);
             k["oncelik"] = "zorunlu";
             return k;
         }).ToList();
-        Kayit baslik = TeklifAileBasligi(app, isEmriId, null);
-        long tid = Kodla(() => app.Kaydet("teklif", baslik, null, kalemler, KaydetSecenek.SessizSecenek));
+        long tid = Kodla(() => app.Kaydet("teklif", new Kayit { ["is_emri_id"] = isEmriId }, null, kalemler, KaydetSecenek.SessizSecenek));
 
         List<Kayit> yeniKalemler = app.Kalemler("teklif", tid);
         for (int i = 0; i < Math.Min(onaysiz.Count, yeniKalemler.Count); i++) onaysiz[i]["teklif_kalem_id"] = yeniKalemler[i].Id;
@@ -120,17 +112,11 @@ public static partial class ServiceHelpers
             if (durum == null || !ParcaDurum.ContainsKey(durum)) throw new Hata("Geçersiz parça durumu.");
             Kayit kalem = app.Bul("is_emri_kalem", kalemId) ?? throw new Hata("Kalem bulunamadı.");
             long ieId = kalem.Tam("is_emri_id");
-            Kayit ie = AcikIsEmri(app, ieId, "İş emri kapalı; parça durumu değiştirilemez.");
+            AcikIsEmri(app, ieId, "İş emri kapalı; parça durumu değiştirilemez.");
 
             List<Kayit> satirlar = app.Kalemler("is_emri", ieId);
             foreach (Kayit s in satirlar) if (s.Id == kalemId) s["parca_durumu"] = durum;
-
-            var veri = new Kayit();
-            string ieDurum = ie.Metin("durum");
-            bool bekleyen = satirlar.Any(s => s.Metin("parca_durumu") is "siparis_edilecek" or "siparis_edildi");
-            if (ieDurum == "onaylandi" && durum is "siparis_edilecek" or "siparis_edildi") veri["durum"] = "parca_bekliyor";
-            else if (ieDurum == "parca_bekliyor" && !bekleyen) veri["durum"] = "onaylandi";
-            Kodla(() => app.Kaydet("is_emri", veri, ieId, satirlar, KaydetSecenek.SessizSecenek));
+            Kodla(() => app.Kaydet("is_emri", new Kayit(), ieId, satirlar, KaydetSecenek.SessizSecenek));
         });
     }
 
@@ -174,7 +160,7 @@ public static partial class ServiceHelpers
     /// <summary>Oturumdaki kullanıcıya bağlı etkin personel kartı; yoksa null.</summary>
     public static Kayit? AktifPersonel(Uygulama app)
     {
-        long kullanici = app.Kimlik?.KullaniciId ?? 0;
+        long kullanici = app.Kimlik.KullaniciId;
         if (kullanici <= 0) return null;
         return app.Listele("personel", new Kosul { ["kullanici_id"] = kullanici, ["aktif"] = 1 }, "id ASC", 1).FirstOrDefault();
     }
@@ -182,7 +168,7 @@ public static partial class ServiceHelpers
     /// <summary>Usta rolü için liste süzgeci: yalnız kendi randevuları / kendi iş emirlerinin bulguları; diğer roller için null.</summary>
     public static Kosul? UstaKosulu(Uygulama app, string alan)
     {
-        if (app.Kimlik == null || app.Kimlik.Yonetici || app.Kimlik.Rol != "usta") return null;
+        if (app.Kimlik.Yonetici || app.Kimlik.Rol != "usta") return null;
         Kayit? p = AktifPersonel(app);
         if (p == null) return new Kosul { [alan] = 0L };
         if (alan != "is_emri_id") return new Kosul { [alan] = p.Id };
@@ -194,7 +180,7 @@ public static partial class ServiceHelpers
     public static List<Kayit> KritikStok(Uygulama app, int enFazla = 0)
     {
         IEnumerable<Kayit> liste = app.Listele("parca", new Kosul { ["aktif"] = 1, ["stok_takip"] = 1, ["min_stok !="] = null })
-            .Where(p => !p.Bos("min_stok") && p.Ondalik("stok_miktari") < p.Ondalik("min_stok"))
+            .Where(p => p.Ondalik("stok_miktari") < p.Ondalik("min_stok"))
             .OrderBy(p => p.Ondalik("stok_miktari") - p.Ondalik("min_stok"))
             .ThenBy(p => p.Metin("ad"), StringComparer.CurrentCultureIgnoreCase);
         return (enFazla > 0 ? liste.Take(enFazla) : liste).ToList();
@@ -208,31 +194,12 @@ public static partial class ServiceHelpers
         return ie;
     }
 
-    /// <summary>Aynı iş emrinin teklif ailesinde yeni taslak başlığı: aile numarası ve sıradaki revizyon.</summary>
-    static Kayit TeklifAileBasligi(Uygulama app, long isEmriId, string? teklifNo)
-    {
-        List<Kayit> aile = app.Listele("teklif", new Kosul { ["is_emri_id"] = isEmriId }, "id ASC");
-        teklifNo ??= aile.Select(x => x.MetinVeyaNull("teklif_no")).FirstOrDefault(x => x != null);
-        var k = new Kayit
-        {
-            ["is_emri_id"] = isEmriId,
-            ["revizyon"] = (aile.Count == 0 ? 0 : aile.Max(x => x.Tam("revizyon"))) + 1,
-            ["tarih"] = Simdi(),
-            ["durum"] = "taslak",
-            ["kilitli"] = 0,
-        };
-        if (teklifNo != null) k["teklif_no"] = teklifNo;
-        return k;
-    }
-
-    /// <summary>Bir kalemin teklif kalemine taşınan alanlarının kopyası; karar "bekliyor" olarak başlar.</summary>
-    static Kayit TeklifKalemKopyasi(Kayit kaynak)
+    /// <summary>Bir kalemin öbür kalem türüne taşınan alanlarının kopyası (teklif kaleminde karar kancada "bekliyor" başlar).</summary>
+    static Kayit KalemKopyasi(Kayit kaynak)
     {
         var k = new Kayit();
-        foreach (string alan in TeklifKalemAlanlari)
+        foreach (string alan in KalemAlanlari)
             if (!kaynak.Bos(alan)) k[alan] = kaynak[alan];
-        k["musteri_karari"] = "bekliyor";
-        k["karar_zamani"] = null;
         return k;
     }
 }

@@ -25,7 +25,6 @@ public static partial class ServiceHelpers
     /// <summary>Cari bakiye: teslim edilmiş işlerin kalanı − serbest tahsilat; sigorta şirketinde açık hasar alacakları.</summary>
     public static decimal MusteriBakiye(Uygulama app, Kayit m)
     {
-        if (m.Id <= 0) return 0m;
         if (m.Metin("tur") == "sigorta_sirketi")
             return Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`sigorta_alacak`), 0) FROM `hasar_dosyasi` WHERE `sigorta_sirketi_id` = ? AND COALESCE(`durum`, '') <> 'reddedildi'", m.Id)
                 - app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `musteri_id` = ? AND `yon` = 'tahsilat' AND `cari_turu` = 'sigorta' AND COALESCE(`hasar_dosyasi_id`, 0) = 0", m.Id));
@@ -129,7 +128,8 @@ public static partial class ServiceHelpers
             }
         IsEmriToplamlari(app, k, satirlar);
         k["musteri_payi"] = MusteriPayi(app, k);
-        decimal odenen = IsEmriOdenen(app, eski?.Id ?? 0);
+        decimal odenen = Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `yon` = 'tahsilat' AND COALESCE(`cari_turu`, '') <> 'sigorta' THEN `tutar` " +
+            "WHEN `yon` = 'iade' THEN -`tutar` ELSE 0 END), 0) FROM `kasa_hareket` WHERE `is_emri_id` = ?", eski?.Id ?? 0));
         k["odenen"] = odenen;
         k["kalan"] = Yuvarla(k.Ondalik("musteri_payi") - odenen);
 
@@ -146,7 +146,7 @@ public static partial class ServiceHelpers
             });
         AsimBilgisi asim = AsimKalemlerden(app, satirlar);
         if (asim.Kilit) throw new Hata("Teslim edilemez — onay aşım kilidi: " + asim.Mesaj);
-        if (k.Bos("teslim_tarihi")) k["teslim_tarihi"] = Simdi();
+        if (k.Bos("teslim_tarihi") || k.Metin("teslim_tarihi") == eski?.Metin("teslim_tarihi")) k["teslim_tarihi"] = Simdi();
         if (k.Tam("iscilik_garanti_ay") > 0)
             k["garanti_bitis"] = Tr.TarihEkle(Gun(Ham(k, "teslim_tarihi")), (int)k.Tam("iscilik_garanti_ay"), "month");
         Kayit tahmin = arac.Kopya();
@@ -206,7 +206,6 @@ public static partial class ServiceHelpers
     internal static void StokMutabakat(Uygulama app, Kayit ie)
     {
         long id = ie.Id;
-        if (id <= 0) return;
         bool iptal = ie.Metin("durum") == "iptal";
         var hedefler = new Dictionary<long, decimal>();
         foreach (Kayit s in app.Kalemler("is_emri", id))
@@ -267,7 +266,7 @@ public static partial class ServiceHelpers
 
     // ---------------- teklif ----------------
 
-    /// <summary>Teklif kayıt öncesi: kilitli teklif değişmez; varsayılanlar ve revizyon; karar/kilit yalnız kod bağlamında;
+    /// <summary>Teklif kayıt öncesi: kilitli teklif değişmez; varsayılanlar, aile numarası ve revizyon; karar/kilit yalnız kod bağlamında;
     /// kalem tutarları ve toplamlar; gönderimde geçerlilik; kilitlenirken kararlar, durum ve onaylanan tutar.</summary>
     public static void TeklifOnce(Kayit t, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
@@ -283,6 +282,8 @@ public static partial class ServiceHelpers
             if (t.Bos("gecerlilik_saat")) t["gecerlilik_saat"] = app.SektorAyarTam("teklif_gecerlilik_saat", 72);
             if (t.Bos("durum")) t["durum"] = "taslak";
             if (t.Bos("kilitli")) t["kilitli"] = 0;
+            if (t.Bos("teklif_no"))
+                t["teklif_no"] = app.Db.DegerMetin("SELECT `teklif_no` FROM `teklif` WHERE `is_emri_id` = ? AND `teklif_no` IS NOT NULL ORDER BY `id` LIMIT 1", ieId);
             if (t.Bos("revizyon"))
                 t["revizyon"] = 1 + app.Db.DegerTam("SELECT COALESCE(MAX(`revizyon`), 0) FROM `teklif` WHERE `is_emri_id` = ?", ieId);
         }
@@ -352,15 +353,12 @@ public static partial class ServiceHelpers
         HashSet<long> aktarilan = mevcut.Select(s => s.Tam("teklif_kalem_id")).ToHashSet();
         foreach (Kayit o in onaylar.Where(o => !aktarilan.Contains(o.Id)))
         {
-            var yeni = new Kayit { ["teklif_kalem_id"] = o.Id };
-            foreach (string alan in new[] { "tur", "parca_id", "aciklama", "miktar", "birim", "birim_fiyat", "iskonto_orani", "kdv_orani", "personel_id", "parca_durumu" })
-                if (!o.Bos(alan)) yeni[alan] = Ham(o, alan);
+            Kayit yeni = KalemKopyasi(o);
+            yeni["teklif_kalem_id"] = o.Id;
             mevcut.Add(yeni);
         }
         var veri = new Kayit();
-        string ieDurum = ie.Metin("durum");
-        if (onaylar.Count > 0 && ieDurum is ("kabul" or "tespit" or "teklif_bekliyor")) veri["durum"] = "onaylandi";
-        else if (onaylar.Count == 0 && ieDurum == "teklif_bekliyor") veri["durum"] = "tespit";
+        if (onaylar.Count > 0 && ie.Metin("durum") is ("kabul" or "tespit" or "teklif_bekliyor")) veri["durum"] = "onaylandi";
         Kodla(() => app.Kaydet("is_emri", veri, ieId, mevcut, SessizKod));
     }
 
@@ -425,7 +423,6 @@ public static partial class ServiceHelpers
     /// <summary>Tedarikçi bakiyesi: alışlar (miktar × birim fiyat) − ödemeler.</summary>
     public static decimal TedarikciBakiye(Uygulama app, long tedarikciId)
     {
-        if (tedarikciId <= 0) return 0m;
         return Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar` * `birim_fiyat`), 0) FROM `stok_hareket` WHERE `tedarikci_id` = ? AND `tur` = 'alis'", tedarikciId)
             - app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `tedarikci_id` = ? AND `yon` = 'odeme'", tedarikciId));
     }
@@ -469,8 +466,8 @@ public static partial class ServiceHelpers
         HasarTutarlari(app, h, eski?.Id ?? 0);
         if (h.Ondalik("sigorta_odenen") > 0.009m && h.Ondalik("sigorta_alacak") <= 0.009m && h.Metin("durum") is not ("kapandi" or "reddedildi"))
             h["durum"] = "kapandi";
-        if (h.Metin("durum") == "kapandi") h["odeme_takip"] = null;
-        else if (!h.Bos("fatura_tarihi") && h.Bos("odeme_takip"))
+        if (h.Metin("durum") == "kapandi" || h.Bos("fatura_tarihi")) h["odeme_takip"] = null;
+        else
         {
             long vade = Bagli(app, "musteri", h.Tam("sigorta_sirketi_id"))?.Tam("vade_gun") ?? 0;
             h["odeme_takip"] = Tr.TarihEkle(Gun(Ham(h, "fatura_tarihi")), (int)(vade > 0 ? vade : 30), "day");
@@ -498,7 +495,7 @@ public static partial class ServiceHelpers
 
     // ---------------- yag_degisim ----------------
 
-    /// <summary>MoYDeN kaydı: plaka ve km iş emrinden (ya da araçtan); tarih ve bildirim varsayılanları.</summary>
+    /// <summary>MoYDeN kaydı: plaka ve km iş emrinden; tarih ve bildirim varsayılanları.</summary>
     public static void YagDegisimOnce(Kayit y, Uygulama app)
     {
         if (Bagli(app, "is_emri", y.Tam("is_emri_id")) is { } ie)
@@ -506,7 +503,6 @@ public static partial class ServiceHelpers
             if (y.Bos("plaka")) y["plaka"] = Ham(ie, "plaka");
             if (y.Bos("km")) y["km"] = Ham(ie, "giris_km");
         }
-        if (y.Bos("plaka") && Bagli(app, "arac", y.Tam("arac_id")) is { } arac) y["plaka"] = Ham(arac, "plaka");
         if (y.Bos("tarih")) y["tarih"] = Tr.Bugun();
         if (y.Bos("bildirim_durumu")) y["bildirim_durumu"] = "bekliyor";
         if (y.Metin("bildirim_durumu") == "sisteme_girildi" && y.Bos("bildirim_tarihi")) y["bildirim_tarihi"] = Tr.Bugun();

@@ -24,7 +24,7 @@ public static partial class ServiceHelpers
     {
         var yollar = new List<string>();
         var gorulen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string kaynak in dosyalar ?? Enumerable.Empty<string>())
+        foreach (string kaynak in dosyalar)
         {
             if (string.IsNullOrWhiteSpace(kaynak) || !File.Exists(kaynak) || !gorulen.Add(Path.GetFullPath(kaynak))) continue;
             string goreli = app.DosyaKaydet(kaynak, varlik + "/" + id.ToString(Inv));
@@ -74,7 +74,7 @@ public static partial class ServiceHelpers
         app.Db.Islem(() =>
         {
             string simdi = Simdi();
-            long kullanici = app.Kimlik?.KullaniciId ?? 0;
+            long kullanici = app.Kimlik.KullaniciId;
             Kodla(() => app.Kaydet("bildirim_kayit", new Kayit
             {
                 ["tarih"] = simdi, ["tur"] = veri.Tur, ["kanal"] = "whatsapp",
@@ -139,7 +139,7 @@ public static partial class ServiceHelpers
     /// <summary>Teklifi numaralı kalemler hâlinde, WhatsApp ile kalem kalem onay istenecek biçimde yazar.</summary>
     public static string MesajTeklif(Uygulama app, Kayit teklif)
     {
-        Kayit? ie = teklif.Bos("is_emri_id") ? null : app.Bul("is_emri", teklif.Tam("is_emri_id"));
+        Kayit? ie = Bagli(app, "is_emri", teklif.Tam("is_emri_id"));
         var sb = MesajBasi(ie == null ? "" : IsEmriMuhatabi(app, ie));
         long rev = Math.Max(1, teklif.Tam("revizyon"));
         string no = teklif.Bos("teklif_no") ? "" : teklif.Metin("teklif_no") + " numaralı ";
@@ -148,12 +148,11 @@ public static partial class ServiceHelpers
         int n = 0;
         foreach (Kayit k in app.Kalemler("teklif", teklif.Id))
             sb.Append((++n).ToString(Inv)).Append(". ").Append(k.Metin("aciklama")).Append(" — ")
-              .Append(Tr.ParaBicim(Yuvarla(k.Ondalik("tutar") + k.Ondalik("kdv_tutar")), "₺"))
+              .Append(Tr.ParaBicim(BrutTutar(k), "₺"))
               .Append(k.Metin("oncelik") == "onerilen" ? " (Önerilen)" : " (Zorunlu)").Append('\n');
         sb.Append("Toplam: ").Append(Tr.ParaBicim(teklif.Ondalik("genel_toplam"), "₺")).Append(" (KDV dahil)\n");
-        long saat = teklif.Bos("gecerlilik_saat") ? app.SektorAyarTam("teklif_gecerlilik_saat", 72) : teklif.Tam("gecerlilik_saat");
         sb.Append("Teklif ").Append(teklif.Bos("son_gecerlilik")
-            ? saat.ToString(Inv) + " saat"
+            ? teklif.Tam("gecerlilik_saat").ToString(Inv) + " saat"
             : Tr.TarihSaatBicim(teklif["son_gecerlilik"]) + " tarihine kadar").Append(" geçerlidir.\n");
         sb.Append("Onayladığınız kalemlerin numaralarını yazarak yanıt verebilirsiniz (ör. \"1, 2 onay; 3 ret\"). Onaylanmayan kalemler yapılmaz.\n");
         return MesajSonu(app, sb);
@@ -162,10 +161,8 @@ public static partial class ServiceHelpers
     /// <summary>Randevu hatırlatma / teyit mesajı.</summary>
     public static string MesajRandevu(Uygulama app, Kayit randevu)
     {
-        Kayit? m = randevu.Bos("musteri_id") ? null : app.Bul("musteri", randevu.Tam("musteri_id"));
-        var sb = MesajBasi(m?.Metin("ad_unvan") ?? "");
+        var sb = MesajBasi(Bagli(app, "musteri", randevu.Tam("musteri_id"))?.Metin("ad_unvan") ?? "");
         string plaka = randevu.Metin("plaka");
-        if (plaka.Length == 0 && !randevu.Bos("arac_id")) plaka = app.Bul("arac", randevu.Tam("arac_id"))?.Metin("plaka") ?? "";
         string hizmet = randevu.Bos("hizmet_turu") ? "" : app.Goster("randevu", "hizmet_turu", randevu["hizmet_turu"]) + " ";
         sb.Append(randevu.Bos("tarih_saat") ? "" : Tr.TarihSaatBicim(randevu["tarih_saat"]) + " tarihli ")
           .Append(hizmet).Append("randevunuzu hatırlatırız").Append(plaka.Length > 0 ? " (" + plaka + ")" : "").Append(".\n")
@@ -173,7 +170,7 @@ public static partial class ServiceHelpers
         return MesajSonu(app, sb);
     }
 
-    /// <summary>Bakım, muayene, sigorta, gelmeyen, kampanya ve memnuniyet hatırlatma mesajları; ek değerler kayıttakinin önüne geçer.</summary>
+    /// <summary>Bakım ve memnuniyet hatırlatma mesajları; ek değerler kayıttakinin önüne geçer.</summary>
     public static string MesajHatirlatma(Uygulama app, string tur, Kayit? arac, Kayit? musteri, IReadOnlyDictionary<string, object>? ek)
     {
         string Deger(string anahtar, string alan)
@@ -194,23 +191,6 @@ public static partial class ServiceHelpers
                   .Append(". Randevu için bu mesajı yanıtlayabilir ya da bizi arayabilirsiniz.");
                 break;
             }
-            case "muayene":
-                sb.Append(AracOzne(plaka, "ın")).Append(" muayene ").Append(SonTarih(Deger("tarih", "muayene_tarihi")))
-                  .Append(" Muayene öncesi kontrol için randevu verebiliriz.");
-                break;
-            case "trafik_sigorta":
-                sb.Append(AracOzne(plaka, "ın")).Append(" zorunlu trafik sigortası ").Append(BitisTarihi(Deger("tarih", "trafik_sigorta_bitis")));
-                break;
-            case "kasko":
-                sb.Append(AracOzne(plaka, "ın")).Append(" kasko poliçesi ").Append(BitisTarihi(Deger("tarih", "kasko_bitis")));
-                break;
-            case "gelmeyen":
-                sb.Append(AracOzne(plaka, "ın")).Append(" son servis ziyaretinin üzerinden 12 ay geçti; bakım ve genel kontrol için sizi bekleriz.");
-                break;
-            case "kampanya":
-                sb.Append(AracOzne(plaka, " için")).Append(" mevsimlik lastik değişimi ve lastik oteli kampanyamız başladı; randevu için bu mesajı yanıtlayabilirsiniz.\n")
-                  .Append("İleti almak istemiyorsanız RET yazıp yanıtlayın.");
-                break;
             case "memnuniyet":
                 sb.Append(AracOzne(plaka, "ın")).Append(" servis işlemleri hakkında görüşünüz bizim için değerli. Memnuniyetinizi 1–5 arası puanla bize iletir misiniz?");
                 break;
@@ -226,7 +206,7 @@ public static partial class ServiceHelpers
     static string IsEmriMuhatabi(Uygulama app, Kayit ie)
     {
         if (!ie.Bos("teslim_eden_ad")) return ie.Metin("teslim_eden_ad");
-        return ie.Bos("musteri_id") ? "" : app.Bul("musteri", ie.Tam("musteri_id"))?.Metin("ad_unvan") ?? "";
+        return Bagli(app, "musteri", ie.Tam("musteri_id"))?.Metin("ad_unvan") ?? "";
     }
 
     /// <summary>"Merhaba {ad}," satırıyla başlayan mesaj.</summary>
@@ -244,10 +224,4 @@ public static partial class ServiceHelpers
     {
         if (!string.IsNullOrWhiteSpace(deger)) sb.Append(etiket).Append(": ").Append(deger.Trim()).Append('\n');
     }
-
-    /// <summary>Muayene cümlesinin sonu (tarih yoksa yalnız yaklaşıyor).</summary>
-    static string SonTarih(string tarih) => tarih.Length > 0 ? "son tarihi " + tarih + "." : "tarihi yaklaşıyor.";
-
-    /// <summary>Sigorta cümlesinin sonu (tarih yoksa yalnız yaklaşıyor).</summary>
-    static string BitisTarihi(string tarih) => tarih.Length > 0 ? tarih + " tarihinde sona eriyor." : "bitiş tarihi yaklaşıyor.";
 }

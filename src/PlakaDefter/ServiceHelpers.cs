@@ -139,7 +139,7 @@ public static partial class ServiceHelpers
     public static string CihazBilgisi(Uygulama app)
     {
         string metin = Environment.MachineName + " · " + RuntimeInformation.OSDescription + " · PlakaDefter";
-        string kullanici = app.Kimlik?.Ad ?? "";
+        string kullanici = app.Kimlik.Ad;
         if (kullanici.Length > 0) metin += " · " + kullanici;
         return metin.Length > 250 ? metin[..250] : metin;
     }

@@ -25,11 +25,7 @@ public class SecimAlani : ContentControl
     public ComboBox Kutu { get; }
 
     /// <summary>Seçili değer; boş seçenek ya da seçim yoksa null.</summary>
-    public string? SeciliDeger
-    {
-        get => Deger(Kutu);
-        set => Sec(Kutu, value);
-    }
+    public string? SeciliDeger => Deger(Kutu);
 
     /// <summary>Liste öğesi: renk verilmişse solunda renkli nokta; açıklama ipucu olur.</summary>
     internal static ComboBoxItem Oge(SecimOgesi s)
@@ -71,11 +67,7 @@ public class AramaliSecimAlani : ContentControl
     }
 
     /// <summary>Seçili değer; yazılan metin bir öğeyle eşleşmiyorsa null.</summary>
-    public string? SeciliDeger
-    {
-        get => SecimAlani.Deger(_kutu);
-        set => SecimAlani.Sec(_kutu, value);
-    }
+    public string? SeciliDeger => SecimAlani.Deger(_kutu);
 }
 
 /// <summary>Etiketli metin kutusu; boşken soluk ipucu gösterir.</summary>
@@ -111,11 +103,7 @@ public class MetinAlani : ContentControl
     public TextBox Kutu { get; }
 
     /// <summary>Yazılan metin (hiçbir zaman null değil).</summary>
-    public string Deger
-    {
-        get => Kutu.Text;
-        set => Kutu.Text = value ?? "";
-    }
+    public string Deger => Kutu.Text;
 }
 
 /// <summary>Etiketli onay kutusu.</summary>
@@ -136,11 +124,7 @@ public class OnayAlani : ContentControl
     }
 
     /// <summary>İşaretli mi.</summary>
-    public bool Deger
-    {
-        get => _kutu.IsChecked == true;
-        set => _kutu.IsChecked = value;
-    }
+    public bool Deger => _kutu.IsChecked == true;
 }
 
 /// <summary>Etiketli tarih seçici.</summary>
@@ -156,11 +140,7 @@ public class TarihAlani : ContentControl
     }
 
     /// <summary>Seçili gün (saatsiz) ya da null.</summary>
-    public DateTime? Deger
-    {
-        get => _kutu.SelectedDate?.Date;
-        set => _kutu.SelectedDate = value;
-    }
+    public DateTime? Deger => _kutu.SelectedDate?.Date;
 }
 
 /// <summary>Etiketli tutar kutusu: Türkçe ("1.250,50") ya da noktalı ("1250.50") yazım kabul edilir.</summary>
@@ -169,16 +149,17 @@ public class ParaAlani : ContentControl
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
     readonly TextBox _kutu;
+    readonly string _etiket;
 
     internal ParaAlani(string? etiket, decimal? deger)
     {
         Focusable = false;
-        _kutu = new TextBox { TextAlignment = TextAlignment.Right, Padding = new Thickness(4, 3, 4, 3) };
-        Deger = deger;
+        _etiket = etiket ?? "Tutar";
+        _kutu = new TextBox { Text = deger?.ToString("0.##", TrKultur) ?? "", TextAlignment = TextAlignment.Right, Padding = new Thickness(4, 3, 4, 3) };
         Content = Ui.Etiketli(etiket, false, _kutu);
     }
 
-    /// <summary>Tutar; boş ya da okunamayan yazımda null.</summary>
+    /// <summary>Tutar; boşsa null. Okunamayan yazım sessizce "tutar yok" sayılmaz, <see cref="Hata"/> atılır.</summary>
     public decimal? Deger
     {
         get
@@ -186,9 +167,9 @@ public class ParaAlani : ContentControl
             var t = _kutu.Text.Replace("₺", "").Trim();
             if (t.Length == 0) return null;
             if (t.Contains(',') && decimal.TryParse(t, NumberStyles.Number, TrKultur, out var tr)) return tr;
-            return decimal.TryParse(t, NumberStyles.Number, Inv, out var d) ? d : null;
+            if (decimal.TryParse(t, NumberStyles.Number, Inv, out var d)) return d;
+            throw new Hata(_etiket + ": geçerli bir tutar yazın (örnek: 1250,50).");
         }
-        set => _kutu.Text = value?.ToString("0.##", TrKultur) ?? "";
     }
 }
 
@@ -239,11 +220,7 @@ public sealed class AlanKontrolu
     public AlanGirdisi Girdi { get; private set; } = null!;
 
     /// <summary>Türüne uygun değer (metin, long, decimal, "yyyy-MM-dd", 0/1); boşsa null.</summary>
-    public object? Deger
-    {
-        get => _oku();
-        set => _yaz(value);
-    }
+    public object? Deger => _oku();
 
     /// <summary>Girdinin görünürlüğü (gizli alan formda yer tutmaz).</summary>
     public bool Gorunur
@@ -360,7 +337,7 @@ public sealed class AlanKontrolu
     {
         var liste = new List<SecimOgesi>();
         if (string.IsNullOrEmpty(hedef)) return liste;
-        var idler = app.Listele(hedef, new Kosul(), "id DESC", 500).Select(x => x.Id).ToList();
+        var idler = app.Tanim.Varliklar.ContainsKey(hedef) ? app.Listele(hedef, new Kosul(), "id DESC", 500).Select(x => x.Id).ToList() : new List<long>();
         if (secili > 0 && !idler.Contains(secili)) idler.Add(secili);
         foreach (var id in idler) liste.Add(new SecimOgesi(id.ToString(Inv), app.GorunumAdi(hedef, id)));
         liste.Sort((a, b) => string.Compare(a.Etiket, b.Etiket, CultureInfo.GetCultureInfo("tr-TR"), CompareOptions.IgnoreCase));

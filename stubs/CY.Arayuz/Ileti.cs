@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
+using System.Windows.Controls;
 using CY.Veri;
 using Microsoft.Win32;
 
@@ -33,10 +34,25 @@ public static class Ileti
         return d.ShowDialog() == true ? d.FileNames : Array.Empty<string>();
     }
 
-    /// <summary>Evet/hayır sorusu (sistem ileti kutusu); evet seçilirse true. Kutunun düğmeleri sistemin dilindedir,
-    /// <paramref name="evet"/>/<paramref name="hayir"/> yazıları Türkçe Windows'taki "Evet"/"Hayır" ile aynıdır.</summary>
+    /// <summary>Evet/hayır sorusu: düğmeleri <paramref name="evet"/> ve <paramref name="hayir"/> yazılı küçük pencere; evet seçilirse true.</summary>
     public static bool Sor(string soru, string baslik, string evet, string hayir)
-        => MessageBox.Show(soru, baslik, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+    {
+        var sahip = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+        var pencere = new Window
+        {
+            Title = baslik, Owner = sahip, SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
+            MaxWidth = 520, WindowStartupLocation = sahip == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
+        };
+        pencere.SetResourceReference(Control.BackgroundProperty, "CardBrush");
+        var evetDugme = Ui.Buton(evet, "ana", null, () => pencere.DialogResult = true);
+        evetDugme.IsDefault = true;
+        var hayirDugme = Ui.Buton(hayir, "ikincil", null);
+        hayirDugme.IsCancel = true;
+        hayirDugme.Margin = new Thickness(8, 0, 0, 0);
+        var dugmeler = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { evetDugme, hayirDugme } };
+        pencere.Content = new Border { Padding = new Thickness(20), Child = Ui.Dikey(18, Ui.Yazi(soru, false, 13, false, true), dugmeler) };
+        return pencere.ShowDialog() == true;
+    }
 }
 
 /// <summary>Tabloyu Excel'in açtığı CSV dosyasına yazar.</summary>

@@ -11,11 +11,8 @@ public static class Kabuk
     /// <summary>Oturum açılmış uygulama.</summary>
     public static Uygulama App => app ?? throw new InvalidOperationException("Açık bir uygulama yok.");
 
-    /// <summary>Sektörün davranışları.</summary>
-    public static Davranis Davranis => App.Davranis;
-
     /// <summary>Ana pencere (açılmadıysa null).</summary>
-    public static AnaPencere? AnaPencere { get; private set; }
+    internal static AnaPencere? AnaPencere { get; private set; }
 
     /// <summary>Ana pencere açılırken oturumu kaydeder.</summary>
     internal static void Kur(Uygulama uygulama, AnaPencere pencere)

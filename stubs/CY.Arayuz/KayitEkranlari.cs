@@ -63,6 +63,7 @@ internal static class KayitEkranlari
             SelectionMode = DataGridSelectionMode.Single,
             HeadersVisibility = DataGridHeadersVisibility.Column,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+            ColumnWidth = DataGridLength.Auto,
         };
         for (int i = 0; i < alanlar.Count; i++)
         {
@@ -102,6 +103,7 @@ internal static class KayitEkranlari
         }
         arama.Kutu.TextChanged += (_, _) => Suz();
         Suz();
+        if (tablo.Items.OfType<ListeSatiri>().FirstOrDefault(s => s.Kayit.Id == e.Id) is { } hedef) tablo.ScrollIntoView(hedef);
 
         var ustSatir = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12), Children = { arama, sayac } };
         var govde = new DockPanel();
@@ -189,7 +191,7 @@ internal static class KayitEkranlari
         string metin = app.Goster(v, a.Ad, k.GetValueOrDefault(a.Ad));
         if (metin.Length == 0) return "—";
         long hedefId = a.Tur == "referans" ? k.Tam(a.Ad) : 0;
-        if (hedefId > 0 && a.Hedef is { } hedef && app.Kimlik.Izin(hedef, "oku"))
+        if (hedefId > 0 && a.Hedef is { } hedef && app.Tanim.Varliklar.ContainsKey(hedef) && app.Kimlik.Izin(hedef, "oku"))
             return Ui.Baglanti(metin, () => Gezgin.Ac(hedef, hedefId));
         return metin;
     }
@@ -336,9 +338,10 @@ internal sealed class KayitFormu : Window
         foreach (var kk in girdiler.Values) kk.Girdi.HataGoster(null);
         var veri = new Kayit();
         foreach (var (ad, deger) in varsayilan) veri[ad] = deger;
-        // Yeni kayıtta boş girdiler gönderilmez (sektörün varsayılanları dolsun); düzenlemede yalnız değişenler.
+        // Yeni kayıtta boş girdiler (işaretsiz evet/hayır da) gönderilmez (sektörün varsayılanları dolsun); düzenlemede yalnız değişenler.
         foreach (var (ad, kk) in girdiler)
-            if (eski == null ? !Cevir.Bos(kk.Deger) || veri.ContainsKey(ad) : Cevir.Metin(kk.Deger) != Cevir.Metin(eski.GetValueOrDefault(ad)))
+            if (eski == null ? !Cevir.Bos(kk.Deger) && !(vt.Alan(ad)?.Tur == "evet_hayir" && Cevir.Tam(kk.Deger) == 0) || veri.ContainsKey(ad)
+                : Cevir.Metin(kk.Deger) != Cevir.Metin(eski.GetValueOrDefault(ad)))
                 veri[ad] = kk.Deger;
         List<Kayit>? yeniKalemler = null;
         if (kalemTanimi != null)

@@ -5,7 +5,7 @@ namespace CY.Arayuz;
 public static class KayitIslemleri
 {
     /// <summary>(varlık, id) duyurusu; ana pencere dinler.</summary>
-    public static event Action<string, long>? Degisti;
+    internal static event Action<string, long>? Degisti;
 
     /// <summary>Bu varlığı gösteren açık ekranlar yenilenir.</summary>
     public static void Duyur(string varlik, long id) => Degisti?.Invoke(varlik, id);

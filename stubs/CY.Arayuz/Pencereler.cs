@@ -40,14 +40,6 @@ internal static class Pencereler
         application.ShutdownMode = ShutdownMode.OnMainWindowClose;
         return application.Run(ana);
     }
-
-    /// <summary>Takımın FieldLabel stilindeki alan etiketi.</summary>
-    internal static TextBlock Etiket(string metin)
-    {
-        var t = new TextBlock { Text = metin };
-        t.SetResourceReference(FrameworkElement.StyleProperty, "FieldLabel");
-        return t;
-    }
 }
 
 /// <summary>İlk açılış: firma adı ve ilk yönetici kullanıcı, ya da "Demo ile dene".</summary>
@@ -132,7 +124,7 @@ internal sealed class KurulumPenceresi : Window
                 Ui.Yazi(sektor.Marka.Ad + " ilk kez açılıyor. " + sektor.FirmaEtiketi
                     + " adını ve ilk yönetici kullanıcıyı girin ya da programı örnek verilerle deneyin.", soluk: true, sar: true),
                 firma, ad, eposta,
-                Ui.Dikey(0, Pencereler.Etiket("Parola"), parola),
+                Ui.Etiketli("Parola", true, parola),
                 hata,
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { kur, demo } }),
         };
@@ -190,7 +182,7 @@ internal sealed class GirisPenceresi : Window
             Ui.Yazi("Oturum açın", boyut: 20, kalin: true),
             Ui.Yazi(app.Ayar("firma_adi", "") ?? "", soluk: true, sar: true),
             eposta,
-            Ui.Dikey(0, Pencereler.Etiket("Parola"), parola),
+            Ui.Etiketli("Parola", false, parola),
             hata, gir,
             Ui.Yazi("Sürüm " + m.Surum, soluk: true, boyut: 11));
         form.VerticalAlignment = VerticalAlignment.Center;
@@ -207,7 +199,7 @@ internal sealed class GirisPenceresi : Window
     }
 }
 
-/// <summary><c>--ekran</c>: taze demo veritabanında her senaryoyu ana pencerede açar ve PNG olarak kaydeder.</summary>
+/// <summary><c>--ekran</c>: taze demo veritabanında her senaryoyu (sayfa ya da varlık listesi) ana pencerede açar ve PNG olarak kaydeder.</summary>
 internal static class EkranKaydi
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -229,7 +221,7 @@ internal static class EkranKaydi
             {
                 string kod = s.Hedef.Length > 2 ? s.Hedef[2..] : "";
                 if (s.Hedef.StartsWith("s:", StringComparison.Ordinal)) ana.Sayfa(kod, SayfaBaglami.Parametrelerden(s.Parametre));
-                else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal)) ana.Detay(kod, Convert.ToInt64(s.Parametre, Inv));
+                else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal)) ana.Liste(kod, Convert.ToInt64(s.Parametre, Inv));
                 else throw new ArgumentException("Bilinmeyen ekran hedefi: " + s.Hedef);
                 ana.DurumTemizle();
                 Bekle();

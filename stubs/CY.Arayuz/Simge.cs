@@ -27,8 +27,7 @@ public class Simge : FrameworkElement
         ["pano"] = ("\uECA5", true), ["cuzdan"] = ("\uE8C7", true), ["hesap"] = ("\uE8EF", true),
         ["para"] = ("\uE825", true), ["kullanici"] = ("\uE77B", true), ["kalkan"] = ("\uEA18", true),
         ["gonder"] = ("\uE724", true), ["kilit"] = ("\uE72E", true), ["zil"] = ("\uEA8F", true),
-        ["takvim"] = ("\uE787", true), ["ayar"] = ("\uE713", true), ["ev"] = ("\uE80F", true),
-        ["bilgi"] = ("\uE946", true), ["telefon"] = ("\uE717", true), ["posta"] = ("\uE715", true),
+        ["takvim"] = ("\uE787", true), ["bilgi"] = ("\uE946", true),
         ["artis"] = ("\u2197", false), ["damla"] = ("\U0001F4A7", false), ["geri_donusum"] = ("\u267B", false),
     };
 

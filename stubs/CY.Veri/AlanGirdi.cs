@@ -7,6 +7,8 @@ namespace CY.Veri;
 /// <summary>Alan tanımının girdi okuma ve doğrulama yardımcıları.</summary>
 public sealed partial class Alan
 {
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
     [GeneratedRegex(@"^(\d{1,2})([A-Z]{1,3})(\d{2,5})$")]
     private static partial Regex PlakaParcalari();
 
@@ -25,8 +27,8 @@ public sealed partial class Alan
             case "tam" or "referans": return Cevir.SayiOku(t, out var n) && n == decimal.Truncate(n) && Math.Abs(n) <= long.MaxValue ? (long)n : t;
             case "ondalik" or "para": return Cevir.SayiOku(t, out var d) ? d : t;
             case "evet_hayir": return Tr.TrKucuk(t) switch { "1" or "evet" or "e" or "true" => 1L, "0" or "hayır" or "h" or "false" => 0L, _ => t };
-            case "tarih": return Cevir.Tarih(t) is { } g ? g.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : t;
-            case "tarih_saat": return Cevir.Tarih(t) is { } z ? z.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : t;
+            case "tarih": return Cevir.Tarih(t) is { } g ? g.ToString("yyyy-MM-dd", Inv) : t;
+            case "tarih_saat": return Cevir.Tarih(t) is { } z ? z.ToString("yyyy-MM-dd HH:mm:ss", Inv) : t;
             case "secim": return SecenekDegeri(alan, t);
             case "coklu_secim": return string.Join(",", t.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => SecenekDegeri(alan, x)));
             default: return t;
@@ -40,7 +42,7 @@ public sealed partial class Alan
         var s = Cevir.Metin(deger).Trim();
         var gecerli = alan.Tur switch
         {
-            "plaka" => PlakaBicimi().Match(PlakaYap(s)) is { Success: true } m && int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) is >= 1 and <= 81,
+            "plaka" => PlakaBicimi().Match(s) is { Success: true } m && int.Parse(m.Groups[1].Value, Inv) is >= 1 and <= 81,
             "telefon" => s.All(c => char.IsAsciiDigit(c) || c is ' ' or '-' or '(' or ')') && s.Count(char.IsAsciiDigit) is >= 10 and <= 11,
             "eposta" => s.IndexOf('@') is > 0 and var at && s.IndexOf('.', at) > at + 1 && !s.EndsWith('.') && !s.Contains(' '),
             "tam" => deger is long or int or short or byte || (Cevir.SayiOku(s, out var n) && n == decimal.Truncate(n)),

@@ -9,7 +9,7 @@ public static class Cevir
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Okunan tarih biçimleri (önce ISO, sonra Türkçe yazım).</summary>
-    internal static readonly string[] TarihBicimleri =
+    static readonly string[] TarihBicimleri =
     [
         "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
         "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF",
@@ -28,11 +28,14 @@ public static class Cevir
     };
 
     /// <summary>Tam sayıya çevirir; boş ya da geçersizse 0.</summary>
-    public static long Tam(object? deger)
+    public static long Tam(object? deger) => TamVeyaNull(deger) ?? 0;
+
+    /// <summary>Tam sayıya çevirir (ondalık kısım atılır); boş ya da geçersizse null.</summary>
+    internal static long? TamVeyaNull(object? deger)
     {
         if (deger is long l) return l;
         if (deger is string s && long.TryParse(s.Trim(), NumberStyles.AllowLeadingSign, Inv, out var t)) return t;
-        return Ondalik(deger) is { } d && d >= long.MinValue && d <= long.MaxValue ? (long)decimal.Truncate(d) : 0;
+        return Ondalik(deger) is { } d && d >= long.MinValue && d <= long.MaxValue ? (long)decimal.Truncate(d) : null;
     }
 
     /// <summary>null, DBNull ya da yalnız boşluktan oluşan metin mi.</summary>
@@ -45,7 +48,6 @@ public static class Cevir
     public static DateTime? Tarih(object? deger) => deger switch
     {
         DateTime t => t,
-        DateTimeOffset o => o.DateTime,
         string s when DateTime.TryParseExact(s.Trim(), TarihBicimleri, Inv, DateTimeStyles.None, out var t) => t,
         _ => null,
     };
@@ -74,6 +76,6 @@ public static class Cevir
         int virgul = s.LastIndexOf(','), nokta = s.LastIndexOf('.');
         if (virgul > nokta) s = s.Replace(".", string.Empty).Replace(',', '.');
         else if (virgul >= 0) s = s.Replace(",", string.Empty);
-        return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out sonuc);
+        return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, Inv, out sonuc);
     }
 }

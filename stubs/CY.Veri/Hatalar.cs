@@ -24,10 +24,8 @@ public class DogrulamaHatasi : Hata
 /// <summary>Kaydetme seçeneği; yalnız sessiz kayıt (açık ekranlara duyurulmaz).</summary>
 public sealed class KaydetSecenek
 {
-    KaydetSecenek(bool sessiz) { Sessiz = sessiz; }
+    KaydetSecenek() { }
 
     /// <summary>Değişikliği KayitDegisti ile duyurmadan kaydeder.</summary>
-    public static KaydetSecenek SessizSecenek { get; } = new(true);
-
-    internal bool Sessiz { get; }
+    public static KaydetSecenek SessizSecenek { get; } = new();
 }

@@ -16,7 +16,7 @@ public class Kayit : Dictionary<string, object?>
     object? Deger(string alan) => TryGetValue(alan, out var d) ? d : null;
 
     /// <summary>Metin değeri; boş ya da yoksa "".</summary>
-    public string Metin(string alan) => Donustur.Metin(Deger(alan));
+    public string Metin(string alan) => Cevir.Metin(Deger(alan));
 
     /// <summary>Metin değeri; boşsa null.</summary>
     public string? MetinVeyaNull(string alan)
@@ -29,16 +29,16 @@ public class Kayit : Dictionary<string, object?>
     public long Tam(string alan) => TamVeyaNull(alan) ?? 0;
 
     /// <summary>Tam sayı; boşsa null.</summary>
-    public long? TamVeyaNull(string alan) => Donustur.TamVeyaNull(Deger(alan));
+    public long? TamVeyaNull(string alan) => Cevir.TamVeyaNull(Deger(alan));
 
     /// <summary>Ondalık sayı; boşsa 0.</summary>
-    public decimal Ondalik(string alan) => Donustur.OndalikVeyaNull(Deger(alan)) ?? 0m;
+    public decimal Ondalik(string alan) => Cevir.Ondalik(Deger(alan)) ?? 0m;
 
     /// <summary>1/true ise true.</summary>
     public bool Bool(string alan) => Donustur.Bool(Deger(alan));
 
     /// <summary>Değer null ya da boş metinse true.</summary>
-    public bool Bos(string alan) => Donustur.Bos(Deger(alan));
+    public bool Bos(string alan) => Cevir.Bos(Deger(alan));
 
     /// <summary>Anahtar kayıtta varsa true.</summary>
     public bool Var(string alan) => ContainsKey(alan);
@@ -63,59 +63,11 @@ internal static class Donustur
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    public static bool Bos(object? d) => d is null || d is DBNull || (d is string s && string.IsNullOrWhiteSpace(s));
-
-    public static string Metin(object? d) => d switch
-    {
-        null or DBNull => "",
-        string s => s,
-        bool b => b ? "1" : "0",
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-        IFormattable f => f.ToString(null, Inv),
-        _ => d.ToString() ?? "",
-    };
-
-    public static long? TamVeyaNull(object? d)
-    {
-        switch (d)
-        {
-            case null or DBNull: return null;
-            case long l: return l;
-            case int i: return i;
-            case bool b: return b ? 1 : 0;
-            case decimal m: return (long)decimal.Truncate(m);
-            case double x: return (long)Math.Truncate(x);
-            case float f: return (long)Math.Truncate(f);
-            case IConvertible c when d is not string:
-                try { return c.ToInt64(Inv); } catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return null; }
-        }
-        var s = Metin(d).Trim();
-        if (long.TryParse(s, NumberStyles.Integer, Inv, out var n)) return n;
-        return decimal.TryParse(s, NumberStyles.Number, Inv, out var o) ? (long)decimal.Truncate(o) : null;
-    }
-
-    public static decimal? OndalikVeyaNull(object? d)
-    {
-        switch (d)
-        {
-            case null or DBNull: return null;
-            case decimal m: return m;
-            case long l: return l;
-            case int i: return i;
-            case bool b: return b ? 1 : 0;
-            case double x: return double.IsFinite(x) ? (decimal)x : null;
-            case float f: return float.IsFinite(f) ? (decimal)f : null;
-            case IConvertible c when d is not string:
-                try { return c.ToDecimal(Inv); } catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return null; }
-        }
-        return decimal.TryParse(Metin(d).Trim(), NumberStyles.Number | NumberStyles.AllowExponent, Inv, out var o) ? o : null;
-    }
-
     public static bool Bool(object? d) => d switch
     {
         bool b => b,
         string s => s.Trim() is "1" or "true" or "True" or "evet",
-        _ => TamVeyaNull(d) is long n && n != 0,
+        _ => Cevir.TamVeyaNull(d) is long n && n != 0,
     };
 
     /// <summary>Dizi ya da koleksiyon (metin dışı) ise ögeleri.</summary>
@@ -144,7 +96,7 @@ internal static class Donustur
             case Enum e: return e.ToString();
             case long or double or byte[]: return d;
             case IConvertible c: return c.ToType(typeof(long), Inv);
-            default: return Metin(d);
+            default: return Cevir.Metin(d);
         }
     }
 
@@ -152,10 +104,10 @@ internal static class Donustur
     public static object? DbdenOku(object? d, string? tur) => d switch
     {
         null or DBNull => null,
-        _ when tur is "ondalik" or "para" => OndalikVeyaNull(d),
-        _ when tur is "tam" or "referans" or "evet_hayir" => TamVeyaNull(d),
-        _ when tur is not null => Metin(d),
-        double x => double.IsFinite(x) ? (decimal)x : null,
+        _ when tur is "ondalik" or "para" => Cevir.Ondalik(d),
+        _ when tur is "tam" or "referans" or "evet_hayir" => Cevir.TamVeyaNull(d),
+        _ when tur is not null => Cevir.Metin(d),
+        double => Cevir.Ondalik(d),
         _ => d,
     };
 }

@@ -35,7 +35,7 @@ public class Kosul : Dictionary<string, object?>
 
             if (op == "ara")
             {
-                var aranan = (liste?.Select(Donustur.Metin) ?? Donustur.Metin(deger).Split(','))
+                var aranan = (liste?.Select(Cevir.Metin) ?? Cevir.Metin(deger).Split(','))
                     .Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
                 if (aranan.Count == 0) continue;
                 parcalar.Add("(" + string.Join(" OR ", aranan.Select(_ => kol + " LIKE ?")) + ")");
@@ -44,7 +44,7 @@ public class Kosul : Dictionary<string, object?>
             else if (liste is not null)
             {
                 bool degil = op is "!=" or "not in";
-                if (!degil && op is not ("=" or "in")) throw new Hata("Geçersiz koşul: " + anahtar);
+                if (!degil && op != "=") throw new Hata("Geçersiz koşul: " + anahtar);
                 if (liste.Count == 0) { parcalar.Add(degil ? "1" : "0"); continue; }
                 string yerler = string.Join(", ", liste.Select(_ => "?"));
                 parcalar.Add(degil ? "(" + kol + " IS NULL OR " + kol + " NOT IN (" + yerler + "))" : kol + " IN (" + yerler + ")");
@@ -58,7 +58,7 @@ public class Kosul : Dictionary<string, object?>
             {
                 string sqlOp = op switch
                 {
-                    "=" or "in" => "=",
+                    "=" => "=",
                     "!=" or "not in" => "IS NOT",
                     "<" or "<=" or ">" or ">=" => op,
                     _ => throw new Hata("Geçersiz koşul: " + anahtar),

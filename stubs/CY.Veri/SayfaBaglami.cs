@@ -25,7 +25,7 @@ public sealed class SayfaBaglami
     public string? Al(string ad, string? varsayilan = null) => Parametreler.TryGetValue(ad, out var d) ? d : varsayilan;
 
     /// <summary>Tam sayı parametresi ya da varsayılan.</summary>
-    public long AlTam(string ad, long varsayilan = 0) => Donustur.TamVeyaNull(Al(ad)) ?? varsayilan;
+    public long AlTam(string ad, long varsayilan = 0) => Cevir.TamVeyaNull(Al(ad)) ?? varsayilan;
 
     /// <summary>Sayfayı yeniden çizer.</summary>
     public void Yenile() => yenile?.Invoke();
@@ -38,11 +38,11 @@ public sealed class SayfaBaglami
         if (x is IDictionary sozluk)
         {
             foreach (DictionaryEntry e in sozluk)
-                if (e.Value is not null) p[Convert.ToString(e.Key, Inv) ?? ""] = Donustur.Metin(e.Value);
+                if (e.Value is not null) p[Convert.ToString(e.Key, Inv) ?? ""] = Cevir.Metin(e.Value);
             return p;
         }
         foreach (var o in x.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-            if (o.GetIndexParameters().Length == 0 && o.GetValue(x) is { } d) p[o.Name] = Donustur.Metin(d);
+            if (o.GetIndexParameters().Length == 0 && o.GetValue(x) is { } d) p[o.Name] = Cevir.Metin(d);
         return p;
     }
 }

@@ -156,9 +156,7 @@ public sealed class UygulamaTanimi
     /// <summary>Derlemeye gömülü "Tanim.json" kaynağını okur.</summary>
     public static UygulamaTanimi Yukle(Assembly asm)
     {
-        string? ad = asm.GetManifestResourceNames().FirstOrDefault(n => n == "Tanim.json")
-            ?? asm.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("Tanim.json", StringComparison.Ordinal));
-        using var akis = (ad is null ? null : asm.GetManifestResourceStream(ad))
+        using var akis = asm.GetManifestResourceStream("Tanim.json")
             ?? throw new Hata("Tanim.json kaynağı bulunamadı: " + asm.GetName().Name);
         using var okuyucu = new StreamReader(akis);
         return Oku(okuyucu.ReadToEnd());
@@ -221,12 +219,8 @@ public sealed class UygulamaTanimi
     {
         string ad = Metin(a, "ad") ?? "";
         IReadOnlyList<Secenek>? secenekler = null;
-        if (a.TryGetProperty("secenekler", out var s))
-        {
-            if (s.ValueKind == JsonValueKind.String)
-                secenekler = listeler.GetValueOrDefault(s.GetString()!) ?? throw new Hata("Tanımsız seçim listesi: " + s.GetString());
-            else if (s.ValueKind == JsonValueKind.Array) secenekler = SecenekListesi(s);
-        }
+        if (Metin(a, "secenekler") is { } liste)
+            secenekler = listeler.GetValueOrDefault(liste) ?? throw new Hata("Tanımsız seçim listesi: " + liste);
         return new Alan
         {
             Ad = ad,
@@ -243,9 +237,7 @@ public sealed class UygulamaTanimi
     }
 
     static List<Secenek> SecenekListesi(JsonElement dizi) => dizi.ValueKind != JsonValueKind.Array ? [] :
-        dizi.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.String
-            ? new Secenek(e.GetString()!, e.GetString()!, null)
-            : new Secenek(Metin(e, "deger") ?? "", Metin(e, "etiket") ?? Metin(e, "deger") ?? "", Metin(e, "renk"))).ToList();
+        dizi.EnumerateArray().Select(e => new Secenek(Metin(e, "deger") ?? "", Metin(e, "etiket") ?? Metin(e, "deger") ?? "", Metin(e, "renk"))).ToList();
 
     static Dictionary<string, SayfaTanimi> SayfaOku(JsonElement kok, string ad) =>
         Nesne(kok, ad).ToDictionary(p => p.Name, p => new SayfaTanimi
@@ -261,8 +253,7 @@ public sealed class UygulamaTanimi
             ? (x.ValueKind == JsonValueKind.String ? x.GetString() : x.GetRawText()) : null;
 
     static bool Evet(JsonElement e, string ad) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(ad, out var x)
-        && (x.ValueKind == JsonValueKind.True || (x.ValueKind == JsonValueKind.Number && x.GetDouble() != 0));
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(ad, out var x) && x.ValueKind == JsonValueKind.True;
 
     static string[] Dizi(JsonElement e, string ad) =>
         Elemanlar(e, ad).Select(x => x.ValueKind == JsonValueKind.String ? x.GetString()! : x.GetRawText()).ToArray();

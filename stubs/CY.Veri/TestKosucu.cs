@@ -22,8 +22,7 @@ public static class TestKosucu
             }
             catch (Exception e)
             {
-                string mesaj = (e.InnerException is not null && e is System.Reflection.TargetInvocationException ? e.InnerException : e).Message;
-                cikti.WriteLine("FAIL " + ad + ": " + mesaj.ReplaceLineEndings(" "));
+                cikti.WriteLine("FAIL " + ad + ": " + e.Message.ReplaceLineEndings(" "));
                 kalan++;
             }
         }

@@ -170,11 +170,11 @@ public sealed partial class Uygulama
 
     /// <summary>Sektör ayarı, tam sayı (yoksa varsayılan).</summary>
     public long SektorAyarTam(string anahtar, long varsayilan) =>
-        Donustur.TamVeyaNull(Db.DegerMetin("SELECT `deger` FROM `ayar` WHERE `anahtar` = ?", anahtar)) ?? varsayilan;
+        Cevir.TamVeyaNull(Db.DegerMetin("SELECT `deger` FROM `ayar` WHERE `anahtar` = ?", anahtar)) ?? varsayilan;
 
     /// <summary>Sektör ayarı, ondalık (yoksa varsayılan).</summary>
     public decimal SektorAyarOndalik(string anahtar, decimal varsayilan) =>
-        Donustur.OndalikVeyaNull(Db.DegerMetin("SELECT `deger` FROM `ayar` WHERE `anahtar` = ?", anahtar)) ?? varsayilan;
+        Cevir.Ondalik(Db.DegerMetin("SELECT `deger` FROM `ayar` WHERE `anahtar` = ?", anahtar)) ?? varsayilan;
 
     /// <summary>Bildirim gönderir (tür: hata, basari, bilgi).</summary>
     public void Bildir(string tur, string mesaj) => Bildirildi?.Invoke(tur, mesaj);

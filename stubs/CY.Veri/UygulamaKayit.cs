@@ -12,7 +12,7 @@ public sealed partial class Uygulama
     {
         var v = Varlik(varlik);
         long yeniId = Db.Islem(() => KaydetIcinde(v, veri, id, kalemler));
-        if (secenek?.Sessiz != true) KayitDegisti?.Invoke(v.Ad, yeniId);
+        if (secenek != KaydetSecenek.SessizSecenek) KayitDegisti?.Invoke(v.Ad, yeniId);
         return yeniId;
     }
 
@@ -39,7 +39,7 @@ public sealed partial class Uygulama
         if (eski is null)
         {
             foreach (var a in v.Alanlar)
-                if (a.Tur == "numara" && !a.Sanal && Donustur.Bos(yeni.GetValueOrDefault(a.Ad))) yeni[a.Ad] = YeniNumara(v, a);
+                if (a.Tur == "numara" && !a.Sanal && Cevir.Bos(yeni.GetValueOrDefault(a.Ad))) yeni[a.Ad] = YeniNumara(v, a);
             if (Kimlik.KullaniciId > 0) yeni["olusturan_id"] = Kimlik.KullaniciId;
             yeniId = Db.Ekle(v.Ad, Saklananlar(v, yeni), v);
         }
@@ -62,7 +62,7 @@ public sealed partial class Uygulama
         {
             if (a.Sanal) continue;
             var d = yeni.GetValueOrDefault(a.Ad);
-            if (Donustur.Bos(d))
+            if (Cevir.Bos(d))
             {
                 if (a.Zorunlu && !a.Hesaplanan && a.Tur != "numara" && (ekleme || veri.ContainsKey(a.Ad)))
                     hatalar[a.Ad] = a.Etiket + " zorunludur.";
@@ -191,16 +191,16 @@ public sealed partial class Uygulama
     /// <summary>Alan değerinin görünen hali: seçim etiketi, çoklu seçimde etiketler, referansta görünüm adı.</summary>
     public string Goster(string varlik, string alan, object? deger)
     {
-        if (Donustur.Bos(deger)) return "";
+        if (Cevir.Bos(deger)) return "";
         var a = Varlik(varlik).Alan(alan);
-        string metin = Donustur.Metin(deger);
+        string metin = Cevir.Metin(deger);
         switch (a?.Tur)
         {
             case "secim":
                 return Etiket(a, metin);
             case "coklu_secim":
                 return string.Join(", ", metin.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => Etiket(a, x)));
-            case "referans" when a.Hedef is not null && Donustur.TamVeyaNull(deger) is long id && id > 0:
+            case "referans" when a.Hedef is not null && Cevir.TamVeyaNull(deger) is long id && id > 0:
                 return GorunumAdi(a.Hedef, id);
             default:
                 return metin;
@@ -212,6 +212,7 @@ public sealed partial class Uygulama
     /// <summary>Kaydın görünüm adı (görünüm alanları " · " ile); kayıt yoksa "".</summary>
     public string GorunumAdi(string varlik, long id)
     {
+        if (varlik == "kullanici" && !Tanim.Varliklar.ContainsKey(varlik)) return KullaniciAdi(id);
         var v = Varlik(varlik);
         var k = Ham(v, id);
         if (k is null) return "";

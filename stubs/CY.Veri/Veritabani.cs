@@ -35,13 +35,13 @@ public sealed class Veritabani
     }
 
     /// <summary>Tek değer, long (satır ya da değer yoksa 0).</summary>
-    public long DegerTam(string sql, params object?[] parametreler) => Donustur.TamVeyaNull(Skaler(sql, parametreler)) ?? 0;
+    public long DegerTam(string sql, params object?[] parametreler) => Cevir.TamVeyaNull(Skaler(sql, parametreler)) ?? 0;
 
     /// <summary>Tek değer, metin ya da null.</summary>
-    public string? DegerMetin(string sql, params object?[] parametreler) => Skaler(sql, parametreler) is { } d ? Donustur.Metin(d) : null;
+    public string? DegerMetin(string sql, params object?[] parametreler) => Skaler(sql, parametreler) is { } d ? Cevir.Metin(d) : null;
 
     /// <summary>Tek değer, decimal (yoksa 0).</summary>
-    public decimal DegerOndalik(string sql, params object?[] parametreler) => Donustur.OndalikVeyaNull(Skaler(sql, parametreler)) ?? 0m;
+    public decimal DegerOndalik(string sql, params object?[] parametreler) => Cevir.Ondalik(Skaler(sql, parametreler)) ?? 0m;
 
     /// <summary>Satırlar; anahtarlar sütun adları (takma adlar).</summary>
     public List<Kayit> Satirlar(string sql, params object?[] parametreler) => Oku(sql, parametreler, null);
@@ -53,7 +53,7 @@ public sealed class Veritabani
         using var r = komut.ExecuteReader();
         var liste = new List<long>();
         while (r.Read())
-            if (Donustur.TamVeyaNull(r.GetValue(0)) is long n) liste.Add(n);
+            if (Cevir.TamVeyaNull(r.GetValue(0)) is long n) liste.Add(n);
         return liste;
     }
 
@@ -67,13 +67,7 @@ public sealed class Veritabani
     }
 
     /// <summary>Kuralları atlayarak bir satırı günceller; yalnız tabloda olan sütunlar yazılır.</summary>
-    public void Guncelle(string tablo, Kayit veri, long id)
-    {
-        var sutunlar = veri.Keys.Where(k => k != "id" && Kolonlar(tablo).Contains(k)).ToList();
-        if (sutunlar.Count == 0) return;
-        var p = sutunlar.Select(k => veri[k]).Append(id).ToArray();
-        Sorgu("UPDATE `" + tablo + "` SET " + string.Join(", ", sutunlar.Select(k => "`" + k + "` = ?")) + " WHERE `id` = ?", p);
-    }
+    public void Guncelle(string tablo, Kayit veri, long id) => Yaz(tablo, veri, id, null);
 
     /// <summary>İşlem içinde çalıştırır; iç içe çağrılar dıştakine katılır, hata geri alır.</summary>
     public void Islem(Action islem) => Islem(() => { islem(); return true; });

@@ -72,6 +72,16 @@ public sealed class ServisTestleri(DemoVerisi demo)
         Assert.Equal(ekKalem.Id, App.Kalemler("is_emri", ie2).Single(k => k.Metin("aciklama") == "Onaysız ek işçilik").Tam("teklif_kalem_id"));
     }
 
+    /// <summary>Teslim sayfası çıkış km hatasını alanın yanında gösterir: hata <c>cikis_km</c> anahtarlı doğrulama hatasıdır.</summary>
+    [Fact]
+    public void Cikis_km_hatasi_alanina_baglidir()
+    {
+        long ie = YeniIsEmri("34 KMH 705", Kalem("Onaylı işçilik", 1000, "Yüz yüze onay"));
+        var hata = Assert.Throws<DogrulamaHatasi>(() => App.Kaydet("is_emri", new Kayit { ["durum"] = "teslim_edildi", ["cikis_km"] = 40000 }, ie));
+        Assert.Contains("Çıkış km", hata.Hatalar["cikis_km"]);
+        Assert.Equal("kabul", App.Bul("is_emri", ie)!.Metin("durum"));
+    }
+
     [Fact]
     public void Is_suresi_calisilan_saate_eklenir()
     {

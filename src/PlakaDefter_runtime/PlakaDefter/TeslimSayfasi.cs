@@ -188,7 +188,7 @@ public static class TeslimSayfasi
             alanlar.Add((s.yontem, AlanGenisligi.UcteBir));
         }
         var ipuclari = Ui.Dikey(4, Ui.Ipucu("Giriş km: " + Tr.SayiBicim(ie["giris_km"]) + ". Çıkış km giriş km'den küçük olamaz."),
-            yaglar.Count > 0 ? Ui.Ipucu("Motor yağı kullanıldı (" + Tr.SayiKisa(yaglar.Sum(k => k.Ondalik("miktar"))) + " lt): atık yağ boş bırakılırsa yeni yağ miktarı MoYDeN kaydına yazılır.") : null,
+            yaglar.Count > 0 ? Ui.Ipucu("Motor yağı kullanıldı (" + Tr.SayiKisa(yaglar.Sum(k => k.Ondalik("miktar"))) + " lt): boşaltılan atık yağ litresi MoYDeN kaydına yazılır.") : null,
             s.tahsilat != null ? Ui.Ipucu("Kalan " + Tr.ParaBicim(kalan) + ". Tahsilat girmeyecekseniz tutarı boş bırakın.") : null);
         govde.Children.Add(Ui.Kart(Ui.Dikey(12, ipuclari, Ui.Form(alanlar.ToArray())), "Teslim bilgileri"));
         govde.Children.Add(s.hataAlani);
