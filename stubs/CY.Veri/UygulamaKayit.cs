@@ -202,6 +202,14 @@ public sealed partial class Uygulama
                 return string.Join(", ", metin.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => Etiket(a, x)));
             case "referans" when a.Hedef is not null && Cevir.TamVeyaNull(deger) is long id && id > 0:
                 return GorunumAdi(a.Hedef, id);
+            case "evet_hayir":
+                return Cevir.Tam(deger) == 1 ? "Evet" : "Hayır";
+            case "para":
+                return Tr.ParaBicim(deger);
+            case "tarih":
+                return Tr.TarihBicim(deger);
+            case "tarih_saat":
+                return Tr.TarihSaatBicim(deger);
             default:
                 return metin;
         }
