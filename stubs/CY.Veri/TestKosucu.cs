@@ -30,15 +30,8 @@ public static class TestKosucu
         return kalan == 0 ? 0 : 1;
     }
 
-    /// <summary>Adı verilen tek testi taze veritabanında koşar; başarısızsa hatayı atar.</summary>
-    public static void Tek(UygulamaTanimi tanim, Davranis d, string ad)
-    {
-        var test = d.Testler.FirstOrDefault(t => t.Ad == ad);
-        if (test.Calistir is null) throw new Hata("Test bulunamadı: " + ad);
-        Kos(tanim, d, test.Calistir);
-    }
-
-    static void Kos(UygulamaTanimi tanim, Davranis d, Action<Uygulama> calistir)
+    /// <summary>Bir testi taze geçici veritabanında koşar; başarısızsa hatayı atar.</summary>
+    public static void Kos(UygulamaTanimi tanim, Davranis d, Action<Uygulama> calistir)
     {
         var app = Uygulama.Gecici(tanim, d);
         try { calistir(app); }

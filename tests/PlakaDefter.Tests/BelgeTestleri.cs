@@ -38,8 +38,8 @@ public sealed class BelgeTestleri(DemoVerisi demo)
         var acik = App.Listele("is_emri", new Kosul { ["durum"] = "islemde" }).First();
         Assert.Contains(acik.Metin("plaka"), Belge("usta-kopyasi", "is_emri", acik.Id));
 
-        var iptal = App.Listele("is_emri", new Kosul { ["durum"] = "iptal" }).FirstOrDefault();
-        if (iptal != null) Assert.Null(BelgeServisi.Yaz(App, "servis-fisi", "is_emri", iptal.Id));
+        var iptal = App.Listele("is_emri", new Kosul { ["durum"] = "iptal" }).First();
+        Assert.Null(BelgeServisi.Yaz(App, "servis-fisi", "is_emri", iptal.Id));
         string yol = BelgeServisi.Yaz(App, "servis-fisi", "is_emri", ie.Id)!;
         Assert.Contains(ie.Metin("plaka"), File.ReadAllText(yol));
     }

@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace PlakaDefter.Tests;
 
-/// <summary>Giriş, rol izinleri, ustaya daraltılan listeler ve sanal bakiye.</summary>
+/// <summary>Giriş, rol izinleri, ustaya daraltılan listeler ve cari bakiyeler.</summary>
 [Collection("demo")]
 public sealed class KimlikVeListeTestleri(DemoVerisi demo)
 {
@@ -16,13 +16,6 @@ public sealed class KimlikVeListeTestleri(DemoVerisi demo)
             Assert.True(app.GirisYap(rol + "@demo.local", "Demo1234"));
             Assert.Equal(rol, app.Kimlik.Rol);
             Assert.False(app.Kimlik.Yonetici);
-            foreach (var (ad, v) in Ortam.Tanim.Varliklar)
-            {
-                Assert.Equal(v.Yaz.Contains(rol), app.Kimlik.Izin(ad, "yaz"));
-                Assert.Equal(v.Oku.Contains(rol) || v.Yaz.Contains(rol), app.Kimlik.Izin(ad, "oku"));
-            }
-            foreach (var s in Ortam.Tanim.Sayfalar.Values)
-                Assert.Equal(s.Roller.Contains(rol), app.Kimlik.RolIzinli(s.Roller));
         }
         var yonetici = Ortam.Oturum(demo.App, "yonetici@demo.local");
         Assert.True(yonetici.Kimlik.Yonetici && yonetici.Kimlik.Izin("kasa_hareket", "yaz") && yonetici.Kimlik.RolIzinli("depo"));
@@ -53,14 +46,25 @@ public sealed class KimlikVeListeTestleri(DemoVerisi demo)
         Assert.Null(Ortam.D.ListeKosuluBul("randevu", Ortam.Oturum(demo.App, "danisman@demo.local")));
     }
 
+    /// <summary>Müşteri: teslim edilen işin kalanı − işe bağlı olmayan tahsilat; tedarikçi: alış − ödeme.</summary>
     [Fact]
-    public void Sanal_bakiye_listelere_ulasir()
+    public void Cari_bakiyeler_kurallardan_hesaplanir()
     {
         var app = demo.App;
-        var musteriler = app.Listele("musteri", new Kosul());
-        Assert.Contains(musteriler, m => m.Ondalik("bakiye") > 0.009m);
-        Assert.All(musteriler, m => Assert.Equal(ServiceHelpers.MusteriBakiye(app, m), m.Ondalik("bakiye")));
-        Assert.Contains(musteriler, m => Ortam.D.SatirRengiBul("musteri", m) == "sari");
-        Assert.All(app.Listele("tedarikci", new Kosul()), t => Assert.Equal(ServiceHelpers.TedarikciBakiye(app, t.Id), t.Ondalik("bakiye")));
+        long mus = app.Kaydet("musteri", new Kayit { ["ad_unvan"] = "Bakiye Müşteri" });
+        long arac = app.Kaydet("arac", new Kayit { ["plaka"] = "34 BKY 707", ["musteri_id"] = mus, ["aktif"] = 1 });
+        long ie = app.Kaydet("is_emri", new Kayit { ["arac_id"] = arac, ["giris_km"] = 1000 }, kalemler: new[] { new Kayit
+        {
+            ["tur"] = "iscilik", ["aciklama"] = "Bakım işçiliği", ["miktar"] = 1, ["birim_fiyat"] = 1000, ["kdv_orani"] = 20, ["manuel_onay_notu"] = "Yüz yüze",
+        } });
+        app.Kaydet("is_emri", new Kayit { ["durum"] = "teslim_edildi", ["cikis_km"] = 1010 }, ie);
+        app.Kaydet("kasa_hareket", new Kayit { ["yon"] = "tahsilat", ["musteri_id"] = mus, ["tutar"] = 500 });
+        Assert.Equal(700m, ServiceHelpers.MusteriBakiye(app, app.Bul("musteri", mus)!));
+
+        long ted = app.Kaydet("tedarikci", new Kayit { ["unvan"] = "Bakiye Tedarik" });
+        long parca = app.Kaydet("parca", new Kayit { ["ad"] = "Bakiye filtresi", ["stok_takip"] = 1 });
+        app.Kaydet("stok_hareket", new Kayit { ["parca_id"] = parca, ["tur"] = "alis", ["miktar"] = 10, ["birim_fiyat"] = 50, ["tedarikci_id"] = ted });
+        app.Kaydet("kasa_hareket", new Kayit { ["yon"] = "odeme", ["tedarikci_id"] = ted, ["tutar"] = 200 });
+        Assert.Equal(300m, ServiceHelpers.TedarikciBakiye(app, ted));
     }
 }

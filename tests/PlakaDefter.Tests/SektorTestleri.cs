@@ -13,5 +13,5 @@ public sealed class SektorTestleri
     }
 
     [Theory, MemberData(nameof(Adlar))]
-    public void Oz_test_gecer(string ad) => TestKosucu.Tek(Ortam.Tanim, Ortam.D, ad);
+    public void Oz_test_gecer(string ad) => TestKosucu.Kos(Ortam.Tanim, Ortam.D, Ortam.D.Testler.Single(t => t.Ad == ad).Calistir);
 }

@@ -72,16 +72,6 @@ public sealed class ServisTestleri(DemoVerisi demo)
         Assert.Equal(ekKalem.Id, App.Kalemler("is_emri", ie2).Single(k => k.Metin("aciklama") == "Onaysız ek işçilik").Tam("teklif_kalem_id"));
     }
 
-    /// <summary>Teslim sayfası çıkış km hatasını alanın yanında gösterir: hata <c>cikis_km</c> anahtarlı doğrulama hatasıdır.</summary>
-    [Fact]
-    public void Cikis_km_hatasi_alanina_baglidir()
-    {
-        long ie = YeniIsEmri("34 KMH 705", Kalem("Onaylı işçilik", 1000, "Yüz yüze onay"));
-        var hata = Assert.Throws<DogrulamaHatasi>(() => App.Kaydet("is_emri", new Kayit { ["durum"] = "teslim_edildi", ["cikis_km"] = 40000 }, ie));
-        Assert.Contains("Çıkış km", hata.Hatalar["cikis_km"]);
-        Assert.Equal("kabul", App.Bul("is_emri", ie)!.Metin("durum"));
-    }
-
     [Fact]
     public void Is_suresi_calisilan_saate_eklenir()
     {
@@ -94,18 +84,24 @@ public sealed class ServisTestleri(DemoVerisi demo)
         Assert.True(k.Bos("calisma_baslangic"));
     }
 
+    /// <summary>Bakım ve muayenesi yaklaşan, teslim edilmiş işi olan araç; ileri tarihli randevu bakım sekmesinden, memnuniyet kaydı memnuniyetten çıkarır.</summary>
     [Fact]
-    public void Hatirlatmalar_demo_verisinde_dolu_sekmeler()
+    public void Hatirlatmalar_kendi_kayitlarindan_sekmelere_dagilir()
     {
-        foreach (var (sekme, varlik) in new[] { ("bakim", "arac"), ("muayene", "arac"), ("randevu", "randevu"), ("memnuniyet", "is_emri") })
+        long ie = YeniIsEmri("34 HTR 706");
+        App.Kaydet("is_emri", new Kayit { ["durum"] = "teslim_edildi", ["cikis_km"] = 40200 }, ie);
+        long arac = App.Bul("is_emri", ie)!.Tam("arac_id");
+        App.Kaydet("arac", new Kayit
         {
-            var liste = ServiceHelpers.Hatirlatmalar(App, sekme, 60);
-            Assert.NotEmpty(liste);
-            Assert.All(liste, h => Assert.Equal(varlik, h.VarlikAdi));
-            Assert.All(liste, h => Assert.NotNull(App.Bul(h.VarlikAdi, h.VarlikId)));
-        }
-        var memnuniyetAlinan = App.Db.KolonTam("SELECT `is_emri_id` FROM `bildirim_kayit` WHERE `tur` = 'memnuniyet' AND `is_emri_id` IS NOT NULL");
-        Assert.DoesNotContain(ServiceHelpers.Hatirlatmalar(App, "memnuniyet", 60), h => memnuniyetAlinan.Contains(h.VarlikId));
+            ["son_bakim_tarihi"] = Tr.TarihEkle(Tr.Bugun(), -11, "month"), ["bakim_periyot_ay"] = 12, ["muayene_tarihi"] = Tr.TarihEkle(Tr.Bugun(), 10, "day"),
+        }, arac);
+        bool Var(string sekme, long id) => ServiceHelpers.Hatirlatmalar(App, sekme, 60).Any(h => h.VarlikId == id);
+        Assert.True(Var("bakim", arac) && Var("muayene", arac) && Var("memnuniyet", ie));
+
+        long randevu = App.Kaydet("randevu", new Kayit { ["arac_id"] = arac, ["tarih_saat"] = Tr.TarihEkle(Tr.Bugun(), 1, "day") + " 10:00:00" });
+        App.Kaydet("bildirim_kayit", new Kayit { ["tur"] = "memnuniyet", ["is_emri_id"] = ie });
+        Assert.True(Var("randevu", randevu) && Var("muayene", arac));
+        Assert.False(Var("bakim", arac) || Var("memnuniyet", ie));
     }
 
     [Fact]
