@@ -96,6 +96,7 @@ namespace PlakaDefter
             d.SilOnce("stok_hareket", (k, app) => ServiceHelpers.StokHareketSilOnce(k));
             d.SilSonra("stok_hareket", (k, app) => ServiceHelpers.StokYenile(app, k.Tam("parca_id")));
 
+            d.Varsayilan("personel", "aktif", app => (object)1L);
             d.Sanal("tedarikci", "bakiye", (k, app) => (object)ServiceHelpers.TedarikciBakiye(app, k.Id));
 
             d.SatirRengi("kasa_hareket", k => k.Metin("yon") == "tahsilat" ? "yesil" : null);    // ödeme/iade renksiz

@@ -35,9 +35,10 @@ public static partial class ServiceHelpers
 
     // ---------------- arac ----------------
 
-    /// <summary>Araç: km tarihi ve ilk km geçmişi; her kayıtta günlük km ve sonraki bakım (km, tarih) yeniden hesaplanır.</summary>
+    /// <summary>Araç: aktif varsayılanı, km tarihi ve ilk km geçmişi; her kayıtta günlük km ve sonraki bakım (km, tarih) yeniden hesaplanır.</summary>
     public static void AracOnce(Kayit a, Kayit? eski, Uygulama app)
     {
+        if (a.Bos("aktif")) a["aktif"] = 1;
         if (!a.Bos("son_km") && a.Bos("son_km_tarihi")) a["son_km_tarihi"] = Tr.Bugun();
         if (eski is null && a.Bos("ilk_km") && !a.Bos("son_km"))
         {
@@ -376,9 +377,10 @@ public static partial class ServiceHelpers
 
     // ---------------- parca / stok ----------------
 
-    /// <summary>Parça: alış ve kâr oranından satış fiyatı; stok ve KDV varsayılanı.</summary>
+    /// <summary>Parça: alış ve kâr oranından satış fiyatı; stok, KDV ve aktif varsayılanı.</summary>
     public static void ParcaOnce(Kayit p, Kayit? eski, Uygulama app)
     {
+        if (p.Bos("aktif")) p["aktif"] = 1;
         decimal alis = p.Ondalik("alis_fiyati");
         if (alis > 0 && (p.Bos("satis_fiyati") || (eski is not null
                 && (alis != eski.Ondalik("alis_fiyati") || p.Ondalik("kar_orani") != eski.Ondalik("kar_orani")))))
@@ -391,7 +393,7 @@ public static partial class ServiceHelpers
     public static void StokHareketOnce(Kayit k, Kayit? eski)
     {
         if (k.Bos("tarih")) k["tarih"] = Simdi();
-        if (k.Tam("is_emri_id") <= 0 && !k.Bos("miktar"))
+        if (k.Tam("is_emri_id") <= 0 && k.TamVeyaNull("miktar") is not null)  // okunamayan miktar alan denetimine kalır
         {
             decimal m = Math.Abs(k.Ondalik("miktar"));
             k["miktar"] = k.Metin("tur") is ("sayim_eksik" or "is_emri_cikis" or "fire" or "tedarikci_iade") ? -m : m;
@@ -457,7 +459,7 @@ public static partial class ServiceHelpers
 
     // ---------------- hasar_dosyasi ----------------
 
-    /// <summary>Hasar dosyası: araç ve sahibi, sigorta tutarları, alacak kapanınca otomatik kapanış, ödeme takip tarihi.</summary>
+    /// <summary>Hasar dosyası: araç ve sahibi, sigorta tutarları, alacak kapanınca otomatik kapanış (yeniden doğunca ödeme bekleniyor), ödeme takip tarihi.</summary>
     public static void HasarOnce(Kayit h, Kayit? eski, Uygulama app)
     {
         if (h.Bos("arac_id") && Bagli(app, "is_emri", h.Tam("is_emri_id")) is { } ie) h["arac_id"] = Ham(ie, "arac_id");
@@ -466,6 +468,8 @@ public static partial class ServiceHelpers
         HasarTutarlari(app, h, eski?.Id ?? 0);
         if (h.Ondalik("sigorta_odenen") > 0.009m && h.Ondalik("sigorta_alacak") <= 0.009m && h.Metin("durum") is not ("kapandi" or "reddedildi"))
             h["durum"] = "kapandi";
+        else if (h.Metin("durum") == "kapandi" && h.Ondalik("sigorta_alacak") > 0.009m && eski?.Ondalik("sigorta_alacak") <= 0.009m)
+            h["durum"] = "odeme_bekleniyor";
         if (h.Metin("durum") == "kapandi" || h.Bos("fatura_tarihi")) h["odeme_takip"] = null;
         else
         {

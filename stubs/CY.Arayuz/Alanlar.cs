@@ -146,7 +146,6 @@ public class TarihAlani : ContentControl
 /// <summary>Etiketli tutar kutusu: Türkçe ("1.250,50") ya da noktalı ("1250.50") yazım kabul edilir.</summary>
 public class ParaAlani : ContentControl
 {
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
     readonly TextBox _kutu;
     readonly string _etiket;
@@ -166,8 +165,7 @@ public class ParaAlani : ContentControl
         {
             var t = _kutu.Text.Replace("₺", "").Trim();
             if (t.Length == 0) return null;
-            if (t.Contains(',') && decimal.TryParse(t, NumberStyles.Number, TrKultur, out var tr)) return tr;
-            if (decimal.TryParse(t, NumberStyles.Number, Inv, out var d)) return d;
+            if (Alan.GirdidenAl(new Alan { Tur = "para" }, t) is decimal d) return d;
             throw new Hata(_etiket + ": geçerli bir tutar yazın (örnek: 1250,50).");
         }
     }
@@ -219,8 +217,8 @@ public sealed class AlanKontrolu
     /// <summary>Ekrandaki girdi.</summary>
     public AlanGirdisi Girdi { get; private set; } = null!;
 
-    /// <summary>Türüne uygun değer (metin, long, decimal, "yyyy-MM-dd", 0/1); boşsa null.</summary>
-    public object? Deger => _oku();
+    /// <summary>Türüne uygun değer (metin, long, decimal, "yyyy-MM-dd", 0/1); boşsa ya da gizliyse null.</summary>
+    public object? Deger => Gorunur ? _oku() : null;
 
     /// <summary>Girdinin görünürlüğü (gizli alan formda yer tutmaz).</summary>
     public bool Gorunur
@@ -332,12 +330,13 @@ public sealed class AlanKontrolu
         return k;
     }
 
-    /// <summary>Hedef varlığın kayıtları (görünen adına göre sıralı); seçili kayıt listede yoksa eklenir.</summary>
+    /// <summary>Hedef varlığın kayıtları (kullanıcıda etkin kullanıcılar; görünen adına göre sıralı); seçili kayıt listede yoksa eklenir.</summary>
     static List<SecimOgesi> ReferansSecenekleri(Uygulama app, string? hedef, long secili)
     {
         var liste = new List<SecimOgesi>();
         if (string.IsNullOrEmpty(hedef)) return liste;
-        var idler = app.Tanim.Varliklar.ContainsKey(hedef) ? app.Listele(hedef, new Kosul(), "id DESC", 500).Select(x => x.Id).ToList() : new List<long>();
+        var idler = app.Tanim.Varliklar.ContainsKey(hedef) ? app.Listele(hedef, new Kosul(), "id DESC", 500).Select(x => x.Id).ToList()
+            : hedef == "kullanici" ? app.Db.KolonTam("SELECT `id` FROM `kullanici` WHERE `aktif` = 1") : new List<long>();
         if (secili > 0 && !idler.Contains(secili)) idler.Add(secili);
         foreach (var id in idler) liste.Add(new SecimOgesi(id.ToString(Inv), app.GorunumAdi(hedef, id)));
         liste.Sort((a, b) => string.Compare(a.Etiket, b.Etiket, CultureInfo.GetCultureInfo("tr-TR"), CompareOptions.IgnoreCase));

@@ -24,8 +24,8 @@ public sealed partial class Alan
         {
             case "plaka": return PlakaYap(t);
             case "telefon": return t.Any(char.IsAsciiDigit) ? new string(t.Where(char.IsAsciiDigit).ToArray()) : t;
-            case "tam" or "referans": return Cevir.SayiOku(t, out var n) && n == decimal.Truncate(n) && Math.Abs(n) <= long.MaxValue ? (long)n : t;
-            case "ondalik" or "para": return Cevir.SayiOku(t, out var d) ? d : t;
+            case "tam" or "referans": return Cevir.SayiOku(t, out var n, true) && n == decimal.Truncate(n) && Math.Abs(n) <= long.MaxValue ? (long)n : t;
+            case "ondalik" or "para": return Cevir.SayiOku(t, out var d, true) ? d : t;
             case "evet_hayir": return Tr.TrKucuk(t) switch { "1" or "evet" or "e" or "true" => 1L, "0" or "hayır" or "h" or "false" => 0L, _ => t };
             case "tarih": return Cevir.Tarih(t) is { } g ? g.ToString("yyyy-MM-dd", Inv) : t;
             case "tarih_saat": return Cevir.Tarih(t) is { } z ? z.ToString("yyyy-MM-dd HH:mm:ss", Inv) : t;
@@ -43,8 +43,6 @@ public sealed partial class Alan
         var gecerli = alan.Tur switch
         {
             "plaka" => PlakaBicimi().Match(s) is { Success: true } m && int.Parse(m.Groups[1].Value, Inv) is >= 1 and <= 81,
-            "telefon" => s.All(c => char.IsAsciiDigit(c) || c is ' ' or '-' or '(' or ')') && s.Count(char.IsAsciiDigit) is >= 10 and <= 11,
-            "eposta" => s.IndexOf('@') is > 0 and var at && s.IndexOf('.', at) > at + 1 && !s.EndsWith('.') && !s.Contains(' '),
             "tam" => deger is long or int or short or byte || (Cevir.SayiOku(s, out var n) && n == decimal.Truncate(n)),
             "ondalik" or "para" => Cevir.Ondalik(deger) != null,
             "tarih" or "tarih_saat" => Cevir.Tarih(deger) != null,
@@ -56,8 +54,6 @@ public sealed partial class Alan
         return alan.Etiket + ": " + alan.Tur switch
         {
             "plaka" => "geçerli bir plaka yazın (örnek: 16 ABC 123).",
-            "telefon" => "telefon numarası 10-11 haneli olmalı.",
-            "eposta" => "geçerli bir e-posta adresi yazın.",
             "tam" => "tam sayı olmalı.",
             "ondalik" or "para" => "sayı olmalı.",
             "tarih" => "geçerli bir tarih yazın (gg.aa.yyyy).",

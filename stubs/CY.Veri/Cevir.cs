@@ -1,5 +1,6 @@
 // CY platformunun yerine geçen küçük çalışan kopya: veritabanı değerlerinin gevşek dönüşümleri.
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
@@ -69,10 +70,12 @@ public static class Cevir
         }
     }
 
-    /// <summary>"1234.5", "1234,5", "1.234,5", "1,234.5" yazımlarını okur: sonda kalan ayırıcı ondalıktır.</summary>
-    internal static bool SayiOku(string metin, out decimal sonuc)
+    /// <summary>"1234.5", "1234,5", "1.234,5", "1,234.5" yazımlarını okur: sonda kalan ayırıcı ondalıktır.
+    /// Kullanıcının yazdığı metinde (girdi) ardından üçer haneli gruplar gelen nokta binlik ayırıcıdır: "45.000" → 45000.</summary>
+    internal static bool SayiOku(string metin, out decimal sonuc, bool girdi = false)
     {
         var s = metin.Trim().Replace(" ", string.Empty);
+        if (girdi && Regex.IsMatch(s, @"^[+-]?\d+(\.\d{3})+(,\d*)?$")) s = s.Replace(".", string.Empty);
         int virgul = s.LastIndexOf(','), nokta = s.LastIndexOf('.');
         if (virgul > nokta) s = s.Replace(".", string.Empty).Replace(',', '.');
         else if (virgul >= 0) s = s.Replace(",", string.Empty);

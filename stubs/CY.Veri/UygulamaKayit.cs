@@ -33,7 +33,7 @@ public sealed partial class Uygulama
 
         List<Kayit>? liste = kalemler?.ToList();
         foreach (var once in Davranis.KaydetOnceler(v.Ad)) once(yeni, eski, this, liste);
-        AlanlariDogrula(v, yeni, veri, eski is null);
+        AlanlariDogrula(v, yeni, veri, eski is null, liste);
 
         long yeniId;
         if (eski is null)
@@ -55,9 +55,22 @@ public sealed partial class Uygulama
         return yeniId;
     }
 
-    void AlanlariDogrula(VarlikTanimi v, Kayit yeni, Kayit veri, bool ekleme)
+    /// <summary>Kaydın ve verilen kalemlerinin alanlarını denetler; kalem hataları "kalemN.alan" anahtarlı, "Kalem N · " önekli.</summary>
+    void AlanlariDogrula(VarlikTanimi v, Kayit yeni, Kayit veri, bool ekleme, List<Kayit>? kalemler)
     {
         var hatalar = new Dictionary<string, string>(StringComparer.Ordinal);
+        AlanHatalari(v, yeni, veri, ekleme, hatalar, "", "");
+        if (kalemler is not null && v.Kalem is string kalemAdi)
+            for (int i = 0; i < kalemler.Count; i++)
+            {
+                string no = (i + 1).ToString(Inv);
+                AlanHatalari(Varlik(kalemAdi), kalemler[i], kalemler[i], true, hatalar, "kalem" + no + ".", "Kalem " + no + " · ");
+            }
+        if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
+    }
+
+    static void AlanHatalari(VarlikTanimi v, Kayit yeni, Kayit veri, bool ekleme, Dictionary<string, string> hatalar, string anahtar, string onek)
+    {
         foreach (var a in v.Alanlar)
         {
             if (a.Sanal) continue;
@@ -65,11 +78,10 @@ public sealed partial class Uygulama
             if (Cevir.Bos(d))
             {
                 if (a.Zorunlu && !a.Hesaplanan && a.Tur != "numara" && (ekleme || veri.ContainsKey(a.Ad)))
-                    hatalar[a.Ad] = a.Etiket + " zorunludur.";
+                    hatalar[anahtar + a.Ad] = onek + a.Etiket + " zorunludur.";
             }
-            else if (Alan.Dogrula(a, d) is string mesaj) hatalar[a.Ad] = mesaj;
+            else if (Alan.Dogrula(a, d) is string mesaj) hatalar[anahtar + a.Ad] = onek + mesaj;
         }
-        if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
     }
 
     void KalemleriYaz(VarlikTanimi v, VarlikTanimi kt, long ustId, List<Kayit> liste)
@@ -206,6 +218,8 @@ public sealed partial class Uygulama
                 return Cevir.Tam(deger) == 1 ? "Evet" : "Hayır";
             case "para":
                 return Tr.ParaBicim(deger);
+            case "ondalik":
+                return Tr.SayiKisa(deger, 3);
             case "tarih":
                 return Tr.TarihBicim(deger);
             case "tarih_saat":
