@@ -1,9 +1,6 @@
-namespace PlakaDefter;
-
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using CY.Veri;
+
+namespace PlakaDefter;
 
 /// <summary>Hatırlatma merkezi sorguları: bakım, muayene, sigorta, randevu teyidi, gelmeyen, lastik kampanyası, memnuniyet.</summary>
 public static partial class ServiceHelpers

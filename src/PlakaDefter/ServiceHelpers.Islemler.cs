@@ -1,9 +1,6 @@
-namespace PlakaDefter;
-
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using CY.Veri;
+
+namespace PlakaDefter;
 
 /// <summary>İş akışı işlemleri: teklif onayı, taslak ve revizyon, ek teklif, parça durumu, usta ve stok sorguları.</summary>
 public static partial class ServiceHelpers

@@ -1,11 +1,8 @@
-namespace PlakaDefter;
-
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using CY.Veri;
+
+namespace PlakaDefter;
 
 /// <summary>Kayıt fotoğrafları ile WhatsApp mesajları: kayıt, bağlantı ve müşteriye giden metinler.</summary>
 public static partial class ServiceHelpers

@@ -54,20 +54,20 @@ public class SecimAlani : ContentControl
 /// <summary>Yazarak aranabilen açılır liste (yazılan metnin başıyla eşleşen öğe seçilir).</summary>
 public class AramaliSecimAlani : ContentControl
 {
-    readonly ComboBox _kutu;
+    readonly ComboBox kutu;
 
     internal AramaliSecimAlani(string? etiket, IEnumerable<SecimOgesi> secenekler, string? secili, string? bosEtiket)
     {
         Focusable = false;
-        _kutu = new ComboBox { IsEditable = true, IsTextSearchEnabled = true, StaysOpenOnEdit = true, MinWidth = 160 };
-        if (bosEtiket != null) _kutu.Items.Add(SecimAlani.Oge(new SecimOgesi("", bosEtiket)));
-        foreach (var s in secenekler) _kutu.Items.Add(SecimAlani.Oge(s));
-        SecimAlani.Sec(_kutu, secili);
-        Content = Ui.Etiketli(etiket, false, _kutu);
+        kutu = new ComboBox { IsEditable = true, IsTextSearchEnabled = true, StaysOpenOnEdit = true, MinWidth = 160 };
+        if (bosEtiket != null) kutu.Items.Add(SecimAlani.Oge(new SecimOgesi("", bosEtiket)));
+        foreach (var s in secenekler) kutu.Items.Add(SecimAlani.Oge(s));
+        SecimAlani.Sec(kutu, secili);
+        Content = Ui.Etiketli(etiket, false, kutu);
     }
 
     /// <summary>Seçili değer; yazılan metin bir öğeyle eşleşmiyorsa null.</summary>
-    public string? SeciliDeger => SecimAlani.Deger(_kutu);
+    public string? SeciliDeger => SecimAlani.Deger(kutu);
 }
 
 /// <summary>Etiketli metin kutusu; boşken soluk ipucu gösterir.</summary>
@@ -109,53 +109,53 @@ public class MetinAlani : ContentControl
 /// <summary>Etiketli onay kutusu.</summary>
 public class OnayAlani : ContentControl
 {
-    readonly CheckBox _kutu;
+    readonly CheckBox kutu;
 
     internal OnayAlani(string etiket, bool deger)
     {
         Focusable = false;
-        _kutu = new CheckBox
+        kutu = new CheckBox
         {
             IsChecked = deger,
             VerticalContentAlignment = VerticalAlignment.Center,
             Content = new TextBlock { Text = etiket, TextWrapping = TextWrapping.Wrap },
         };
-        Content = _kutu;
+        Content = kutu;
     }
 
     /// <summary>İşaretli mi.</summary>
-    public bool Deger => _kutu.IsChecked == true;
+    public bool Deger => kutu.IsChecked == true;
 }
 
 /// <summary>Etiketli tarih seçici.</summary>
 public class TarihAlani : ContentControl
 {
-    readonly DatePicker _kutu;
+    readonly DatePicker kutu;
 
     internal TarihAlani(string? etiket, DateTime? deger)
     {
         Focusable = false;
-        _kutu = new DatePicker { SelectedDate = deger };
-        Content = Ui.Etiketli(etiket, false, _kutu);
+        kutu = new DatePicker { SelectedDate = deger };
+        Content = Ui.Etiketli(etiket, false, kutu);
     }
 
     /// <summary>Seçili gün (saatsiz) ya da null.</summary>
-    public DateTime? Deger => _kutu.SelectedDate?.Date;
+    public DateTime? Deger => kutu.SelectedDate?.Date;
 }
 
 /// <summary>Etiketli tutar kutusu: Türkçe ("1.250,50") ya da noktalı ("1250.50") yazım kabul edilir.</summary>
 public class ParaAlani : ContentControl
 {
     static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
-    readonly TextBox _kutu;
-    readonly string _etiket;
+    readonly TextBox kutu;
+    readonly string etiket;
 
     internal ParaAlani(string? etiket, decimal? deger)
     {
         Focusable = false;
-        _etiket = etiket ?? "Tutar";
-        _kutu = new TextBox { Text = deger?.ToString("0.##", TrKultur) ?? "", TextAlignment = TextAlignment.Right, Padding = new Thickness(4, 3, 4, 3) };
-        Content = Ui.Etiketli(etiket, false, _kutu);
+        this.etiket = etiket ?? "Tutar";
+        kutu = new TextBox { Text = deger?.ToString("0.##", TrKultur) ?? "", TextAlignment = TextAlignment.Right, Padding = new Thickness(4, 3, 4, 3) };
+        Content = Ui.Etiketli(etiket, false, kutu);
     }
 
     /// <summary>Tutar; boşsa null. Okunamayan yazım sessizce "tutar yok" sayılmaz, <see cref="Hata"/> atılır.</summary>
@@ -163,10 +163,10 @@ public class ParaAlani : ContentControl
     {
         get
         {
-            var t = _kutu.Text.Replace("₺", "").Trim();
+            var t = kutu.Text.Replace("₺", "").Trim();
             if (t.Length == 0) return null;
             if (Alan.GirdidenAl(new Alan { Tur = "para" }, t) is decimal d) return d;
-            throw new Hata(_etiket + ": geçerli bir tutar yazın (örnek: 1250,50).");
+            throw new Hata(etiket + ": geçerli bir tutar yazın (örnek: 1250,50).");
         }
     }
 }
@@ -174,25 +174,25 @@ public class ParaAlani : ContentControl
 /// <summary>Tanımlı bir alanın etiketli girdisi ve satır içi hata yazısı.</summary>
 public class AlanGirdisi : ContentControl
 {
-    readonly TextBlock _hata;
+    readonly TextBlock hata;
 
     internal AlanGirdisi(string etiket, bool zorunlu, UIElement girdi)
     {
         Focusable = false;
-        _hata = Ui.Yazi("", false, 11.5, false, true);
-        _hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
-        _hata.Margin = new Thickness(0, 3, 0, 0);
-        _hata.Visibility = Visibility.Collapsed;
+        hata = Ui.Yazi("", false, 11.5, false, true);
+        hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        hata.Margin = new Thickness(0, 3, 0, 0);
+        hata.Visibility = Visibility.Collapsed;
         var yigin = Ui.Etiketli(etiket, zorunlu, girdi);
-        yigin.Children.Add(_hata);
+        yigin.Children.Add(hata);
         Content = yigin;
     }
 
     /// <summary>Hata iletisini gösterir; null gizler.</summary>
     public void HataGoster(string? ileti)
     {
-        _hata.Text = ileti ?? "";
-        _hata.Visibility = string.IsNullOrEmpty(ileti) ? Visibility.Collapsed : Visibility.Visible;
+        hata.Text = ileti ?? "";
+        hata.Visibility = string.IsNullOrEmpty(ileti) ? Visibility.Collapsed : Visibility.Visible;
     }
 
     /// <summary>Alan türüne göre formdaki varsayılan genişlik.</summary>
@@ -209,8 +209,8 @@ public class AlanGirdisi : ContentControl
 public sealed class AlanKontrolu
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    Func<object?> _oku = () => null;
-    Action<object?> _yaz = _ => { };
+    Func<object?> oku = () => null;
+    Action<object?> yaz = _ => { };
 
     AlanKontrolu() { }
 
@@ -218,7 +218,7 @@ public sealed class AlanKontrolu
     public AlanGirdisi Girdi { get; private set; } = null!;
 
     /// <summary>Türüne uygun değer (metin, long, decimal, "yyyy-MM-dd", 0/1); boşsa ya da gizliyse null.</summary>
-    public object? Deger => Gorunur ? _oku() : null;
+    public object? Deger => Gorunur ? oku() : null;
 
     /// <summary>Girdinin görünürlüğü (gizli alan formda yer tutmaz).</summary>
     public bool Gorunur
@@ -245,8 +245,8 @@ public sealed class AlanKontrolu
                 var cb = new CheckBox { Content = "Evet", Margin = new Thickness(0, 4, 0, 4) };
                 cb.Checked += (_, _) => k.Bildir();
                 cb.Unchecked += (_, _) => k.Bildir();
-                k._oku = () => cb.IsChecked == true ? 1L : 0L;
-                k._yaz = v => cb.IsChecked = v is bool b ? b : Cevir.Tam(v) == 1;
+                k.oku = () => cb.IsChecked == true ? 1L : 0L;
+                k.yaz = v => cb.IsChecked = v is bool b ? b : Cevir.Tam(v) == 1;
                 girdi = cb;
                 break;
             }
@@ -261,8 +261,8 @@ public sealed class AlanKontrolu
                     : (alan?.Secenekler ?? new List<Secenek>()).Select(s => new SecimOgesi(s.Deger, s.Etiket, s.Renk));
                 foreach (var s in secenekler) cb.Items.Add(SecimAlani.Oge(s));
                 cb.SelectionChanged += (_, _) => k.Bildir();
-                k._oku = () => SecimAlani.Deger(cb) is { } d ? (referans ? Cevir.Tam(d) : d) : null;
-                k._yaz = v => SecimAlani.Sec(cb, Cevir.Bos(v) ? null : Cevir.Metin(v));
+                k.oku = () => SecimAlani.Deger(cb) is { } d ? (referans ? Cevir.Tam(d) : d) : null;
+                k.yaz = v => SecimAlani.Sec(cb, Cevir.Bos(v) ? null : Cevir.Metin(v));
                 girdi = cb;
                 break;
             }
@@ -277,12 +277,12 @@ public sealed class AlanKontrolu
                     panel.Children.Add(cb);
                 }
                 var kutular = panel.Children.OfType<CheckBox>().ToList();
-                k._oku = () =>
+                k.oku = () =>
                 {
                     var secili = kutular.Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
                     return secili.Count == 0 ? null : string.Join(",", secili);
                 };
-                k._yaz = v =>
+                k.yaz = v =>
                 {
                     var degerler = Cevir.Metin(v).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                     foreach (var c in kutular) c.IsChecked = degerler.Contains((string)c.Tag);
@@ -294,8 +294,8 @@ public sealed class AlanKontrolu
             {
                 var dp = new DatePicker();
                 dp.SelectedDateChanged += (_, _) => k.Bildir();
-                k._oku = () => dp.SelectedDate?.ToString("yyyy-MM-dd", Inv);
-                k._yaz = v => dp.SelectedDate = Cevir.Tarih(v)?.Date;
+                k.oku = () => dp.SelectedDate?.ToString("yyyy-MM-dd", Inv);
+                k.yaz = v => dp.SelectedDate = Cevir.Tarih(v)?.Date;
                 girdi = dp;
                 break;
             }
@@ -314,19 +314,19 @@ public sealed class AlanKontrolu
                 if (tur == "numara") { tb.IsReadOnly = true; tb.ToolTip = "Kayıtta otomatik verilir"; }
                 if (tur == "tarih_saat") tb.ToolTip = "gg.aa.yyyy ss:dd";
                 tb.TextChanged += (_, _) => k.Bildir();
-                k._oku = () =>
+                k.oku = () =>
                 {
                     var t = tur == "uzun_metin" ? tb.Text : tb.Text.Trim();
                     if (t.Trim().Length == 0) return null;
                     return alan == null ? t : Alan.GirdidenAl(alan, t);
                 };
-                k._yaz = v => tb.Text = tur == "tarih_saat" && Cevir.Tarih(v) is { } z ? z.ToString("dd.MM.yyyy HH:mm", Inv) : Cevir.Metin(v);
+                k.yaz = v => tb.Text = tur == "tarih_saat" && Cevir.Tarih(v) is { } z ? z.ToString("dd.MM.yyyy HH:mm", Inv) : Cevir.Metin(v);
                 girdi = tb;
                 break;
             }
         }
         k.Girdi = new AlanGirdisi(alan?.Etiket ?? "", alan?.Zorunlu == true, girdi);
-        k._yaz(deger);
+        k.yaz(deger);
         return k;
     }
 

@@ -8,24 +8,24 @@ namespace CY.Arayuz;
 /// <see cref="EnAzGenislik"/> verilirse sütun sayısı, her sütun en az o genişlikte kalacak kadar azalır.</summary>
 public class EsitIzgara : Panel
 {
-    int _sutun = 2;
-    double _bosluk = 16;
-    double _enAz;
+    int sutun = 2;
+    double bosluk = 16;
+    double enAz;
 
     /// <summary>En çok sütun sayısı.</summary>
-    public int Sutun { get => _sutun; set { _sutun = Math.Max(1, value); InvalidateMeasure(); } }
+    public int Sutun { get => sutun; set { sutun = Math.Max(1, value); InvalidateMeasure(); } }
 
     /// <summary>Öğeler arası boşluk.</summary>
-    public double Bosluk { get => _bosluk; set { _bosluk = value; InvalidateMeasure(); } }
+    public double Bosluk { get => bosluk; set { bosluk = value; InvalidateMeasure(); } }
 
     /// <summary>Sütunun en az genişliği (0 = sınır yok).</summary>
-    public double EnAzGenislik { get => _enAz; set { _enAz = value; InvalidateMeasure(); } }
+    public double EnAzGenislik { get => enAz; set { enAz = value; InvalidateMeasure(); } }
 
     int SutunSayisi(double genislik)
     {
-        if (_enAz <= 0 || double.IsInfinity(genislik)) return _sutun;
-        int n = (int)Math.Floor((genislik + _bosluk) / (_enAz + _bosluk));
-        return Math.Clamp(n, 1, _sutun);
+        if (enAz <= 0 || double.IsInfinity(genislik)) return sutun;
+        int n = (int)Math.Floor((genislik + bosluk) / (enAz + bosluk));
+        return Math.Clamp(n, 1, sutun);
     }
 
     List<UIElement> Gorunenler() => InternalChildren.Cast<UIElement>().Where(c => c.Visibility != Visibility.Collapsed).ToList();
@@ -38,7 +38,7 @@ public class EsitIzgara : Panel
         var ogeler = Gorunenler();
         int n = SutunSayisi(availableSize.Width);
         double sutunG = double.IsInfinity(availableSize.Width) ? double.PositiveInfinity
-            : Math.Max(0, (availableSize.Width - _bosluk * (n - 1)) / n);
+            : Math.Max(0, (availableSize.Width - bosluk * (n - 1)) / n);
         double enGenis = 0, toplamY = 0;
         for (int i = 0; i < ogeler.Count; i += n)
         {
@@ -49,9 +49,9 @@ public class EsitIzgara : Panel
                 satirY = Math.Max(satirY, ogeler[j].DesiredSize.Height);
                 enGenis = Math.Max(enGenis, ogeler[j].DesiredSize.Width);
             }
-            toplamY += satirY + (i > 0 ? _bosluk : 0);
+            toplamY += satirY + (i > 0 ? bosluk : 0);
         }
-        double w = double.IsInfinity(availableSize.Width) ? enGenis * n + _bosluk * (n - 1) : availableSize.Width;
+        double w = double.IsInfinity(availableSize.Width) ? enGenis * n + bosluk * (n - 1) : availableSize.Width;
         return new Size(ogeler.Count == 0 ? 0 : w, toplamY);
     }
 
@@ -60,7 +60,7 @@ public class EsitIzgara : Panel
     {
         var ogeler = Gorunenler();
         int n = SutunSayisi(finalSize.Width);
-        double sutunG = Math.Max(0, (finalSize.Width - _bosluk * (n - 1)) / n);
+        double sutunG = Math.Max(0, (finalSize.Width - bosluk * (n - 1)) / n);
         double y = 0;
         for (int i = 0; i < ogeler.Count; i += n)
         {
@@ -68,8 +68,8 @@ public class EsitIzgara : Panel
             double satirY = 0;
             for (int j = i; j < son; j++) satirY = Math.Max(satirY, ogeler[j].DesiredSize.Height);
             for (int j = i; j < son; j++)
-                ogeler[j].Arrange(new Rect((j - i) * (sutunG + _bosluk), y, sutunG, satirY));
-            y += satirY + _bosluk;
+                ogeler[j].Arrange(new Rect((j - i) * (sutunG + bosluk), y, sutunG, satirY));
+            y += satirY + bosluk;
         }
         return finalSize;
     }
@@ -79,12 +79,12 @@ public class EsitIzgara : Panel
 internal sealed class FormPaneli : Panel
 {
     const double YatayBosluk = 12, DikeyBosluk = 10, VarsayilanGenislik = 720;
-    readonly Dictionary<UIElement, int> _birim = new();
+    readonly Dictionary<UIElement, int> birim = new();
 
     /// <summary>Alanı birim genişliğiyle (1-12) ekler.</summary>
     public void Ekle(UIElement oge, AlanGenisligi genislik)
     {
-        _birim[oge] = genislik switch
+        birim[oge] = genislik switch
         {
             AlanGenisligi.Yarim => 6,
             AlanGenisligi.UcteBir => 4,
@@ -103,7 +103,7 @@ internal sealed class FormPaneli : Panel
         foreach (UIElement c in InternalChildren)
         {
             if (c.Visibility == Visibility.Collapsed) continue;
-            int b = _birim.TryGetValue(c, out var x) ? x : 12;
+            int b = birim.TryGetValue(c, out var x) ? x : 12;
             if (dolu + b > 12) { satir++; dolu = 0; }
             sonuc.Add((c, satir, dolu, b));
             dolu += b;
@@ -153,9 +153,9 @@ internal sealed class FormPaneli : Panel
 /// <summary>Çocukları aralarında sabit boşlukla alt alta dizen yığın (sonradan eklenenler de aralıklı olur).</summary>
 internal sealed class AraliYigin : StackPanel
 {
-    readonly double _bosluk;
+    readonly double bosluk;
 
-    public AraliYigin(double bosluk) => _bosluk = bosluk;
+    public AraliYigin(double bosluk) => this.bosluk = bosluk;
 
     /// <summary>Görünür çocukların yükseklikleri ve aradaki boşluklar.</summary>
     protected override Size MeasureOverride(Size constraint)
@@ -167,7 +167,7 @@ internal sealed class AraliYigin : StackPanel
             c.Measure(new Size(constraint.Width, double.PositiveInfinity));
             if (c.Visibility == Visibility.Collapsed) continue;
             w = Math.Max(w, c.DesiredSize.Width);
-            h += c.DesiredSize.Height + (n++ > 0 ? _bosluk : 0);
+            h += c.DesiredSize.Height + (n++ > 0 ? bosluk : 0);
         }
         return new Size(w, h);
     }
@@ -180,7 +180,7 @@ internal sealed class AraliYigin : StackPanel
         foreach (UIElement c in InternalChildren)
         {
             if (c.Visibility == Visibility.Collapsed) { c.Arrange(new Rect(0, y, 0, 0)); continue; }
-            if (n++ > 0) y += _bosluk;
+            if (n++ > 0) y += bosluk;
             c.Arrange(new Rect(0, y, arrangeSize.Width, c.DesiredSize.Height));
             y += c.DesiredSize.Height;
         }

@@ -37,21 +37,21 @@ public class Simge : FrameworkElement
     /// <summary>Yeni simge; renk varsayılan olarak yazı fırçasıdır.</summary>
     public Simge() => SetResourceReference(RenkProperty, "TextBrush");
 
-    string _ad = "";
-    double _boyut = 16;
+    string ad = "";
+    double boyut = 16;
 
     /// <summary>Simge adı (bilinmeyen ad boş çizilir).</summary>
     public string Ad
     {
-        get => _ad;
-        set { _ad = value ?? ""; InvalidateVisual(); }
+        get => ad;
+        set { ad = value ?? ""; InvalidateVisual(); }
     }
 
     /// <summary>Kenar uzunluğu (piksel).</summary>
     public double Boyut
     {
-        get => _boyut;
-        set { _boyut = value; InvalidateMeasure(); InvalidateVisual(); }
+        get => boyut;
+        set { boyut = value; InvalidateMeasure(); InvalidateVisual(); }
     }
 
     /// <summary>Boya fırçası.</summary>

@@ -103,8 +103,7 @@ public static class Ui
     }
 
     /// <summary>Veri tablosu. Hücre metin, arayüz öğesi ya da null olabilir. <paramref name="onOpenRow"/> satır tıklanınca
-    /// satır sırasıyla çağrılır; <paramref name="seritli"/> satırları dönüşümlü boyar; <paramref name="satirRengi"/>
-    /// satıra renk adı verir; <paramref name="sikisik"/> hücre boşluklarını daraltır.</summary>
+    /// satır sırasıyla çağrılır; <paramref name="seritli"/> satırları dönüşümlü boyar.</summary>
     public static FrameworkElement Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar,
         IEnumerable<object?>? toplamSatiri = null, Action<int>? onOpenRow = null, string? emptyText = null,
         bool seritli = true, Func<int, string?>? satirRengi = null, bool sikisik = false)
@@ -116,7 +115,7 @@ public static class Ui
         var g = new Grid();
         foreach (var s in sutun) g.ColumnDefinitions.Add(new ColumnDefinition { Width = s.GridGenisligi(), MinWidth = s.EnAzGenislik });
         int sutunSayisi = Math.Max(1, sutun.Count);
-        var bosluk = sikisik ? new Thickness(8, 4, 8, 4) : new Thickness(10, 7, 10, 7);
+        var bosluk = new Thickness(10, 7, 10, 7);
 
         void Satir(int r, string? zemin, Thickness kenar, IReadOnlyList<object?> hucreler, bool baslik, bool kalin)
         {
@@ -153,7 +152,7 @@ public static class Ui
         Satir(0, "CardAltBrush", new Thickness(0, 0, 0, 1), sutun.Select(x => (object?)x.Baslik).ToList(), true, true);
         for (int r = 0; r < satir.Count; r++)
         {
-            string? zemin = satirRengi?.Invoke(r) is { } renk ? RenkPaleti.Anahtar(renk, "Zemin") : seritli && r % 2 == 1 ? "CardAltBrush" : null;
+            string? zemin = seritli && r % 2 == 1 ? "CardAltBrush" : null;
             Satir(r + 1, zemin, new Thickness(0, 0, 0, 1), satir[r], false, false);
         }
         if (toplamSatiri != null) Satir(satir.Count + 1, null, new Thickness(0, 1, 0, 0), toplamSatiri.ToList(), false, true);

@@ -12,9 +12,8 @@ public static class Cevir
     /// <summary>Okunan tarih biçimleri (önce ISO, sonra Türkçe yazım).</summary>
     static readonly string[] TarihBicimleri =
     [
-        "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
-        "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF",
-        "d.M.yyyy", "d.M.yyyy HH:mm", "d.M.yyyy HH:mm:ss", "d/M/yyyy", "d/M/yyyy HH:mm",
+        "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd",
+        "d.M.yyyy", "d.M.yyyy HH:mm", "d.M.yyyy HH:mm:ss",
     ];
 
     /// <summary>null → ""; diğerleri değişmez kültürle metin.</summary>

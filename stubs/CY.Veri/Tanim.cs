@@ -11,8 +11,6 @@ public sealed record Secenek(string Deger, string Etiket, string? Renk);
 /// <summary>Sayfa ya da rapor tanımı.</summary>
 public sealed class SayfaTanimi
 {
-    /// <summary>Sayfa kodu.</summary>
-    public string Kod { get; init; } = "";
     /// <summary>Başlık.</summary>
     public string Baslik { get; init; } = "";
     /// <summary>Simge adı.</summary>
@@ -242,7 +240,6 @@ public sealed class UygulamaTanimi
     static Dictionary<string, SayfaTanimi> SayfaOku(JsonElement kok, string ad) =>
         Nesne(kok, ad).ToDictionary(p => p.Name, p => new SayfaTanimi
         {
-            Kod = p.Name,
             Baslik = Metin(p.Value, "baslik") ?? p.Name,
             Ikon = Metin(p.Value, "ikon"),
             Roller = Dizi(p.Value, "roller"),

@@ -102,7 +102,12 @@ public static class HatirlatmaMerkeziSayfasi
             {
                 eylemler.Add(Ui.Buton("Randevu aç", "hayalet", null, () =>
                 {
-                    if (Gezgin.YeniKayit("randevu", new { aracId = aid, musteriId = mid, hizmetTuru = hizmet }).HasValue) b.Yenile();
+                    if (Gezgin.YeniKayit("randevu", new Dictionary<string, object>
+                    {
+                        ["arac_id"] = aid,
+                        ["musteri_id"] = mid,
+                        ["hizmet_turu"] = hizmet,
+                    }).HasValue) b.Yenile();
                 }));
             }
             eylemler.Add(Ui.Buton("Aracı aç", "hayalet", null, () => Gezgin.Ac("arac", aid)));
