@@ -168,7 +168,9 @@ public static partial class ServiceHelpers
             if (veri.Count > 0) Kodla(() => app.Kaydet("arac", veri, arac.Id, null, SessizKod));
         }
         if (teslim) YagDegisimKaydi(app, k);
-        long dosyaId = k.Tam("hasar_dosyasi_id");
+        long dosyaId = k.Tam("hasar_dosyasi_id"), eskiDosyaId = eski?.Tam("hasar_dosyasi_id") ?? 0;
+        if (eskiDosyaId != dosyaId && Bagli(app, "hasar_dosyasi", eskiDosyaId)?.Tam("is_emri_id") == k.Id)
+            Kodla(() => app.Kaydet("hasar_dosyasi", new Kayit { ["is_emri_id"] = null }, eskiDosyaId, null, SessizKod));
         if (Bagli(app, "hasar_dosyasi", dosyaId) is { } dosya
             && (dosya.Tam("is_emri_id") <= 0 || eski is null || k.Ondalik("genel_toplam") != eski.Ondalik("genel_toplam")))
         {
@@ -239,10 +241,12 @@ public static partial class ServiceHelpers
         }
     }
 
-    /// <summary>Teslim edilmiş iş emri silinemez.</summary>
+    /// <summary>Teslim edilmiş iş emri silinemez; silinenin takılı parçaları iptaldeki gibi stoğa döner.</summary>
     public static void IsEmriSilOnce(Kayit k, Uygulama app)
     {
         if (k.Metin("durum") == "teslim_edildi") throw new Hata("Teslim edilmiş iş emri silinemez.");
+        k["durum"] = "iptal";
+        StokMutabakat(app, k);
     }
 
     // ---------------- ariza_bulgu ----------------

@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace PlakaDefter.Tests;
 
-/// <summary>Servis akışları demo verisi üzerinde: tohumlama, teklifler, süre, hatırlatmalar, WhatsApp, usta ve garanti, ekran senaryoları.</summary>
+/// <summary>Servis akışları demo verisi üzerinde: tohumlama, teklifler, süre, hatırlatmalar, silme ve dosya taşıma, WhatsApp, usta ve garanti, ekran senaryoları.</summary>
 [Collection("demo")]
 public sealed class ServisTestleri(DemoVerisi demo)
 {
@@ -102,6 +102,36 @@ public sealed class ServisTestleri(DemoVerisi demo)
         App.Kaydet("bildirim_kayit", new Kayit { ["tur"] = "memnuniyet", ["is_emri_id"] = ie });
         Assert.True(Var("randevu", randevu) && Var("muayene", arac));
         Assert.False(Var("bakim", arac) || Var("memnuniyet", ie));
+    }
+
+    /// <summary>Silinen açık iş emrinin takılı parçası stoğa döner; başka hasar dosyasına taşınan iş emri eski dosyadan çözülür.</summary>
+    [Fact]
+    public void Silinen_is_emri_stogu_geri_verir_tasinan_is_emri_eski_dosyadan_cozulur()
+    {
+        long parca = App.Kaydet("parca", new Kayit { ["ad"] = "Yağ filtresi", ["stok_takip"] = 1 });
+        App.Kaydet("stok_hareket", new Kayit { ["parca_id"] = parca, ["tur"] = "alis", ["miktar"] = 10, ["birim_fiyat"] = 50 });
+        long ie = YeniIsEmri("34 SIL 710", new Kayit
+        {
+            ["tur"] = "parca", ["parca_id"] = parca, ["aciklama"] = "Yağ filtresi", ["miktar"] = 2, ["birim_fiyat"] = 80, ["kdv_orani"] = 20, ["parca_durumu"] = "takildi",
+        });
+        Assert.Equal(8, App.Bul("parca", parca)!.Ondalik("stok_miktari"));
+        App.Sil("is_emri", ie);
+        Assert.Equal(10, App.Bul("parca", parca)!.Ondalik("stok_miktari"));
+
+        long ie2 = YeniIsEmri("34 HSR 711", Kalem("Kaporta onarımı", 6000));
+        long arac = App.Bul("is_emri", ie2)!.Tam("arac_id");
+        long sigorta = App.Kaydet("musteri", new Kayit { ["ad_unvan"] = "Taşıma Sigorta", ["tur"] = "sigorta_sirketi" });
+        long hd1 = App.Kaydet("hasar_dosyasi", new Kayit
+        {
+            ["sigorta_turu"] = "kasko", ["arac_id"] = arac, ["sigorta_sirketi_id"] = sigorta, ["is_emri_id"] = ie2, ["eksper_onay_tutar"] = 5000, ["muafiyet_tutar"] = 500,
+        });
+        long hd2 = App.Kaydet("hasar_dosyasi", new Kayit { ["sigorta_turu"] = "trafik_karsi_taraf", ["arac_id"] = arac, ["sigorta_sirketi_id"] = sigorta, ["eksper_onay_tutar"] = 3000 });
+        Assert.Equal(2700, App.Bul("is_emri", ie2)!.Ondalik("musteri_payi"));
+        App.Kaydet("is_emri", new Kayit { ["hasar_dosyasi_id"] = hd2 }, ie2);
+        Assert.True(App.Bul("hasar_dosyasi", hd1)!.Bos("is_emri_id"));
+        App.Kaydet("kasa_hareket", new Kayit { ["yon"] = "tahsilat", ["hasar_dosyasi_id"] = hd1, ["tutar"] = 1000 });
+        var son = App.Bul("is_emri", ie2)!;
+        Assert.Equal((hd2, 4200m), (son.Tam("hasar_dosyasi_id"), son.Ondalik("musteri_payi")));
     }
 
     [Fact]
