@@ -50,8 +50,8 @@ public static class PdBelgeler
             enc.Frames.Add(BitmapFrame.Create(rtb));
             using var ms = new MemoryStream();
             enc.Save(ms);
-            // piksel (150 dpi) → milimetre → nokta
-            b.Gorsel(ms.ToArray(), (float)(yuksek / (150 / 25.4) * (72f / 25.4f)), (float)(geniss / (150 / 25.4) * (72f / 25.4f)));
+            // piksel (300 dpi) → milimetre → nokta
+            b.Gorsel(ms.ToArray(), (float)(yuksek / (300 / 25.4) * (72f / 25.4f)), (float)(geniss / (300 / 25.4) * (72f / 25.4f)));
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or NotSupportedException or ArgumentException) { }
     }

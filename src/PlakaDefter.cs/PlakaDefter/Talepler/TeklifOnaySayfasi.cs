@@ -221,7 +221,7 @@ public static class TeklifOnaySayfasi
     private static object Bekleyenler(Uygulama app)
     {
         var tekRows = new List<object[]>();
-        foreach (var t in app.Listele("teklif", new Kosul { ["durum"] = new[] { "taslak", "gonderildi", "goruntulendi", "suresi_doldu" }, ["kilitli"] = 0 }, "tarih DESC", 60))
+        foreach (var t in app.Listele("teklif", new Kosul { ["durum"] = new[] { "taslak", "gonderildi", "goruntulendi" }, ["kilitli"] = 0 }, "tarih DESC", 60))
         {
             var ie = app.Bul("is_emri", t.Tam("is_emri_id"));
             if (ie == null || !ServiceHelpers.AcikMi(ie["durum"])) continue;

@@ -232,7 +232,7 @@ public static class PdRaporlar
     public static object Sigorta(Uygulama app, SayfaBaglami baglam)
     {
         var dosyalar = app.Listele("hasar_dosyasi", new Kosul { ["durum not in"] = new[] { "kapandi", "reddedildi" } }, orderBy: "fatura_tarihi ASC");
-        var sirketler = new List<(string Ad, int Dosya, decimal Talep, decimal Eksper, decimal Muafiyet, decimal Alacak)>();
+        var sirketler = new List<(string Ad, long Id, int Dosya, decimal Talep, decimal Eksper, decimal Muafiyet, decimal Alacak)>();
         var dilimToplam = YasDilim.ToDictionary(d => d.Id, _ => 0m);
         var satirlar = new List<object?[]>();
         var bugun = Tr.Bugun();
@@ -244,10 +244,10 @@ public static class PdRaporlar
             var gecen = faturalandi ? Tr.GunFarki(k["fatura_tarihi"], bugun) : -1;
             var dilim = faturalandi ? YasDilimi(gecen) : "vadesi_gelmedi";
             var sirket = k.Bos("sigorta_sirketi_id") ? "Belirtilmemiş" : app.GorunumAdi("musteri", k.Tam("sigorta_sirketi_id"));
-            var i = sirketler.FindIndex(x => x.Ad == sirket);
-            if (i < 0) { sirketler.Add((sirket, 0, 0, 0, 0, 0)); i = sirketler.Count - 1; }
+            var i = sirketler.FindIndex(x => x.Id == k.Tam("sigorta_sirketi_id"));
+            if (i < 0) { sirketler.Add((sirket, k.Tam("sigorta_sirketi_id"), 0, 0, 0, 0, 0)); i = sirketler.Count - 1; }
             var s = sirketler[i];
-            sirketler[i] = (sirket, s.Dosya + 1, s.Talep + k.Ondalik("servis_talep_tutar"), s.Eksper + k.Ondalik("eksper_onay_tutar"), s.Muafiyet + k.Ondalik("muafiyet_tutar"), s.Alacak + alacak);
+            sirketler[i] = (sirket, s.Id, s.Dosya + 1, s.Talep + k.Ondalik("servis_talep_tutar"), s.Eksper + k.Ondalik("eksper_onay_tutar"), s.Muafiyet + k.Ondalik("muafiyet_tutar"), s.Alacak + alacak);
             if (faturalandi) dilimToplam[dilim] += alacak;
             satirlar.Add(new object?[] { PdArayuz.Kalin(k.Metin("dosya_no"), 12.8), sirket, app.GorunumAdi("arac", k.Tam("arac_id")), PdArayuz.SecimRozeti(app, "hasar_dosyasi", "durum", k["durum"]), Tr.TarihBicim(k["fatura_tarihi"]), faturalandi ? (object)(gecen.ToString(Inv) + " gün") : Ui.Yazi("fatura yok", true, 12.5, false, false), PdArayuz.Kalin(Tr.ParaBicim(alacak), 12.8) });
         }
@@ -286,7 +286,7 @@ public static class PdRaporlar
             var kalan = i.Ondalik("kalan");
             dilimToplam[dilim] += kalan;
             var ad = m?.Metin("ad_unvan") ?? "?";
-            var j = musteri.FindIndex(x => x.Ad == ad);
+            var j = musteri.FindIndex(x => x.Id == i.Tam("musteri_id"));
             if (j < 0) { musteri.Add((ad, i.Tam("musteri_id"), YasDilim.ToDictionary(d => d.Id, _ => 0m))); j = musteri.Count - 1; }
             musteri[j].D[dilim] += kalan;
             satirlar.Add(new object?[] { PdArayuz.Kalin(i.Metin("is_emri_no"), 12.8), ad, i.Metin("plaka"), Tr.TarihBicim(i["teslim_tarihi"]), Tr.TarihBicim(vade), gecen > 0 ? PdArayuz.Renkli(gecen.ToString(Inv) + " gün", "DangerBrush", 12.8, false, false) : (object)Ui.Yazi("—", true, 12.8, false, true), PdArayuz.Kalin(Tr.ParaBicim(kalan), 12.8) });
