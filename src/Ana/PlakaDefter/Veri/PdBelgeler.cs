@@ -51,7 +51,7 @@ public static class PdBelgeler
             using var ms = new MemoryStream();
             enc.Save(ms);
             // piksel (300 dpi) → milimetre → nokta
-            b.Gorsel(ms.ToArray(), (float)(yuksek / (300 / 25.4) * (72f / 25.4f)), (float)(geniss / (300 / 25.4) * (72f / 25.4f)));
+            b.Gorsel(ms.ToArray(), (float)(yuksek / mm * (72f / 25.4f)), (float)(geniss / mm * (72f / 25.4f)));
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or NotSupportedException or ArgumentException) { }
     }
