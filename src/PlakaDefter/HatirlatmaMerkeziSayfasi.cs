@@ -48,7 +48,7 @@ public static class HatirlatmaMerkeziSayfasi
         foreach (var h in list)
         {
             hedefler.Add((h.VarlikAdi, h.VarlikId));
-            object issueText;
+            object teyitHucresi;
             if (h.VarlikAdi == "randevu" && randevuYazar)
             {
                 var rid = h.VarlikId;
@@ -80,7 +80,7 @@ public static class HatirlatmaMerkeziSayfasi
                         b.Yenile();
                     });
                 }
-                var cl = new System.Collections.Generic.List<System.Windows.UIElement>
+                var teyitDugmeleri = new System.Collections.Generic.List<System.Windows.UIElement>
                 {
                     durumButonu("teyit_edildi", "Teyit edildi", "hayalet"),
                     durumButonu("gelmedi", "Gelmedi", "hayalet"),
@@ -88,12 +88,12 @@ public static class HatirlatmaMerkeziSayfasi
                     Ui.Buton("Hızlı kabul", "ana", null,
                         () => Gezgin.Sayfa("hizli-kabul", new AppointmentIdArg<long>(rid))),
                 };
-                issueText = PdArayuz.Sira(cl.ToArray());
+                teyitHucresi = PdArayuz.Sira(teyitDugmeleri.ToArray());
             }
             else
             {
                 var m = musteri(h.MusteriId);
-                issueText = Ui.Yazi($"„{m?.Metin("ad_unvan")}“", true);
+                teyitHucresi = Ui.Yazi($"„{m?.Metin("ad_unvan")}“", true);
             }
             long aid = h.AracId, mid = h.MusteriId;
             var hizmet = sekme switch { "bakim" => "periyodik_bakim", "muayene" => "muayene_oncesi_kontrol", "kampanya" => "lastik", _ => null };
@@ -115,7 +115,7 @@ public static class HatirlatmaMerkeziSayfasi
             {
                 PdArayuz.Kalin(h.Baslik),
                 Ui.Yazi(h.Aciklama, false, 12.5, false, true),
-                issueText, PdArayuz.Sira(eylemler.ToArray()),
+                teyitHucresi, PdArayuz.Sira(eylemler.ToArray()),
             });
         }
         // Satıra tıklanınca ilgili kaydın ekranı açılır.

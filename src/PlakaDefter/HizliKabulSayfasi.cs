@@ -185,12 +185,12 @@ namespace PlakaDefter
                 ["hasar_dosyasi_id"] = acikDosya?.Id,
                 ["is_turu"] = isTuru
             };
-            var ad = app.Varlik("is_emri");
+            var isEmriTanim = app.Varlik("is_emri");
             var kontroller = new Dictionary<string, AlanKontrolu>(StringComparer.Ordinal);
             var alanlar = new List<(UIElement, AlanGenisligi)>();
             foreach (string alan in FormAlanlari)
             {
-                var tanim = ad.Alan(alan);
+                var tanim = isEmriTanim.Alan(alan);
                 var denetim = Ui.AlanGirdisi(app, tanim, dolgu.TryGetValue(alan, out var d) ? d : null);
                 kontroller[alan] = denetim;
                 alanlar.Add((denetim.Girdi, AlanGirdisi.Genislik(tanim)));

@@ -81,7 +81,7 @@ public static class ParcaTakipSayfasi
             var k = s.Kalem; var pk = s.Parca;
             var takipli = pk is not null && pk.Tam("stok_takip") == 1;
             var yeterli = takipli && pk!.Ondalik("stok_miktari") >= k.Ondalik("miktar");
-            object? durumDugmesi = null;
+            object? durumSecimi = null;
             if (yazabilir)
             {
                 // Satır içi durum seçimi: "Takıldı" stok düşer; iptal edilen iş emri geri verir.
@@ -91,7 +91,7 @@ public static class ParcaTakipSayfasi
                     k.MetinVeyaNull("parca_durumu"));
                 alan.Width = 170;
                 secimler.Add((k, alan));
-                durumDugmesi = alan;
+                durumSecimi = alan;
             }
             var ieId = s.Ie.Id;
             return new object?[]
@@ -112,7 +112,7 @@ public static class ParcaTakipSayfasi
                 k.Bos("parca_durumu") ? null
                     : Ui.Rozet(ServiceHelpers.Etiket(ServiceHelpers.ParcaDurum, k["parca_durumu"]),
                         ServiceHelpers.Renk(ServiceHelpers.ParcaDurumRenk, k["parca_durumu"]), true),
-                durumDugmesi,
+                durumSecimi,
             };
         }).ToList();
 
@@ -132,12 +132,12 @@ public static class ParcaTakipSayfasi
                     if (!app.Kimlik.Izin("parca", "oku") ||
                         app.Kimlik.Rol is not ("yonetici" or "depo" or "danisman"))
                         throw new Hata("Bu işlem için yetkiniz yok.");
-                    foreach (var (ek, alan) in secimler)
+                    foreach (var (kalem, alan) in secimler)
                         if (!string.IsNullOrEmpty(alan.SeciliDeger) &&
                             alan.SeciliDeger != app.Db.DegerMetin(
-                                "SELECT `parca_durumu` FROM `is_emri_kalem` WHERE `id` = ?", ek.Id))
+                                "SELECT `parca_durumu` FROM `is_emri_kalem` WHERE `id` = ?", kalem.Id))
                         {
-                            ServiceHelpers.ParcaDurumAyarla(app, ek.Id, alan.SeciliDeger);
+                            ServiceHelpers.ParcaDurumAyarla(app, kalem.Id, alan.SeciliDeger);
                             n++;
                         }
                 }))
@@ -169,10 +169,10 @@ public static class ParcaTakipSayfasi
                 ? PdArayuz.WaDugmesi(app, new ServiceHelpers.WaVerisi("parca_siparis", ted.MetinVeyaNull("telefon"),
                     string.Join("\n", satirlarMetin)), "Siparişi WhatsApp ile gönder", "basari")
                 : Ui.Yazi("Parça kartında tedarikçi seçin", true, 12);
-            var tablo2 = Ui.Tablo(new TabloSutunu[] { new("Parça", false, "2*", 0, true), "OEM", "Miktar:sag", new("Araç") },
+            var siparisTablosu = Ui.Tablo(new TabloSutunu[] { new("Parça", false, "2*", 0, true), "OEM", "Miktar:sag", new("Araç") },
                 kalemler.Select(s => (IEnumerable<object?>)new object?[] { s.Kalem.Metin("aciklama"), s.Parca?.Metin("oem_no"), Tr.SayiKisa(s.Kalem["miktar"]), s.Ie.Metin("plaka") }).ToList(),
                 null, null, "Kayıt bulunamadı.");
-            tedarikKartlari.Add(Ui.Kart(tablo2, (ted?.Metin("unvan") ?? "Tedarikçi belirtilmemiş") + $" ({kalemler.Count.ToString(Inv)})", aksiyon));
+            tedarikKartlari.Add(Ui.Kart(siparisTablosu, (ted?.Metin("unvan") ?? "Tedarikçi belirtilmemiş") + $" ({kalemler.Count.ToString(Inv)})", aksiyon));
         }
 
         var sekme = PdArayuz.Segment(Sekmeler, filtre, k => { b.Parametreler["durum"] = k; b.Yenile(); });

@@ -98,9 +98,9 @@ public static class PdArayuz
         izgara.ColumnDefinitions.Add(new ColumnDefinition());
         if (rozet is FrameworkElement fe) { fe.Margin = new Thickness(0, 0, 8, 0); fe.VerticalAlignment = VerticalAlignment.Top; }
         izgara.Children.Add(rozet);
-        var yol = Ui.Yazi(metin, soluk, 12.5, sar: true);
-        Grid.SetColumn(yol, 1);
-        izgara.Children.Add(yol);
+        var yazi = Ui.Yazi(metin, soluk, 12.5, sar: true);
+        Grid.SetColumn(yazi, 1);
+        izgara.Children.Add(yazi);
         return izgara;
     }
 

@@ -25,10 +25,10 @@ public static class PdBelgeler
             const double huc = 15.5 * mm, yuks = 11.5 * mm, bosl = 1 * mm;
             var s = Math.Min(5, mevcutlar.Count);
             var sat = (mevcutlar.Count + 4) / 5;
-            var geniss = (int)Math.Ceiling(s * huc + (s - 1) * bosl);
-            var yuksek = (int)Math.Ceiling(sat * yuks + (sat - 1) * bosl);
-            var cz = new DrawingVisual();
-            using (var dc = cz.RenderOpen())
+            var genislik = (int)Math.Ceiling(s * huc + (s - 1) * bosl);
+            var yukseklik = (int)Math.Ceiling(sat * yuks + (sat - 1) * bosl);
+            var cizim = new DrawingVisual();
+            using (var dc = cizim.RenderOpen())
             {
                 var kalem = new Pen(new SolidColorBrush(Color.FromRgb(209, 213, 219)), 1.5);
                 for (var i = 0; i < mevcutlar.Count; i++)
@@ -44,14 +44,14 @@ public static class PdBelgeler
                     dc.DrawRoundedRectangle(null, kalem, t, 6, 6);
                 }
             }
-            var rtb = new RenderTargetBitmap(geniss, yuksek, 96, 96, PixelFormats.Pbgra32);
-            rtb.Render(cz);
+            var rtb = new RenderTargetBitmap(genislik, yukseklik, 96, 96, PixelFormats.Pbgra32);
+            rtb.Render(cizim);
             var enc = new PngBitmapEncoder();
             enc.Frames.Add(BitmapFrame.Create(rtb));
             using var ms = new MemoryStream();
             enc.Save(ms);
             // piksel (300 dpi) → milimetre → nokta
-            b.Gorsel(ms.ToArray(), (float)(yuksek / mm * (72f / 25.4f)), (float)(geniss / mm * (72f / 25.4f)));
+            b.Gorsel(ms.ToArray(), (float)(yukseklik / mm * (72f / 25.4f)), (float)(genislik / mm * (72f / 25.4f)));
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or NotSupportedException or ArgumentException) { }
     }
@@ -211,7 +211,7 @@ public static class PdBelgeler
             }), [2, 3, 4, 5, 6]);
         }
 
-        var vade = ServiceHelpers.Yuvarla(ie.Ondalik("genel_toplam") - ie.Ondalik("musteri_payi"), 2);
+        var karsilanan = ServiceHelpers.Yuvarla(ie.Ondalik("genel_toplam") - ie.Ondalik("musteri_payi"), 2);
         var toplamlar = new List<(string Ad, string Deger)>
         {
             ("Parça + dış hizmet", Tr.ParaBicim(ie["parca_toplam"])),
@@ -220,8 +220,8 @@ public static class PdBelgeler
             ("KDV", Tr.ParaBicim(ie["kdv_toplam"])),
             ("Genel toplam", Tr.ParaBicim(ie["genel_toplam"])),
         };
-        if (vade > 0.009m)
-            toplamlar.Add((ie.Metin("odeme_turu") == "garanti" ? "Garanti kapsamı" : "Sigorta tarafından ödenecek", "− " + Tr.ParaBicim(vade)));
+        if (karsilanan > 0.009m)
+            toplamlar.Add((ie.Metin("odeme_turu") == "garanti" ? "Garanti kapsamı" : "Sigorta tarafından ödenecek", "− " + Tr.ParaBicim(karsilanan)));
         toplamlar.Add(("Ödenen", Tr.ParaBicim(ie["odenen"])));
         toplamlar.Add(("Kalan", Tr.ParaBicim(ie["kalan"])));
         b.Toplamlar(toplamlar);

@@ -19,7 +19,7 @@ public static class PdDemo
         public int? FindingIndex;
         public string? Not, Durum;
         public long? Usta;
-        public bool ReturnOld;
+        public bool Rejected;
     }
 
     /// <summary>Parça kartı ve açılış stoku satırı.</summary>
@@ -105,7 +105,7 @@ public static class PdDemo
         var uUsta = app.KullaniciOlustur("Hüseyin Kara", "usta@demo.local", "Demo1234", "usta");
         c.UDepo = app.KullaniciOlustur("Murat Şen", "depo@demo.local", "Demo1234", "depo");
         var uMuh = app.KullaniciOlustur("Elif Yıldırım", "muhasebe@demo.local", "Demo1234", "muhasebe");
-        foreach (var (kod, ad, gorev, uz, uid, ip, pp, (saat, gun)) in new (string, string, string, string?, long?, int, int, (int, int))[]
+        foreach (var (kod, ad, gorev, uz, uid, ip, pp, (maliyet, gun)) in new (string, string, string, string?, long?, int, int, (int, int))[]
         {
             ("huseyin", "Hüseyin Kara", "usta", "mekanik,sanziman", uUsta, 10, 3, (380, -2900)),
             ("serkan", "Serkan Öztürk", "usta", "elektrik,klima", null, 10, 3, (360, -1500)),
@@ -125,7 +125,7 @@ public static class PdDemo
                 ["kullanici_id"] = uid,
                 ["iscilik_prim_orani"] = ip,
                 ["parca_prim_orani"] = pp,
-                ["saatlik_maliyet"] = saat,
+                ["saatlik_maliyet"] = maliyet,
                 ["ise_giris"] = Gun(gun),
                 ["aktif"] = 1
             });
@@ -315,7 +315,7 @@ public static class PdDemo
             new() { PartKey = "hf" }
         };
         if (dizel) l.Add(new() { PartKey = "yakf" });
-        l.Add(new() { PartKey = "pf", Priority = "onerilen", FindingIndex = 0, ReturnOld = polenRet });
+        l.Add(new() { PartKey = "pf", Priority = "onerilen", FindingIndex = 0, Rejected = polenRet });
         l.Add(new() { LineKind = "iscilik", Description = "Periyodik bakım işçiliği", Quantity = dizel ? 1.5m : 1 });
         l.AddRange(ek);
         return l.ToArray();
@@ -354,7 +354,7 @@ public static class PdDemo
         for (int i = 0; i < o.Paket.Length; i++)
         {
             kalemler.Add(Kalem(c, o.Paket[i], bulgular));
-            if (o.Paket[i].ReturnOld) reddedilen.Add(i);
+            if (o.Paket[i].Rejected) reddedilen.Add(i);
         }
         long tid = TeklifAc(c, ie, kalemler, Ekle(o.Kabul, 1.5));
         Onayla(c, tid, reddedilen.ToArray(), o.Onaylayan ?? app.GorunumAdi("musteri", app.Bul("is_emri", ie).Tam("musteri_id")), o.Kanal ?? "yuz_yuze", Ekle(o.Kabul, 2));
@@ -362,8 +362,8 @@ public static class PdDemo
         {
             Teslim(c, ie, o.Teslim, o.ExtraKm);
             var r = app.Bul("is_emri", ie);
-            decimal toplam = r.Ondalik("musteri_payi");
-            if (o.OdemeOrani > 0m) Tahsil(c, ie, toplam * o.OdemeOrani, o.OdemeTarihi ?? o.Teslim, o.Yontem);
+            decimal musteriPayi = r.Ondalik("musteri_payi");
+            if (o.OdemeOrani > 0m) Tahsil(c, ie, musteriPayi * o.OdemeOrani, o.OdemeTarihi ?? o.Teslim, o.Yontem);
         }
         return ie;
     }

@@ -174,7 +174,7 @@ public static class PdRaporlar
             ["tarih >="] = bas + " 00:00:00", ["tarih <="] = bit + " 23:59:59", ["durum !="] = "iptal",
         }, orderBy: "tarih ASC");
         int gonderilen = 0, kalemOnay = 0, kalemRet = 0;
-        decimal genelToplam = 0, onaylanTutar = 0;
+        decimal genelToplam = 0, onaylananTutar = 0;
         var oncelik = new Dictionary<string, (int onay, int toplam)>(StringComparer.Ordinal)
         { ["zorunlu"] = (0, 0), ["onerilen"] = (0, 0) };
         var sureSaat = new List<double>();
@@ -188,7 +188,7 @@ public static class PdRaporlar
             if (durum == "taslak") continue;
             gonderilen++;
             genelToplam += t.Ondalik("genel_toplam");
-            onaylanTutar += t.Ondalik("onaylanan_tutar");
+            onaylananTutar += t.Ondalik("onaylanan_tutar");
             var ad = app.KullaniciAdi(t.TamVeyaNull("olusturan_id"));
             if (string.IsNullOrWhiteSpace(ad)) ad = "Sistem";
             var k = danismanlar.FindIndex(x => x.Ad == ad);
@@ -197,12 +197,12 @@ public static class PdRaporlar
             if (!t.Bos("gonderim_zamani") && !t.Bos("onay_zamani")
                 && Cevir.Tarih(t["onay_zamani"]) is { } kr && Cevir.Tarih(t["gonderim_zamani"]) is { } yz)
                 sureSaat.Add(Math.Max(0, (kr - yz).TotalHours));
-            foreach (var k2 in app.Kalemler("teklif", t.Id))
+            foreach (var kalem in app.Kalemler("teklif", t.Id))
             {
-                var karar = k2.Metin("musteri_karari");
+                var karar = kalem.Metin("musteri_karari");
                 if (karar is not ("onay" or "ret")) continue;
                 if (karar == "onay") kalemOnay++; else kalemRet++;
-                var oncelikAnahtari = k2.Metin("oncelik") == "zorunlu" ? "zorunlu" : "onerilen";
+                var oncelikAnahtari = kalem.Metin("oncelik") == "zorunlu" ? "zorunlu" : "onerilen";
                 var (onay, topl) = oncelik[oncelikAnahtari];
                 oncelik[oncelikAnahtari] = (onay + (karar == "onay" ? 1 : 0), topl + 1);
             }
@@ -211,7 +211,7 @@ public static class PdRaporlar
         var ozet = Ui.Izgara(new UIElement[]
         {
             Ui.Istatistik("Gönderilen teklif", Tr.SayiBicim(gonderilen), "gonder", "mavi", Tr.ParaBicim(genelToplam)),
-            Ui.Istatistik("Onaylanan tutar", Tr.ParaBicim(onaylanTutar), "onay", "yesil", "Tutar dönüşümü " + ServiceHelpers.YuzdeMetin(onaylanTutar, genelToplam)),
+            Ui.Istatistik("Onaylanan tutar", Tr.ParaBicim(onaylananTutar), "onay", "yesil", "Tutar dönüşümü " + ServiceHelpers.YuzdeMetin(onaylananTutar, genelToplam)),
             Ui.Istatistik("Kalem ret oranı", ServiceHelpers.YuzdeMetin(kalemRet, kalemOnay + kalemRet), "kapat", "turuncu", kalemRet.ToString(Inv) + " / " + (kalemOnay + kalemRet).ToString(Inv) + " kalem"),
             Ui.Istatistik("Ortalama onay süresi", sureSaat.Count > 0 ? ServiceHelpers.SureMetin(ort) : "—", "saat", "mor", "Gönderimden karara"),
         }, 4, 16, 190);
@@ -301,13 +301,13 @@ public static class PdRaporlar
         var toplamMusteri = new List<object?> { "Toplam" };
         toplamMusteri.AddRange(YasDilim.Select(d => (object?)Tr.ParaBicim(dilimToplam[d.Id])));
         toplamMusteri.Add(Tr.ParaBicim(dilimToplam.Values.Sum()));
-        var cari = new List<TabloSutunu> { "Müşteri" };
-        cari.AddRange(YasDilim.Select(d => new TabloSutunu(d.Etiket, true, "Auto", 0, false)));
-        cari.Add(new TabloSutunu("Toplam", true, "Auto", 0, false));
+        var sutunlar = new List<TabloSutunu> { "Müşteri" };
+        sutunlar.AddRange(YasDilim.Select(d => new TabloSutunu(d.Etiket, true, "Auto", 0, false)));
+        sutunlar.Add(new TabloSutunu("Toplam", true, "Auto", 0, false));
         var noktalar = YasDilim.Select(d => (d.Etiket, (double)ServiceHelpers.Yuvarla(dilimToplam[d.Id], 2))).ToList();
 
         return Ui.Dikey(16,
-            Ui.Kart(Ui.Dikey(12, Ui.CubukGrafik(noktalar, "para", 180, "ana"), Ui.Tablo(cari, satirMusteri, satirMusteri.Count > 0 ? toplamMusteri : null,
+            Ui.Kart(Ui.Dikey(12, Ui.CubukGrafik(noktalar, "para", 180, "ana"), Ui.Tablo(sutunlar, satirMusteri, satirMusteri.Count > 0 ? toplamMusteri : null,
                 onOpenRow: i => Gezgin.Ac("musteri", musteri[i].Id), emptyText: "Kalan bakiyesi olan teslim edilmiş iş emri yok.")), "Müşteri bazında"),
             Ui.Kart(Ui.Tablo(new TabloSutunu[] { new TabloSutunu("İş emri", false, "Auto", 0, false), "Müşteri", new TabloSutunu("Plaka", false, "Auto", 0, false), new TabloSutunu("Teslim", false, "Auto", 0, false), new TabloSutunu("Vade", false, "Auto", 0, false), new TabloSutunu("Gecikme", false, "Auto", 0, false), "Kalan:sag" }, satirlar,
                     onOpenRow: i => Gezgin.Ac("is_emri", islerListe[i].Id), emptyText: "Açık bakiye yok."), "İş emirleri"));
@@ -320,16 +320,16 @@ public static class PdRaporlar
         var kritikListe = ServiceHelpers.KritikStok(app);
         var kritik = kritikListe.Select(p => (object?[])[p.Metin("ad"), p.Metin("oem_no"), p.Metin("raf_yeri"), PdArayuz.Renkli(Tr.SayiKisa(p["stok_miktari"]), "DangerBrush", 12.8, true, false), Tr.SayiKisa(p["min_stok"]),
             p.Bos("tedarikci_id") ? "" : app.GorunumAdi("tedarikci", p.Tam("tedarikci_id")) ]).ToList();
-        var e = Saat.Simdi.AddDays(-90).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        var esik = Saat.Simdi.AddDays(-90).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         var hareketsiz = new List<object?[]>();
         foreach (var p in stok)
         {
             if (p.Ondalik("stok_miktari") <= 0) continue;
             var son = app.Db.DegerMetin("SELECT MAX(`tarih`) FROM `stok_hareket` WHERE `parca_id` = ? AND `tur` <> 'alis'", p.Id);
-            if (son == null || string.CompareOrdinal(son, e) < 0)
+            if (son == null || string.CompareOrdinal(son, esik) < 0)
                 hareketsiz.Add(new object?[] { p.Metin("ad"), Tr.SayiKisa(p["stok_miktari"]), Tr.ParaBicim(p.Ondalik("stok_miktari") * p.Ondalik("alis_fiyati")), son == null ? "hiç kullanılmadı" : Tr.TarihBicim(son) });
         }
-        var cikis = app.Db.Satirlar("SELECT `parca_id`, SUM(-`miktar`) AS adet, COUNT(*) AS kez FROM `stok_hareket` WHERE `tur` = 'is_emri_cikis' AND `tarih` >= ? GROUP BY `parca_id` ORDER BY adet DESC LIMIT 10", e);
+        var cikis = app.Db.Satirlar("SELECT `parca_id`, SUM(-`miktar`) AS adet, COUNT(*) AS kez FROM `stok_hareket` WHERE `tur` = 'is_emri_cikis' AND `tarih` >= ? GROUP BY `parca_id` ORDER BY adet DESC LIMIT 10", esik);
         var satirCikis = cikis.Select(r => (object?[])[app.GorunumAdi("parca", r.Tam("parca_id")), Tr.SayiKisa(r["adet"]), r.Tam("kez").ToString(Inv)]).ToList();
         var ozet = Ui.Izgara(new UIElement[]
         {
@@ -369,7 +369,7 @@ public static class PdRaporlar
     {
         var kosul = new Kosul { ["tarih >="] = yil.ToString(Inv) + "-01-01", ["tarih <="] = yil.ToString(Inv) + "-12-31" };
         var kayitlar = app.Listele("yag_degisim", kosul, orderBy: "tarih ASC");
-        var aracIdleri = new HashSet<string>(StringComparer.Ordinal);
+        var plakalar = new HashSet<string>(StringComparer.Ordinal);
         decimal yeni = 0, atik = 0;
         int bekliyor = 0;
         var aylar = Enumerable.Range(1, 12).Select(a => Tr.AltMetin(Tr.AyAdi(a), 0, 3)).ToList();
@@ -377,7 +377,7 @@ public static class PdRaporlar
         var satirlar = new List<object?[]>();
         foreach (var y in kayitlar)
         {
-            aracIdleri.Add(y.Metin("plaka"));
+            plakalar.Add(y.Metin("plaka"));
             yeni += y.Ondalik("yeni_yag_litre");
             atik += y.Ondalik("atik_yag_litre");
             if (y.Metin("bildirim_durumu") == "bekliyor") bekliyor++;
@@ -395,7 +395,7 @@ public static class PdRaporlar
 
         var ozet = Ui.Izgara(new UIElement[]
         {
-            Ui.Istatistik("Yağ değişimi yapılan araç", Tr.SayiBicim(aracIdleri.Count), "arac", "mavi", kayitlar.Count.ToString(Inv) + " değişim"),
+            Ui.Istatistik("Yağ değişimi yapılan araç", Tr.SayiBicim(plakalar.Count), "arac", "mavi", kayitlar.Count.ToString(Inv) + " değişim"),
             Ui.Istatistik("Yeni motor yağı", Tr.SayiKisa(yeni, 1) + " lt", "damla", "yesil"),
             Ui.Istatistik("Atık motor yağı", Tr.SayiKisa(atik, 1) + " lt", "geri_donusum", "turuncu"),
             Ui.Istatistik("Bildirim bekleyen", Tr.SayiBicim(bekliyor), "uyari", bekliyor > 0 ? "kirmizi" : "yesil"),

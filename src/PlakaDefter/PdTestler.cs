@@ -223,22 +223,22 @@ public static class PdTestler
 
             // Beklenen = eksper onay − muafiyet; müşteri katkısı = muafiyet + (onarım − onay) → 20.000 ve 4.000
             long dos = app.Kaydet("hasar_dosyasi", new Kayit { ["sigorta_turu"] = "kasko", ["arac_id"] = arac, ["is_emri_id"] = ie, ["sigorta_sirketi_id"] = sigorta, ["durum"] = "onarimda", ["eksper_onay_tutar"] = 22000, ["muafiyet_tutar"] = 2000 });
-            Kayit d2 = app.Bul("hasar_dosyasi", dos);
-            app.Dogrula(Yakin(d2.Ondalik("sigorta_odeme_beklenen"), 20000m), "Beklenen = 22.000 − 2.000 = 20.000 olmalı.");
-            app.Dogrula(Yakin(d2.Ondalik("musteri_katki"), 4000m), "Müşteri katkısı = muafiyet 2.000 + (24.000 − 22.000) = 4.000 olmalı, bulunan: " + Cevir.Metin(d2["musteri_katki"]));
-            app.Dogrula(d2.Tam("musteri_id") == mus, "Araç sahibi otomatik yazılmalı.");
+            Kayit dosya = app.Bul("hasar_dosyasi", dos);
+            app.Dogrula(Yakin(dosya.Ondalik("sigorta_odeme_beklenen"), 20000m), "Beklenen = 22.000 − 2.000 = 20.000 olmalı.");
+            app.Dogrula(Yakin(dosya.Ondalik("musteri_katki"), 4000m), "Müşteri katkısı = muafiyet 2.000 + (24.000 − 22.000) = 4.000 olmalı, bulunan: " + Cevir.Metin(dosya["musteri_katki"]));
+            app.Dogrula(dosya.Tam("musteri_id") == mus, "Araç sahibi otomatik yazılmalı.");
             Kayit ieSon = app.Bul("is_emri", ie);
             app.Dogrula(ieSon.Tam("hasar_dosyasi_id") == dos && Yakin(ieSon.Ondalik("musteri_payi"), 4000m), "İş emri hasar dosyasına bağlanmalı, müşteri payı 24.000 − 20.000 = 4.000 olmalı.");
 
             // Fatura kesildi; 15.000 tahsilat → 5.000 alacak açık kalır, kalan tahsil edilince dosya kapanır
             app.Kaydet("hasar_dosyasi", new Kayit { ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "fatura_kesildi" }, dos);
             app.Kaydet("kasa_hareket", new Kayit { ["yon"] = "tahsilat", ["cari_turu"] = "sigorta", ["hasar_dosyasi_id"] = dos, ["tutar"] = 15000, ["odeme_yontemi"] = "havale_eft" }, null, null, KaydetSecenek.SessizSecenek);
-            d2 = app.Bul("hasar_dosyasi", dos);
-            app.Dogrula(Yakin(d2.Ondalik("sigorta_odenen"), 15000m) && Yakin(d2.Ondalik("sigorta_alacak"), 5000m), "Kısmi ödemede alacak 5.000 olmalı, bulunan: " + Cevir.Metin(d2["sigorta_alacak"]));
+            dosya = app.Bul("hasar_dosyasi", dos);
+            app.Dogrula(Yakin(dosya.Ondalik("sigorta_odenen"), 15000m) && Yakin(dosya.Ondalik("sigorta_alacak"), 5000m), "Kısmi ödemede alacak 5.000 olmalı, bulunan: " + Cevir.Metin(dosya["sigorta_alacak"]));
             app.Dogrula(Yakin(MusteriBakiye(app, app.Bul("musteri", sigorta)), 5000m), "Sigorta şirketi carisinde 5.000 alacak görünmeli.");
             app.Kaydet("kasa_hareket", new Kayit { ["yon"] = "tahsilat", ["cari_turu"] = "sigorta", ["hasar_dosyasi_id"] = dos, ["tutar"] = 5000, ["odeme_yontemi"] = "havale_eft" }, null, null, KaydetSecenek.SessizSecenek);
-            d2 = app.Bul("hasar_dosyasi", dos);
-            app.Dogrula(d2.Metin("durum") == "kapandi" && Math.Abs(d2.Ondalik("sigorta_alacak")) < 0.01m, "Alacak kapanınca dosya \"kapandı\" olmalı, bulunan: " + d2.Metin("durum"));
+            dosya = app.Bul("hasar_dosyasi", dos);
+            app.Dogrula(dosya.Metin("durum") == "kapandi" && Math.Abs(dosya.Ondalik("sigorta_alacak")) < 0.01m, "Alacak kapanınca dosya \"kapandı\" olmalı, bulunan: " + dosya.Metin("durum"));
         });
     }
 }

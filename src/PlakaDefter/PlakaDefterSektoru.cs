@@ -147,9 +147,9 @@ namespace PlakaDefter
         // === EKRAN SENARYOLARI ===
         public override IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app)
         {
-            long tkPlaka = app.Db.DegerTam("SELECT `arac_id` FROM `is_emri` WHERE `durum` = 'teslim_edildi' "
+            long aracId = app.Db.DegerTam("SELECT `arac_id` FROM `is_emri` WHERE `durum` = 'teslim_edildi' "
                               + "GROUP BY `arac_id` ORDER BY COUNT(*) DESC, `arac_id` ASC LIMIT 1");
-            string plaka = tkPlaka > 0 ? app.Db.DegerMetin("SELECT `plaka` FROM `arac` WHERE `id` = ?", tkPlaka) : null;
+            string plaka = aracId > 0 ? app.Db.DegerMetin("SELECT `plaka` FROM `arac` WHERE `id` = ?", aracId) : null;
             if (!string.IsNullOrEmpty(plaka))
                 yield return new EkranSenaryosu("sayfa-hizli-kabul-plaka", "s:hizli-kabul", new PlateArg<string>(plaka));
 
@@ -192,10 +192,10 @@ namespace PlakaDefter
             Kayit kk = app.Listele("is_emri", new Kosul { ["durum"] = "kalite_kontrol" }, "id DESC", limit: 1).FirstOrDefault();
             if (kk != null) yield return new EkranSenaryosu("sayfa-teslim-kalite-kontrol", "s:teslim", new WorkOrderIdArg<long>(kk.Id));
 
-            long tkUsta = app.Db.DegerTam("SELECT `sorumlu_usta_id` FROM `is_emri` WHERE `durum` IN (" + ServiceHelpers.AcikSql
+            long ustaId = app.Db.DegerTam("SELECT `sorumlu_usta_id` FROM `is_emri` WHERE `durum` IN (" + ServiceHelpers.AcikSql
                 + ") AND `sorumlu_usta_id` IS NOT NULL GROUP BY `sorumlu_usta_id` ORDER BY COUNT(*) DESC LIMIT 1");
-            if (tkUsta > 0)
-                yield return new EkranSenaryosu("sayfa-usta-ekrani-usta", "s:usta-ekrani", new MechanicIdArg<long>(tkUsta));
+            if (ustaId > 0)
+                yield return new EkranSenaryosu("sayfa-usta-ekrani-usta", "s:usta-ekrani", new MechanicIdArg<long>(ustaId));
 
             foreach (string tip in new[] { "muayene", "trafik_sigorta", "randevu", "gelmeyen", "kampanya" })
                 yield return new EkranSenaryosu("sayfa-hatirlatma-merkezi-" + tip.Replace('_', '-'), "s:hatirlatma-merkezi", new ReminderArgs<string, int>(tip, 60));

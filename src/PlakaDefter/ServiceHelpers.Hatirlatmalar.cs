@@ -84,11 +84,11 @@ public static partial class ServiceHelpers
                 var son = SonTarihler(app, "SELECT `arac_id`, MAX(`kabul_tarihi`) AS `son` FROM `is_emri` GROUP BY `arac_id`");
                 foreach (Kayit a in app.Listele("arac", new Kosul { ["aktif"] = 1 }, "plaka ASC"))
                 {
-                    if (!son.TryGetValue(a.Id, out string? l) || !Uygun(a, true, true)) continue;
-                    string vade = Tr.TarihEkle(Gun(l), 12, "month");
+                    if (!son.TryGetValue(a.Id, out string? sonTarih) || !Uygun(a, true, true)) continue;
+                    string vade = Tr.TarihEkle(Gun(sonTarih), 12, "month");
                     if (string.CompareOrdinal(vade, sinir) > 0) continue;
-                    AracEkle(a, vade, HizmetEtiketi(app, "periyodik_bakim"), "Son geliş " + Tr.TarihBicim(Gun(l)) + " ("
-                        + (Tr.GunFarki(Gun(l), bugun) / 30).ToString(Inv) + " ay önce) · " + AracAdi(a));
+                    AracEkle(a, vade, HizmetEtiketi(app, "periyodik_bakim"), "Son geliş " + Tr.TarihBicim(Gun(sonTarih)) + " ("
+                        + (Tr.GunFarki(Gun(sonTarih), bugun) / 30).ToString(Inv) + " ay önce) · " + AracAdi(a));
                 }
                 break;
             }
@@ -100,10 +100,10 @@ public static partial class ServiceHelpers
                     + "AND `tarih_saat` >= ?", once));
                 foreach (Kayit a in app.Listele("arac", new Kosul { ["aktif"] = 1 }, "plaka ASC"))
                 {
-                    son.TryGetValue(a.Id, out string? l);
-                    if ((l != null && string.CompareOrdinal(Gun(l), once) >= 0) || lastikRandevu.Contains(a.Id) || !Uygun(a, true, true)) continue;
-                    AracEkle(a, l == null ? "" : Gun(l), HizmetEtiketi(app, "lastik"), AracAdi(a)
-                        + " · mevsimlik lastik değişimi / lastik oteli · son lastik işlemi: " + (l == null ? "yok" : Tr.TarihBicim(Gun(l))));
+                    son.TryGetValue(a.Id, out string? sonTarih);
+                    if ((sonTarih != null && string.CompareOrdinal(Gun(sonTarih), once) >= 0) || lastikRandevu.Contains(a.Id) || !Uygun(a, true, true)) continue;
+                    AracEkle(a, sonTarih == null ? "" : Gun(sonTarih), HizmetEtiketi(app, "lastik"), AracAdi(a)
+                        + " · mevsimlik lastik değişimi / lastik oteli · son lastik işlemi: " + (sonTarih == null ? "yok" : Tr.TarihBicim(Gun(sonTarih))));
                 }
                 break;
             }

@@ -50,15 +50,15 @@ public static class TeklifOnaySayfasi
         var musteri = ie == null ? null : app.Bul("musteri", ie.Tam("musteri_id"));
         var arac = ie == null ? null : app.Bul("arac", ie.Tam("arac_id"));
         var kalemler = app.Kalemler("teklif", teklifId);
-        var plaka = ie?.Metin("is_emri_no");
+        var isEmriNo = ie?.Metin("is_emri_no");
         var ozet = PdArayuz.Tanim(2,
             ("Teklif", PdArayuz.Parcali(t.Metin("teklif_no") + " · revizyon " + t.Tam("revizyon").ToString(Inv), PdArayuz.SecimRozeti(app, "teklif", "durum", t["durum"]))),
-            ("Araç", ie != null ? (object)PdArayuz.Parcali(ServiceHelpers.AracAdi(arac), Ui.Baglanti(plaka, () => Gezgin.Ac("is_emri", ie.Id))) : ServiceHelpers.AracAdi(arac)),
+            ("Araç", ie != null ? (object)PdArayuz.Parcali(ServiceHelpers.AracAdi(arac), Ui.Baglanti(isEmriNo, () => Gezgin.Ac("is_emri", ie.Id))) : ServiceHelpers.AracAdi(arac)),
             ("Müşteri", musteri?.Metin("ad_unvan")),
             ("Geçerlilik", !t.Bos("son_gecerlilik") ? (object)Tr.TarihSaatBicim(t["son_gecerlilik"])
                 : Ui.Yazi("Henüz gönderilmedi (" + t.Tam("gecerlilik_saat").ToString(Inv) + " saat)", true, 12.5, false, true)),
             ("Genel toplam", PdArayuz.Parcali(Tr.ParaBicim(t["genel_toplam"]), Ui.Yazi("KDV dahil", true, 11.5, false, true))));
-        var dort = Ui.Izgara(
+        var ustKartlar = Ui.Izgara(
             [Ui.Kart(ozet, "Teklif"),
             Ui.Kart(ie == null ? Ui.Yazi("İş emri bulunamadı.", true, 13, false, true) : PdArayuz.BulguListesi(app, ie.Id, true), "Arıza tespiti")],
             2, 16, 420);
@@ -72,7 +72,7 @@ public static class TeklifOnaySayfasi
                 : t.Metin("durum") == "iptal" ? Ui.Uyari("Bu teklif iptal edilmiş (yerine yeni revizyon açılmış olabilir).", "uyari")
                 : Ui.Uyari("Teklifin geçerlilik süresi doldu; fiyatlar değişmiş olabilir. Yeni revizyon açıp müşteriye tekrar gönderin.", "uyari");
             var revize = t.Metin("durum") != "iptal" ? Ui.Buton(t.Tam("kilitli") == 1 ? "Ek teklif (yeni revizyon) aç" : "Yeni revizyon aç", "ikincil", "kopyala", () => PdArayuz.RevizyonAc(app, teklifId)) : null;
-            return new SayfaIcerigi(Ui.Dikey(16, ek, dort,
+            return new SayfaIcerigi(Ui.Dikey(16, ek, ustKartlar,
                 Ui.Kart(Ui.Tablo([new TabloSutunu("Kalem", false, "*", 0, true), (TabloSutunu)"Miktar:sag", (TabloSutunu)"Tutar (KDV dahil):sag", new TabloSutunu("Karar"), new TabloSutunu("Zaman")], kalRows), "Kalemler", revize)))
             { Baslik = baslik, Aksiyonlar = { yaz } };
         }
@@ -125,7 +125,7 @@ public static class TeklifOnaySayfasi
             (not, AlanGenisligi.Yarim), (Ui.Dikey(4, kvkk, ipucu), AlanGenisligi.Tam));
         var onayla = Ui.Buton("Kararları kaydet ve teklifi kilitle", "ana", "onay", Kaydet);
         ToplamGuncelle();
-        var icerik = new SayfaIcerigi(Ui.Dikey(16, dort, Ui.Kart(Ui.Dikey(16, liste, form, onayla), "Kalem kalem müşteri kararı"))) { Baslik = baslik };
+        var icerik = new SayfaIcerigi(Ui.Dikey(16, ustKartlar, Ui.Kart(Ui.Dikey(16, liste, form, onayla), "Kalem kalem müşteri kararı"))) { Baslik = baslik };
         if (ie != null) icerik.Aksiyonlar.Add(PdArayuz.WaDugmesi(app, new ServiceHelpers.WaVerisi((t.Tam("revizyon") > 1 ? "ek_teklif" : "teklif_onay"), PdArayuz.IsEmriTelefonu(app, ie), ServiceHelpers.MesajTeklif(app, t), ie.TamVeyaNull("musteri_id"), ie.TamVeyaNull("arac_id"), ie.Id, teklifId), "Teklifi WhatsApp ile gönder", "basari", b.Yenile));
         icerik.Aksiyonlar.Add(yaz);
         return icerik;
@@ -234,7 +234,7 @@ public static class TeklifOnaySayfasi
         }
 
         var kabulListe = app.Listele("is_emri", new Kosul { ["durum"] = ServiceHelpers.Acik, ["kabul_onay_zamani"] = null }, "kabul_tarihi DESC", 20);
-        var kabulRows1 = kabulListe.Select(ie =>
+        var kabulRows = kabulListe.Select(ie =>
         {
             var iid = ie.Id;
             return new object[] { PdArayuz.Kalin(ie.Metin("is_emri_no")), PdArayuz.PlakaRozeti(ie.Metin("plaka")), Tr.TarihSaatBicim(ie["kabul_tarihi"]),
@@ -264,7 +264,7 @@ public static class TeklifOnaySayfasi
             , satirlar: tekRows, emptyText: "Onay bekleyen teklif yok."), "Müşteri kararı bekleyen teklifler (" + tekRows.Count.ToString(Inv) + ")"),
             Ui.Izgara(
                 [Ui.Kart(Ui.Tablo([new TabloSutunu("Bulgu sonrası"), new TabloSutunu("Bulgu", false, "*", 0, true), new TabloSutunu("Tarih"), new TabloSutunu("")], satirlar: ekRows, emptyText: "Onaylı teklif sonrası eklenen yeni bulgu yok."), "Ek teklif gerektiren yeni bulgular"),
-                Ui.Kart(Ui.Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), (TabloSutunu)"Kabul", new TabloSutunu("")], satirlar: kabulRows1,
+                Ui.Kart(Ui.Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), (TabloSutunu)"Kabul", new TabloSutunu("")], satirlar: kabulRows,
                     onOpenRow: i => Gezgin.Ac("is_emri", kabulListe[i].Id), emptyText: "Tüm açık işlerde kabul onayı alınmış."), "Dijital kabul onayı alınmamış araçlar")],
                 2, 16, 420),
             Ui.Ipucu("Gönderilen teklif " + app.SektorAyarTam("teklif_gecerlilik_saat", 72).ToString(Inv) + " saat geçerlidir; süresi dolan teklif onaylanamaz, yeni revizyonla tekrar gönderilir. Gönderimden 4 saat sonra yanıt gelmeyen teklifler sarı görünür."));

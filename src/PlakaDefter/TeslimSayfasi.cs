@@ -43,7 +43,7 @@ public static class TeslimSayfasi
         var bekleyenSatirlari = bekleyenler.Select(ie =>
         {
             // Henüz teslim edilmemiş araç onay aşımını canlı gösterir:
-            var durum = ServiceHelpers.AsimHesapla(app, ie);
+            var asim = ServiceHelpers.AsimHesapla(app, ie);
             long id = ie.Id;
             return new object[]
             {
@@ -52,7 +52,7 @@ public static class TeslimSayfasi
                 PdArayuz.DurumRozeti(ie["durum"]),
                 Tr.TarihSaatBicim(ie["tahmini_teslim"]),
                 Tr.ParaBicim(ie["genel_toplam"]),
-                durum.Kilit
+                asim.Kilit
                     ? Ui.Rozet("Onay aşımı", "kirmizi", true)
                     : Ui.Rozet("Onay tamam", "yesil", true),
                 Ui.Buton("Teslim et", ie.Metin("durum") == "hazir" ? "basari" : "ikincil", "onay",

@@ -35,9 +35,9 @@ public static class UstaEkraniSayfasi
     public static object? Render(Uygulama app, SayfaBaglami b)
     {
         bool yonet = app.Kimlik.Yonetici;
-        long vid = b.AlTam("usta", 0);
+        long ustaId = b.AlTam("usta", 0);
         Kayit? usta = ServiceHelpers.AktifPersonel(app);
-        if (yonet && vid > 0) usta = app.Bul("personel", vid) ?? usta;
+        if (yonet && ustaId > 0) usta = app.Bul("personel", ustaId) ?? usta;
         UIElement? secimSatiri = null;
         if (yonet)
         {
@@ -100,7 +100,7 @@ public static class UstaEkraniSayfasi
         var arac = app.Bul("arac", ie.Tam("arac_id"));
         double bekleme = ServiceHelpers.BeklemeSaat(ie["durum_degisim_zamani"]);
 
-        var sg = Ui.Dikey(10);
+        var icerik = Ui.Dikey(10);
         var ust = new Grid();
         ust.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         ust.ColumnDefinitions.Add(new ColumnDefinition());
@@ -113,18 +113,18 @@ public static class UstaEkraniSayfasi
         Grid.SetColumn(marka, 1); ust.Children.Add(marka);
         var durum = DurumRozeti(ie["durum"]);
         Grid.SetColumn(durum, 2); ust.Children.Add(durum);
-        sg.Children.Add(ust);
+        icerik.Children.Add(ust);
 
-        sg.Children.Add(Ui.Yazi(ie.Metin("is_emri_no") + " · " + Tr.SayiBicim(ie["giris_km"], 0) + " km"
+        icerik.Children.Add(Ui.Yazi(ie.Metin("is_emri_no") + " · " + Tr.SayiBicim(ie["giris_km"], 0) + " km"
             + " · teslim " + (ie.Bos("tahmini_teslim") ? "—" : Tr.TarihSaatBicim(ie["tahmini_teslim"]))
             + " · bu aşamada " + ServiceHelpers.SureMetin(bekleme), true, 12, false, true));
         var sikayet = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.8 };
         sikayet.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
         sikayet.Inlines.Add(new Run("Şikâyet: ") { FontWeight = FontWeights.SemiBold });
         sikayet.Inlines.Add(new Run(ie.Metin("musteri_sikayeti")));
-        sg.Children.Add(sikayet);
+        icerik.Children.Add(sikayet);
         if (!ie.Bos("kabul_hasar_notu"))
-            sg.Children.Add(Ui.Ipucu("Kabulde not edilen hasar: " + ie.Metin("kabul_hasar_notu")));
+            icerik.Children.Add(Ui.Ipucu("Kabulde not edilen hasar: " + ie.Metin("kabul_hasar_notu")));
 
         var kalemler = app.Kalemler("is_emri", id);
         var liste = Ui.Dikey(6);
@@ -133,11 +133,11 @@ public static class UstaEkraniSayfasi
             if (k.Metin("tur") == "parca")
             {
                 var parca = k.Bos("parca_id") ? null : app.Bul("parca", k.Tam("parca_id"));
-                bool parcaSeyrek = parca != null && parca.Tam("stok_takip") == 1;
+                bool stokTakipli = parca != null && parca.Tam("stok_takip") == 1;
                 long kid = k.Id;
                 var ps = k.Metin("parca_durumu");
                 UIElement? psRozet = ps.Length > 0 ? Ui.Rozet(ServiceHelpers.Etiket(ServiceHelpers.ParcaDurum, ps), ServiceHelpers.Renk(ServiceHelpers.ParcaDurumRenk, ps))
-                    : (parcaSeyrek ? null : Ui.Rozet("Stok dışı", "gri"));
+                    : (stokTakipli ? null : Ui.Rozet("Stok dışı", "gri"));
                 Button? takildi = ps is "stokta" or "geldi" or ""
                     ? Ui.Buton("Takıldı", "basari", "tik", () => islem(id, x =>
                     {
@@ -155,21 +155,21 @@ public static class UstaEkraniSayfasi
             else liste.Children.Add(Satir(k.Metin("tur") == "iscilik" ? "alet" : "dis_baglanti",
                 k.Metin("aciklama"), k.Metin("tur") == "iscilik" ? Tr.SayiKisa(k["miktar"], 2) + " saat" : "dış hizmet", null, null));
         }
-        sg.Children.Add(Ui.Baslik("Yapılacak işler", 3));
-        sg.Children.Add(kalemler.Count > 0 ? (UIElement)liste : Ui.Yazi(
+        icerik.Children.Add(Ui.Baslik("Yapılacak işler", 3));
+        icerik.Children.Add(kalemler.Count > 0 ? (UIElement)liste : Ui.Yazi(
             "Henüz onaylı iş kalemi yok. Arıza tespitini girin; servis danışmanı teklif onayını alınca işler burada görünür.",
             true, 12.5, false, true));
 
-        sg.Children.Add(Ui.Baslik("Bulgular", 3));
-        sg.Children.Add(BulguListesi(app, id, true));
+        icerik.Children.Add(Ui.Baslik("Bulgular", 3));
+        icerik.Children.Add(BulguListesi(app, id, true));
 
         if (ie.Metin("durum") == "kalite_kontrol")
         {
-            var liste2 = Ui.Dikey(4, Ui.Yazi("Kalite kontrol listesi", false, 12.8, true, true));
-            foreach (var madde in Kontrol) liste2.Children.Add(Ui.OnayKutusu(madde));
-            var kutu = new Border { Padding = new Thickness(12, 10, 12, 10), CornerRadius = new CornerRadius(8), Child = liste2 };
+            var kontrolListesi = Ui.Dikey(4, Ui.Yazi("Kalite kontrol listesi", false, 12.8, true, true));
+            foreach (var madde in Kontrol) kontrolListesi.Children.Add(Ui.OnayKutusu(madde));
+            var kutu = new Border { Padding = new Thickness(12, 10, 12, 10), CornerRadius = new CornerRadius(8), Child = kontrolListesi };
             kutu.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
-            sg.Children.Add(kutu);
+            icerik.Children.Add(kutu);
         }
 
         var dugmeler = new List<UIElement>();
@@ -208,7 +208,7 @@ public static class UstaEkraniSayfasi
                 dugmeler.Add(Gecis("islemde", "İşleme al", "ikincil", "ileri"));
                 break;
         }
-        sg.Children.Add(Sira(dugmeler.ToArray()));
+        icerik.Children.Add(Sira(dugmeler.ToArray()));
 
         // Bulgu ekleme formu; düğmeye tıklayınca görünür.
         var sistem = Ui.Secim("Sistem", ServiceHelpers.Sistem.Select(kv => new SecimOgesi(kv.Key, kv.Value)),
@@ -252,11 +252,11 @@ public static class UstaEkraniSayfasi
         var ekle = Ui.Buton("Bulgu / fotoğraf ekle", "hayalet", "ekle");
         ekle.HorizontalAlignment = HorizontalAlignment.Left;
         ekle.Click += (_, _) => formKutu.Visibility = formKutu.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-        sg.Children.Add(ekle);
-        sg.Children.Add(formKutu);
+        icerik.Children.Add(ekle);
+        icerik.Children.Add(formKutu);
 
         // Bekleme süresi 24 / 72 saati geçince kartın sol kenarlığını kalın ve renkli yap.
-        var kart = Ui.Kart(sg);
+        var kart = Ui.Kart(icerik);
         if (bekleme > 24)
         {
             kart.BorderThickness = new Thickness(4, 1, 1, 1);
