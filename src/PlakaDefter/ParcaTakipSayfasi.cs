@@ -124,7 +124,7 @@ public static class ParcaTakipSayfasi
         var tablo = Ui.Dikey(12, Ui.Tablo(sutunlar, satirVeri, null, null, "Bekleyen parça kalemi yok."));
         if (yazabilir && satirVeri.Count > 0)
         {
-            ((Panel)tablo).Children.Add(Ui.Buton("Durumları kaydet", "ana", "kaydet", () =>
+            tablo.Children.Add(Ui.Buton("Durumları kaydet", "ana", "kaydet", () =>
             {
                 var n = 0;
                 if (PdArayuz.Dene(app, () =>
@@ -170,7 +170,7 @@ public static class ParcaTakipSayfasi
                     string.Join("\n", satirlarMetin)), "Siparişi WhatsApp ile gönder", "basari")
                 : Ui.Yazi("Parça kartında tedarikçi seçin", true, 12);
             var siparisTablosu = Ui.Tablo(new TabloSutunu[] { new("Parça", false, "2*", 0, true), "OEM", "Miktar:sag", new("Araç") },
-                kalemler.Select(s => (IEnumerable<object?>)new object?[] { s.Kalem.Metin("aciklama"), s.Parca?.Metin("oem_no"), Tr.SayiKisa(s.Kalem["miktar"]), s.Ie.Metin("plaka") }).ToList(),
+                kalemler.Select(s => new object?[] { s.Kalem.Metin("aciklama"), s.Parca?.Metin("oem_no"), Tr.SayiKisa(s.Kalem["miktar"]), s.Ie.Metin("plaka") }).ToList(),
                 null, null, "Kayıt bulunamadı.");
             tedarikKartlari.Add(Ui.Kart(siparisTablosu, (ted?.Metin("unvan") ?? "Tedarikçi belirtilmemiş") + $" ({kalemler.Count.ToString(Inv)})", aksiyon));
         }
@@ -180,10 +180,10 @@ public static class ParcaTakipSayfasi
             Ui.Kart(tablo, $"Açık iş emirlerindeki parça kalemleri ({satirVeri.Count.ToString(Inv)})"));
         if (tedarikKartlari.Count > 0)
         {
-            ((Panel)govde).Children.Add(Ui.Baslik("Tedarikçi sipariş listesi", 2));
-            ((Panel)govde).Children.Add(Ui.Izgara(tedarikKartlari, 2, 16, 420));
+            govde.Children.Add(Ui.Baslik("Tedarikçi sipariş listesi", 2));
+            govde.Children.Add(Ui.Izgara(tedarikKartlari, 2, 16, 420));
         }
-        ((Panel)govde).Children.Add(Ui.Ipucu("\"Takıldı\" seçildiğinde stok takipli parça stoktan düşer (iş emri iptal edilir ya da kalem silinirse ters hareketle geri gelir). Kritik stokta " + ServiceHelpers.KritikStok(app).Count.ToString(Inv) + " parça var."));
+        govde.Children.Add(Ui.Ipucu("\"Takıldı\" seçildiğinde stok takipli parça stoktan düşer (iş emri iptal edilir ya da kalem silinirse ters hareketle geri gelir). Kritik stokta " + ServiceHelpers.KritikStok(app).Count.ToString(Inv) + " parça var."));
         var sayfa = new SayfaIcerigi(govde);
         sayfa.Aksiyonlar.Add(Ui.Buton("Sipariş listesi (Excel)", "hayalet", "indir", () => SiparisAktar(app)));
         if (app.Kimlik.RolIzinli("depo", "muhasebe"))

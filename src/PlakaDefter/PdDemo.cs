@@ -361,8 +361,7 @@ public static class PdDemo
         if (!string.IsNullOrEmpty(o.Teslim))
         {
             Teslim(c, ie, o.Teslim, o.ExtraKm);
-            var r = app.Bul("is_emri", ie);
-            decimal musteriPayi = r.Ondalik("musteri_payi");
+            decimal musteriPayi = app.Bul("is_emri", ie).Ondalik("musteri_payi");
             if (o.OdemeOrani > 0m) Tahsil(c, ie, musteriPayi * o.OdemeOrani, o.OdemeTarihi ?? o.Teslim, o.Yontem);
         }
         return ie;
@@ -745,7 +744,7 @@ public static class PdDemo
     {
         var pk = d.PartKey is null ? null : c.App.Bul("parca", c.Parca[d.PartKey]);
         var tur = d.LineKind ?? (pk?.Metin("tur") == "hizmet" ? "dis_hizmet" : "parca");
-        Kayit satir = new()
+        return new Kayit
         {
             ["tur"] = tur,
             ["parca_id"] = pk?.Id,
@@ -762,7 +761,6 @@ public static class PdDemo
             ["parca_durumu"] = d.Durum,
             ["personel_id"] = d.Usta
         };
-        return satir;
     }
 
     static (long Ie, List<long> Bulgu) IsEmri(Baglam c, WorkOrder o)

@@ -289,17 +289,17 @@ public static class PdRaporlar
             var j = musteri.FindIndex(x => x.Id == i.Tam("musteri_id"));
             if (j < 0) { musteri.Add((ad, i.Tam("musteri_id"), YasDilim.ToDictionary(d => d.Id, _ => 0m))); j = musteri.Count - 1; }
             musteri[j].D[dilim] += kalan;
-            satirlar.Add(new object?[] { PdArayuz.Kalin(i.Metin("is_emri_no"), 12.8), ad, i.Metin("plaka"), Tr.TarihBicim(i["teslim_tarihi"]), Tr.TarihBicim(vade), gecen > 0 ? PdArayuz.Renkli(gecen.ToString(Inv) + " gün", "DangerBrush", 12.8, false, false) : (object)Ui.Yazi("—", true, 12.8, false, true), PdArayuz.Kalin(Tr.ParaBicim(kalan), 12.8) });
+            satirlar.Add(new object?[] { PdArayuz.Kalin(i.Metin("is_emri_no"), 12.8), ad, i.Metin("plaka"), Tr.TarihBicim(i["teslim_tarihi"]), Tr.TarihBicim(vade), gecen > 0 ? PdArayuz.Renkli(gecen.ToString(Inv) + " gün", "DangerBrush", 12.8, false, false) : Ui.Yazi("—", true, 12.8, false, true), PdArayuz.Kalin(Tr.ParaBicim(kalan), 12.8) });
         }
         var satirMusteri = musteri.Select(x =>
         {
             var satir = new List<object?> { PdArayuz.Kalin(x.Ad, 12.8) };
-            satir.AddRange(YasDilim.Select(d => (object?)(x.D[d.Id] > 0 ? Tr.ParaBicim(x.D[d.Id]) : "")));
+            satir.AddRange(YasDilim.Select(d => x.D[d.Id] > 0 ? Tr.ParaBicim(x.D[d.Id]) : ""));
             satir.Add(PdArayuz.Kalin(Tr.ParaBicim(x.D.Values.Sum()), 12.8));
             return satir.ToArray();
         }).ToList();
         var toplamMusteri = new List<object?> { "Toplam" };
-        toplamMusteri.AddRange(YasDilim.Select(d => (object?)Tr.ParaBicim(dilimToplam[d.Id])));
+        toplamMusteri.AddRange(YasDilim.Select(d => Tr.ParaBicim(dilimToplam[d.Id])));
         toplamMusteri.Add(Tr.ParaBicim(dilimToplam.Values.Sum()));
         var sutunlar = new List<TabloSutunu> { "Müşteri" };
         sutunlar.AddRange(YasDilim.Select(d => new TabloSutunu(d.Etiket, true, "Auto", 0, false)));
@@ -440,7 +440,7 @@ public static class PdRaporlar
         DisaAktar.Tablo(app, "moyden-yag-degisim-" + yil.ToString(Inv),
             "MoYDeN",
             sutun,
-            kayitlar.Select(y => (IReadOnlyList<object?>)new object?[]
+            kayitlar.Select(y => new object?[]
             {
                 Tr.TarihBicim(y["tarih"]), y.Metin("plaka"), y.Tam("km"), y.Metin("yag_urun"),
                 Cevir.Metin(y["yeni_yag_litre"]).Replace('.', ','), Cevir.Metin(y["atik_yag_litre"]).Replace('.', ','),

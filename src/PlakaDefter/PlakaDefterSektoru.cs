@@ -59,7 +59,7 @@ namespace PlakaDefter
             d.DetayEk("randevu", (r, app) => PdArayuz.RandevuTeyit(r, app));
             d.IslemKosulu("randevu", 0, (k, app) => k.Metin("durum") is "bekliyor" or "teyit_edildi" && k.Bos("is_emri_id"));
 
-            d.Varsayilan("is_emri", "iscilik_garanti_ay", app => (object)app.SektorAyarTam("iscilik_garanti_ay", 6));
+            d.Varsayilan("is_emri", "iscilik_garanti_ay", app => app.SektorAyarTam("iscilik_garanti_ay", 6));
             d.SatirRengi("is_emri", k => k.Metin("durum") == "iptal" ? "gri"
                 : k.Metin("durum") == "hazir" ? "yesil"
                 : (ServiceHelpers.AcikMi(k["durum"]) && !k.Bos("tahmini_teslim") && string.CompareOrdinal(k.Metin("tahmini_teslim"), ServiceHelpers.Simdi()) < 0) ? "kirmizi" : null);
@@ -70,13 +70,13 @@ namespace PlakaDefter
             d.IslemKosulu("is_emri", 0, (k, app) => ServiceHelpers.AcikMi(k["durum"]));
             d.IslemKosulu("is_emri", 1, (k, app) => ServiceHelpers.AcikMi(k["durum"]) && k.Bos("kabul_onay_zamani"));
 
-            d.Varsayilan("ariza_bulgu", "tespit_eden_id", app => (object)ServiceHelpers.AktifPersonel(app)?.Id);
+            d.Varsayilan("ariza_bulgu", "tespit_eden_id", app => ServiceHelpers.AktifPersonel(app)?.Id);
             d.SatirRengi("ariza_bulgu", k => k.Metin("onem") == "kirmizi_acil" && k.Tam("teklife_eklendi") == 0 ? "kirmizi" : null);
             d.KaydetOnce("ariza_bulgu", (b, eski, app, kl) => ServiceHelpers.BulguOnce(b, eski, app));
             d.KaydetSonra("ariza_bulgu", (b, eski, app, kl) => ServiceHelpers.BulguSonra(b, app));
             d.ListeKosul("ariza_bulgu", app => ServiceHelpers.UstaKosulu(app, "is_emri_id"));
 
-            d.Varsayilan("teklif", "gecerlilik_saat", app => (object)app.SektorAyarTam("teklif_gecerlilik_saat", 72));
+            d.Varsayilan("teklif", "gecerlilik_saat", app => app.SektorAyarTam("teklif_gecerlilik_saat", 72));
             d.SatirRengi("teklif", k => k.Metin("durum") is "onaylandi" or "kismi_onay" ? "yesil"
                 : k.Metin("durum") is "reddedildi" or "suresi_doldu" ? "kirmizi"
                 : k.Metin("durum") == "iptal" ? "gri" : null);
@@ -96,8 +96,8 @@ namespace PlakaDefter
             d.SilOnce("stok_hareket", (k, app) => ServiceHelpers.StokHareketSilOnce(k));
             d.SilSonra("stok_hareket", (k, app) => ServiceHelpers.StokYenile(app, k.Tam("parca_id")));
 
-            d.Varsayilan("personel", "aktif", app => (object)1L);
-            d.Sanal("tedarikci", "bakiye", (k, app) => (object)ServiceHelpers.TedarikciBakiye(app, k.Id));
+            d.Varsayilan("personel", "aktif", app => 1L);
+            d.Sanal("tedarikci", "bakiye", (k, app) => ServiceHelpers.TedarikciBakiye(app, k.Id));
 
             d.SatirRengi("kasa_hareket", k => k.Metin("yon") == "tahsilat" ? "yesil" : null);    // ödeme/iade renksiz
             d.KaydetOnce("kasa_hareket", (k, eski, app, kl) => ServiceHelpers.KasaOnce(k, eski, app));

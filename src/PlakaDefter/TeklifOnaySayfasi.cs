@@ -73,7 +73,7 @@ public static class TeklifOnaySayfasi
                 : Ui.Uyari("Teklifin geçerlilik süresi doldu; fiyatlar değişmiş olabilir. Yeni revizyon açıp müşteriye tekrar gönderin.", "uyari");
             var revize = t.Metin("durum") != "iptal" ? Ui.Buton(t.Tam("kilitli") == 1 ? "Ek teklif (yeni revizyon) aç" : "Yeni revizyon aç", "ikincil", "kopyala", () => PdArayuz.RevizyonAc(app, teklifId)) : null;
             return new SayfaIcerigi(Ui.Dikey(16, ek, ustKartlar,
-                Ui.Kart(Ui.Tablo([new TabloSutunu("Kalem", false, "*", 0, true), (TabloSutunu)"Miktar:sag", (TabloSutunu)"Tutar (KDV dahil):sag", new TabloSutunu("Karar"), new TabloSutunu("Zaman")], kalRows), "Kalemler", revize)))
+                Ui.Kart(Ui.Tablo([new TabloSutunu("Kalem", false, "*", 0, true), "Miktar:sag", "Tutar (KDV dahil):sag", new TabloSutunu("Karar"), new TabloSutunu("Zaman")], kalRows), "Kalemler", revize)))
             { Baslik = baslik, Aksiyonlar = { yaz } };
         }
 
@@ -105,8 +105,8 @@ public static class TeklifOnaySayfasi
         });
         var alt = PdArayuz.Parcali(Ui.Yazi("Onaylanan toplam", false, 12.8, true, true), tumu);
         var toplamSatiri = Ui.Dikey(2, toplamMetni, Ui.Yazi("Teklif: " + Tr.ParaBicim(t["genel_toplam"]), true, 11.5, false, true));
-        ((FrameworkElement)((Panel)toplamSatiri).Children[1]).HorizontalAlignment = HorizontalAlignment.Right;
-        var liste = Ui.Tablo([new TabloSutunu("Kalem", false, "*", 0, true), (TabloSutunu)"Tutar (KDV dahil):sag", new TabloSutunu("Karar")], satirlar,
+        ((FrameworkElement)toplamSatiri.Children[1]).HorizontalAlignment = HorizontalAlignment.Right;
+        var liste = Ui.Tablo([new TabloSutunu("Kalem", false, "*", 0, true), "Tutar (KDV dahil):sag", new TabloSutunu("Karar")], satirlar,
             new object?[] { alt, toplamSatiri, null }, null, "Kayıt bulunamadı.", false);
 
         var onaylayan = Ui.Metin("Onaylayan ad soyad", ie != null && !ie.Bos("teslim_eden_ad") ? ie.Metin("teslim_eden_ad") : musteri?.Metin("ad_unvan"), zorunlu: true);
@@ -260,11 +260,11 @@ public static class TeklifOnaySayfasi
         }
 
         return Ui.Dikey(16,
-            Ui.Kart(Ui.Tablo([new TabloSutunu("Teklif"), new TabloSutunu("Plaka"), (TabloSutunu)"Tutar:sag", new TabloSutunu("Durum"), new TabloSutunu("Gönderim", false, "*", 0, false), new TabloSutunu("")]
+            Ui.Kart(Ui.Tablo([new TabloSutunu("Teklif"), new TabloSutunu("Plaka"), "Tutar:sag", new TabloSutunu("Durum"), new TabloSutunu("Gönderim", false, "*", 0, false), new TabloSutunu("")]
             , satirlar: tekRows, emptyText: "Onay bekleyen teklif yok."), "Müşteri kararı bekleyen teklifler (" + tekRows.Count.ToString(Inv) + ")"),
             Ui.Izgara(
                 [Ui.Kart(Ui.Tablo([new TabloSutunu("Bulgu sonrası"), new TabloSutunu("Bulgu", false, "*", 0, true), new TabloSutunu("Tarih"), new TabloSutunu("")], satirlar: ekRows, emptyText: "Onaylı teklif sonrası eklenen yeni bulgu yok."), "Ek teklif gerektiren yeni bulgular"),
-                Ui.Kart(Ui.Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), (TabloSutunu)"Kabul", new TabloSutunu("")], satirlar: kabulRows,
+                Ui.Kart(Ui.Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Plaka"), "Kabul", new TabloSutunu("")], satirlar: kabulRows,
                     onOpenRow: i => Gezgin.Ac("is_emri", kabulListe[i].Id), emptyText: "Tüm açık işlerde kabul onayı alınmış."), "Dijital kabul onayı alınmamış araçlar")],
                 2, 16, 420),
             Ui.Ipucu("Gönderilen teklif " + app.SektorAyarTam("teklif_gecerlilik_saat", 72).ToString(Inv) + " saat geçerlidir; süresi dolan teklif onaylanamaz, yeni revizyonla tekrar gönderilir. Gönderimden 4 saat sonra yanıt gelmeyen teklifler sarı görünür."));

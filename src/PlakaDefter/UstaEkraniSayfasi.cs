@@ -156,7 +156,7 @@ public static class UstaEkraniSayfasi
                 k.Metin("aciklama"), k.Metin("tur") == "iscilik" ? Tr.SayiKisa(k["miktar"], 2) + " saat" : "dış hizmet", null, null));
         }
         icerik.Children.Add(Ui.Baslik("Yapılacak işler", 3));
-        icerik.Children.Add(kalemler.Count > 0 ? (UIElement)liste : Ui.Yazi(
+        icerik.Children.Add(kalemler.Count > 0 ? liste : Ui.Yazi(
             "Henüz onaylı iş kalemi yok. Arıza tespitini girin; servis danışmanı teklif onayını alınca işler burada görünür.",
             true, 12.5, false, true));
 

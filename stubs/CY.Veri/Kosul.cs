@@ -39,7 +39,7 @@ public class Kosul : Dictionary<string, object?>
                     .Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
                 if (aranan.Count == 0) continue;
                 parcalar.Add("(" + string.Join(" OR ", aranan.Select(_ => kol + " LIKE ?")) + ")");
-                parametreler.AddRange(aranan.Select(x => (object?)("%" + x + "%")));
+                parametreler.AddRange(aranan.Select(x => "%" + x + "%"));
             }
             else if (liste is not null)
             {

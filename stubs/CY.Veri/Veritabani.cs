@@ -152,7 +152,7 @@ public sealed class Veritabani
             ? "INSERT INTO `" + tablo + "` DEFAULT VALUES"
             : "INSERT INTO `" + tablo + "` (" + string.Join(", ", sutunlar.Select(k => "`" + k + "`")) + ") VALUES ("
               + string.Join(", ", sutunlar.Select(_ => "?")) + ")";
-        using (var komut = Komut(sql, sutunlar.Select(k => (object?)Donustur.DbDegeri(satir[k], v?.Alan(k)?.Tur)).ToArray()))
+        using (var komut = Komut(sql, sutunlar.Select(k => Donustur.DbDegeri(satir[k], v?.Alan(k)?.Tur)).ToArray()))
             komut.ExecuteNonQuery();
         motor.OnbellekTemizle();
         return DegerTam("SELECT last_insert_rowid()");
@@ -163,7 +163,7 @@ public sealed class Veritabani
     {
         var sutunlar = satir.Keys.Where(k => k != "id" && Kolonlar(tablo).Contains(k)).ToList();
         if (sutunlar.Count == 0) return;
-        var p = sutunlar.Select(k => (object?)Donustur.DbDegeri(satir[k], v?.Alan(k)?.Tur)).Append(id).ToArray();
+        var p = sutunlar.Select(k => Donustur.DbDegeri(satir[k], v?.Alan(k)?.Tur)).Append(id).ToArray();
         Sorgu("UPDATE `" + tablo + "` SET " + string.Join(", ", sutunlar.Select(k => "`" + k + "` = ?")) + " WHERE `id` = ?", p);
     }
 
